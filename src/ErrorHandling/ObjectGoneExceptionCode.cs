@@ -1,0 +1,27 @@
+namespace Mobile4.ErrorHandling
+{
+    /// <summary>
+    /// The positive values match server error codes for removed objects.
+    /// </summary>
+    public enum ObjectGoneExceptionCode
+    {
+        Missing_Document = 2001,
+        Missing_Dialog = 1005,
+        Missing_FileCabinet = 1002,
+        Missing_Field = 1003,
+        Missing_Stamp = 1013,
+        // we need those decision and workflow
+        // error code cause they are not returned
+        // from server directly. so whenever we 
+        // receive 'gone exceptions' we need to set
+        // a status so the loader knows which component caused it
+        // and can do the corresponding action to remove it
+        Missing_Decision = -1,
+        /// <summary>
+        /// All three -1 members are equal, so a value of -1 cannot show whether a decision,
+        /// workflow or task was missing.
+        /// </summary>
+        Missing_Workflow = -1,
+        Missing_Workflow_Task = -1
+    }
+}

@@ -1,0 +1,12 @@
+namespace Mobile4.PlatformWrappers
+{
+   /// <summary>
+   /// How a result list is presented.
+   /// </summary>
+   public enum DialogPresentationTypeEnum
+    {
+        IndexCards,
+        Table,
+        Thumbnails
+    }
+}

@@ -1,0 +1,9 @@
+namespace Mobile4.PlatformWrappers
+{
+    public enum StampTypes
+    {
+        TextStamp,
+        BitmapStamp,
+        StrokeStamp
+    }
+}

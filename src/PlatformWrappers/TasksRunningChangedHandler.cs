@@ -1,0 +1,4 @@
+namespace Mobile4.PlatformWrappers
+{
+    public delegate void TasksRunningChangedHandler(bool running);
+}
