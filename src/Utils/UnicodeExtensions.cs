@@ -12,7 +12,7 @@ namespace Mobile4.Utils
     public static string ToFileName(this string input)
     {
       var removedDic = RemoveDiacritics(input);
-      Regex rgx = new Regex("");
+      Regex rgx = new Regex("[\\\\/:*?\"<>|\\x00-\\x1f]");
       var removed = rgx.Replace(removedDic, Replacement_Character.ToString());
       return removed;
     }
