@@ -1,0 +1,313 @@
+// Part of the in-process replacement of the document server: loading the data file, the switch that
+// takes the server off the network, sign-in and the errors the server answers with.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using DocuWare.Services.Http.Client;
+using DocuWare.Services.Http.Content;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace DocumentServer
+{
+    /// <summary>The server's whole state: the data file's content plus what calls changed since.</summary>
+    internal partial class Server
+    {
+        private static Server current;
+        private static readonly object loadLock = new object();
+
+        public ServerData Data;
+        public Dictionary<string, UserData> IssuedTokens = new Dictionary<string, UserData>();
+
+        public static Server Current
+        {
+            get
+            {
+                lock (loadLock)
+                {
+                    if (current == null)
+                    {
+                        current = Load(ResolveDataFile());
+                    }
+                    return current;
+                }
+            }
+        }
+
+        public static void Reset()
+        {
+            lock (loadLock)
+            {
+                current = null;
+            }
+        }
+
+        public static string ResolveDataFile()
+        {
+            if (!string.IsNullOrEmpty(ServerReplacement.DataFile))
+            {
+                return ServerReplacement.DataFile;
+            }
+            string fromEnvironment = Environment.GetEnvironmentVariable(ServerReplacement.DataFileVariable);
+            if (!string.IsNullOrEmpty(fromEnvironment))
+            {
+                return fromEnvironment;
+            }
+            return Path.Combine(AppContext.BaseDirectory, "server-data.json");
+        }
+
+        public static Server Load(string path)
+        {
+            ServerData data = JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(path));
+            Server server = new Server { Data = data };
+            foreach (OrgData org in data.Organizations)
+            {
+                foreach (CabinetData cabinet in org.FileCabinets)
+                {
+                    AddSystemField(cabinet, "DWEXTENSION", "Text", "Type");
+                    AddSystemField(cabinet, "DWSTOREDATETIME", "DateTime", "Stored on");
+                    AddSystemField(cabinet, "DWMODDATETIME", "DateTime", "Modified on");
+                    foreach (DocData doc in cabinet.Documents)
+                    {
+                        foreach (KeyValuePair<string, JToken> field in doc.Fields)
+                        {
+                            object value = Values.FromJson(field.Value, Values.FieldType(cabinet, field.Key));
+                            if (value != null)
+                            {
+                                doc.Values[field.Key] = value;
+                            }
+                        }
+                        Values.InitDocument(cabinet, doc);
+                    }
+                }
+            }
+            return server;
+        }
+
+        private static void AddSystemField(CabinetData cabinet, string name, string type, string label)
+        {
+            if (!cabinet.Fields.Any(f => f.DBName == name))
+            {
+                cabinet.Fields.Add(new FieldDef { DBName = name, Type = type, Label = label });
+            }
+        }
+
+        /// <summary>Reads an upload's file in blocks (a stream that reports progress sees every block).</summary>
+        public static byte[] ReadUpload(IFileUploadInfo file, CancellationToken cancellationToken)
+        {
+            using (Stream stream = file.CreateStream())
+            using (MemoryStream copy = new MemoryStream())
+            {
+                byte[] buffer = new byte[4096];
+                int read;
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    copy.Write(buffer, 0, read);
+                }
+                return copy.ToArray();
+            }
+        }
+
+        public void CheckReachable(Uri serviceUri)
+        {
+            if (!ServerReplacement.Online)
+            {
+                throw Errors.Unreachable(serviceUri?.Host);
+            }
+            Uri own = new Uri(Data.ServerUrl);
+            if (serviceUri == null || !string.Equals(serviceUri.Host, own.Host, StringComparison.OrdinalIgnoreCase) || serviceUri.Port != own.Port)
+            {
+                throw Errors.Unreachable(serviceUri?.Host);
+            }
+        }
+
+        public Session Login(Uri serviceUri, string userName, string password, string token, string organization)
+        {
+            CheckReachable(serviceUri);
+            lock (this)
+            {
+                UserData user = null;
+                OrgData org = null;
+                if (token != null)
+                {
+                    if (IssuedTokens.TryGetValue(token, out user))
+                    {
+                        org = Data.Organizations.First(o => o.Users.Contains(user));
+                    }
+                    else
+                    {
+                        foreach (OrgData o in Data.Organizations)
+                        {
+                            user = o.Users.FirstOrDefault(u => u.Tokens.Contains(token));
+                            if (user != null)
+                            {
+                                org = o;
+                                break;
+                            }
+                        }
+                    }
+                    if (user == null)
+                    {
+                        throw Errors.Unauthorized("The token is not valid.");
+                    }
+                }
+                else
+                {
+                    foreach (OrgData o in Data.Organizations)
+                    {
+                        user = o.Users.FirstOrDefault(u => string.Equals(u.Name, userName, StringComparison.OrdinalIgnoreCase));
+                        if (user != null && (string.IsNullOrEmpty(organization) || MatchesOrganization(o, organization)))
+                        {
+                            org = o;
+                            break;
+                        }
+                        user = null;
+                    }
+                    if (user == null || user.Password != password)
+                    {
+                        throw Errors.Unauthorized("The user name or the password is not correct.");
+                    }
+                }
+                if (!string.IsNullOrEmpty(organization) && !MatchesOrganization(org, organization))
+                {
+                    throw Errors.Unauthorized("The organization '" + organization + "' is not known.");
+                }
+                return new Session { Server = this, Org = org, User = user };
+            }
+        }
+
+        private static bool MatchesOrganization(OrgData org, string organization)
+        {
+            return string.Equals(org.Name, organization, StringComparison.OrdinalIgnoreCase) || string.Equals(org.Id, organization, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public string IssueToken(string userName, string organization)
+        {
+            lock (this)
+            {
+                foreach (OrgData org in Data.Organizations)
+                {
+                    if (!string.IsNullOrEmpty(organization) && !MatchesOrganization(org, organization))
+                    {
+                        continue;
+                    }
+                    UserData user = org.Users.FirstOrDefault(u => string.Equals(u.Name, userName, StringComparison.OrdinalIgnoreCase));
+                    if (user != null)
+                    {
+                        string token = Guid.NewGuid().ToString("N");
+                        IssuedTokens[token] = user;
+                        return token;
+                    }
+                }
+                throw new ArgumentException("No user " + userName);
+            }
+        }
+    }
+
+    /// <summary>The errors the document server answers with.</summary>
+    internal static class Errors
+    {
+        public static HttpRequestException Unreachable(string host)
+        {
+            return new HttpRequestException("The server " + host + " could not be reached (no such host or no network).", new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.HostNotFound));
+        }
+
+        public static HttpClientRequestException Make(HttpStatusCode status, int internalCode, string message)
+        {
+            Error error = new Error
+            {
+                StatusCode = (int)status,
+                InternalCode = internalCode,
+                Message = message,
+                Status = status.ToString(),
+                Exception = "ServerException"
+            };
+            return new HttpClientRequestException(status, error);
+        }
+
+        public static HttpClientRequestException Unauthorized(string message)
+        {
+            return Make(HttpStatusCode.Unauthorized, 0, message);
+        }
+
+        public static HttpClientRequestException Forbidden(string message)
+        {
+            return Make(HttpStatusCode.Forbidden, 0, message);
+        }
+
+        public static HttpClientRequestException NotFound(int internalCode, string message)
+        {
+            return Make(HttpStatusCode.NotFound, internalCode, message);
+        }
+
+        public static HttpClientRequestException BadRequest(string message)
+        {
+            return Make(HttpStatusCode.BadRequest, 0, message);
+        }
+    }
+}
+
+namespace DocuWare.Services.Http.Client
+{
+    /// <summary>
+    /// Settings of the in-process replacement of the document server (for the host and the tests):
+    /// - Online: false makes every call (and every sign-in) fail with HttpRequestException as an unreachable
+    ///   server does (the host's offline/online commands).
+    /// - DataFile: the data file to load; when null, the environment variable named by DataFileVariable
+    ///   (SERVER_REPLACEMENT_DATA), else server-data.json next to the assembly.
+    /// - Reset(): sets Online again, drops all changes and reloads the starting state from the data file on the next call;
+    ///   sessions opened before answer 401 (and so are renewed by the app).
+    /// - IssueToken(user, organization): a token that CreateWithTokenAsync accepts for that user
+    ///   (for the identity service stand-in).
+    /// </summary>
+    public static class ServerReplacement
+    {
+        public const string DataFileVariable = "SERVER_REPLACEMENT_DATA";
+
+        private static volatile bool online = true;
+
+        public static bool Online
+        {
+            get { return online; }
+            set { online = value; }
+        }
+
+        public static string DataFile { get; set; }
+
+        public static void Reset()
+        {
+            online = true;
+            DocumentServer.Server.Reset();
+        }
+
+        public static string IssueToken(string userName, string organization = null)
+        {
+            return DocumentServer.Server.Current.IssueToken(userName, organization);
+        }
+    }
+}
+
+namespace DocumentServer
+{
+    /// <summary>The internal codes the server puts into a 404's error (Error.InternalCode); the app reads them.</summary>
+    internal static class Codes
+    {
+        public const int FileCabinetHidden = 1002;
+        public const int SearchDialogRemoved = 1005;
+        public const int StoreDialogRemoved = 1006;
+        public const int InfoDialogRemoved = 1007;
+        public const int WorkflowStepDialogRemoved = 1008;
+        public const int StampDeleted = 1009;
+        public const int DecisionRemoved = 1010;
+        public const int WorkflowHidden = 1011;
+        public const int DocumentNotFound = 2001;
+        public const int ObjectNotFound = 2002;
+        public const int TaskNotFound = 2003;
+    }
+}
