@@ -49,7 +49,7 @@ namespace Mobile4.Droid
             {
                 // Redirect statuses 302 and 307 are treated as a connection problem rather than
                 // followed.
-                if (requestException.StatusCode == 302 || requestException.StatusCode == 307)
+                if ((int)requestException.StatusCode == 302 || (int)requestException.StatusCode == 307)
                 {
                     return true;
                 }
@@ -82,7 +82,7 @@ namespace Mobile4.Droid
             var requestException = e as HttpClientRequestException;
             if (requestException != null)
             {
-                if (requestException.StatusCode == 302 || requestException.StatusCode == 307)
+                if ((int)requestException.StatusCode == 302 || (int)requestException.StatusCode == 307)
                 {
                     return true;
                 }
@@ -186,7 +186,7 @@ namespace Mobile4.Droid
             var clientException = e as HttpClientRequestException;
             // A 404 carrying error details means the platform object is gone; its internal code is
             // reported once the dialog is dismissed.
-            if (clientException != null && clientException.StatusCode == 404 && clientException.Error != null)
+            if (clientException != null && (int)clientException.StatusCode == 404 && clientException.Error != null)
             {
                 return () =>
                 {

@@ -10,6 +10,12 @@ namespace Mobile4.ErrorHandling
         Missing_FileCabinet = 1002,
         Missing_Field = 1003,
         Missing_Stamp = 1013,
+        Missing_FileCabinetQuery = 1004,
+        Missing_IntellixDialog = 1014,
+        Missing_InvalidSearchQuery = 1015,
+        Missing_Section = 2002,
+        Missing_Page = 2003,
+        Missing_NoRightToDisplay = 2004,
         // we need those decision and workflow
         // error code cause they are not returned
         // from server directly. so whenever we 

@@ -72,8 +72,8 @@ namespace Mobile4.PlatformWrappers
                 throw (new ArgumentException("Called DialogWrappe.Update with an argument that is not a DialogInfo."));
         }
 
-        async Task
-        global::Mobile4.PlatformWrappers.Wrappable.UpdatePlatformPropertiesAsync(System.Threading.CancellationToken token)
+        public async Task
+        UpdatePlatformPropertiesAsync(System.Threading.CancellationToken token)
         {
             var conn = Connector.Instance;
             if (!conn.IsLoggedIn)
@@ -269,8 +269,8 @@ namespace Mobile4.PlatformWrappers
             }
         }
 
-        void
-        global::Mobile4.PlatformWrappers.Wrappable.Remove()
+        public void
+        Remove()
         {
             // Fields, the cached result and the sort orders are removed before the dialog itself,
             // so that none of them is left behind with no owner. Lists are copied before Clear for

@@ -5,7 +5,7 @@ namespace Mobile4.PlatformWrappers
    /// </summary>
    public enum DialogPresentationTypeEnum
     {
-        IndexCards,
+        Fields,
         Table,
         Thumbnails
     }

@@ -8,6 +8,7 @@ using DocuWare.Services.Http;
 using Mobile4.Connect;
 using Mobile4.ErrorHandling;
 using Realms;
+using Models = Mobile4.PlatformWrappers;
 
 namespace Mobile4.PlatformWrappers
 {

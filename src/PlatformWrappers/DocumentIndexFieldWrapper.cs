@@ -2,7 +2,6 @@ using Android.Provider;
 using DocuWare.Platform.ServerClient;
 using Mobile4.Connect;
 using Mobile4.ErrorHandling;
-using Mobile4.Misc;
 using Realms;
 using System;
 using System.Collections.Generic;

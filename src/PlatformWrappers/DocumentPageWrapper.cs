@@ -200,7 +200,7 @@ namespace Mobile4.PlatformWrappers
         /// and the cache. It requires a login, and the page must already be in the cache under the
         /// file cabinet, section and page key.
         /// </summary>
-        async Task Wrappable.UpdatePlatformPropertiesAsync(CancellationToken token)
+        public async Task UpdatePlatformPropertiesAsync(CancellationToken token)
         {
             Connector conn = Connector.Instance;
             if (!conn.IsLoggedIn)

@@ -81,7 +81,7 @@ namespace Mobile4.PlatformWrappers
         /// <summary>
         /// Id is not touched here; it is set only in Init and is part of the cache key.
         /// </summary>
-        void Wrappable.Update(object platformObj)
+        public void Update(object platformObj)
         {
             if (platformObj is Document document)
             {
@@ -104,7 +104,7 @@ namespace Mobile4.PlatformWrappers
             }
         }
 
-        async Task Wrappable.UpdatePlatformPropertiesAsync(CancellationToken token)
+        public async Task UpdatePlatformPropertiesAsync(CancellationToken token)
         {
             var conn = Connector.Instance;
             if (!conn.IsLoggedIn)
@@ -194,7 +194,7 @@ namespace Mobile4.PlatformWrappers
             }
         }
 
-        void Wrappable.Remove()
+        public void Remove()
         {
             ClearDocumentFieldValues();
             if (Sections != null && Sections.Count > 0)
@@ -268,7 +268,7 @@ namespace Mobile4.PlatformWrappers
         public string GetFileNameForDocumentDownload(DownloadTypeEnum downloadType)
         {
             string fileName = Title.ToFileName();
-            if (downloadType == DownloadTypeEnum.Original)
+            if (downloadType == DownloadTypeEnum.OriginalFormat)
             {
                 // A document with several sections is downloaded as one archive, so the name gets
                 // ".zip" whatever its extension field holds.
@@ -456,7 +456,7 @@ namespace Mobile4.PlatformWrappers
                          new FileDownload
                          {
                              KeepAnnotations = type == DownloadTypeEnum.PDFWithAnnotations,
-                             TargetFileType = type != DownloadTypeEnum.Original ? FileDownloadType.PDF : FileDownloadType.Auto
+                             TargetFileType = type != DownloadTypeEnum.OriginalFormat ? FileDownloadType.PDF : FileDownloadType.Auto
                          }
                      ),
                      token

@@ -55,7 +55,7 @@ namespace Mobile4.PlatformWrappers
 				throw new DisconnectedException( "Called DocumentsQueryResultWrapper.UpdatePlatformPropertiesAsync while not logged in." );
 			return Task.CompletedTask;
 		}
-		void Wrappable.Remove() => this.Realm.Remove( this );
+		public void Remove() => this.Realm.Remove( this );
 
 		public String Title { get; set; }
 		public DateTimeOffset Timestamp { get; set; }

@@ -99,7 +99,7 @@ namespace Mobile4.PlatformWrappers
             }
         }
 
-        async Task Wrappable.UpdatePlatformPropertiesAsync(CancellationToken token)
+        public async Task UpdatePlatformPropertiesAsync(CancellationToken token)
         {
             Connector conn = Connector.Instance;
             if (!conn.IsLoggedIn)
@@ -714,7 +714,7 @@ namespace Mobile4.PlatformWrappers
             // No need to update roles, because changes to the organization filter require the app to restart.
         }
 
-        public async Task UploadAsync(IFileUploadInfo fileInfo, CancellationToken token, Func<Document, Task<string>> uploadCallback)
+        public async Task UploadAsync(IFileUploadInfo fileInfo, CancellationToken token, Func<Document, Task<string>> uploadCallback = null)
         {
             Connector conn = Connector.Instance;
             if (!conn.IsLoggedIn)

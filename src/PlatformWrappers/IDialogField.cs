@@ -24,7 +24,9 @@ namespace Mobile4.PlatformWrappers
         Integer,
         User,
         Role,
-        SubstitutionRule
+        SubstitutionRule,
+        Group,
+        Unknown
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ namespace Mobile4.PlatformWrappers
             throw new ArgumentException("Called WrappableFactory.Create<OrganizationWrapper> with an argument that is not an Organization.");
         }
 
-        void Wrappable.Update(object platformObj)
+        public void Update(object platformObj)
         {
             if (platformObj is Organization organization)
             {
@@ -52,7 +52,7 @@ namespace Mobile4.PlatformWrappers
             throw new ArgumentException("Called OrganizationWrapper.Update with an argument that is not an Organization.");
         }
 
-        async System.Threading.Tasks.Task Wrappable.UpdatePlatformPropertiesAsync(System.Threading.CancellationToken token)
+        public async System.Threading.Tasks.Task UpdatePlatformPropertiesAsync(System.Threading.CancellationToken token)
         {
             // Cabinets must be stored first, because workflow binding looks them up among the
             // stored file cabinets.
@@ -64,7 +64,7 @@ namespace Mobile4.PlatformWrappers
         /// Children are copied into lists before removal because removing them changes the live
         /// Realm collections; the organization itself is removed last.
         /// </summary>
-        void Wrappable.Remove()
+        public void Remove()
         {
             List<FileCabinetWrapper> fileCabinets = FileCabinets.ToList();
             foreach (FileCabinetWrapper fileCabinet in fileCabinets)
@@ -226,12 +226,12 @@ namespace Mobile4.PlatformWrappers
             // Update recently created dialogs
             if (createdDialogIds != null && createdDialogIds.Count > 0)
             {
-                // Only newly created Operation dialogs get their result count fetched; each fetch
+                // Only newly created task list dialogs get their result count fetched; each fetch
                 // is awaited in turn.
                 foreach (string dialogId in createdDialogIds)
                 {
                     // Get dialog..
-                    DialogWrapper dialog = this.Dialogs.FirstOrDefault((d) => d.Id == dialogId && d.Type == (int)ExtendedDialogTypes.Operation);
+                    DialogWrapper dialog = this.Dialogs.FirstOrDefault((d) => d.Id == dialogId && d.Type == (int)ExtendedDialogTypes.TaskList);
                     if (dialog != null)
                     {
                         await dialog.UpdateCountResultAsync(token);
@@ -240,7 +240,7 @@ namespace Mobile4.PlatformWrappers
             }
         }
 
-        public async System.Threading.Tasks.Task UpdateWorkflowsAsync(System.Threading.CancellationToken token)
+        public async System.Threading.Tasks.Task UpdateWorkflowsAsync(System.Threading.CancellationToken token = default)
         {
             Connector conn = Connector.Instance;
             if (!conn.IsLoggedIn) throw new DisconnectedException("Called OrganizationWrapper.UpdateWorkflowsAsync while not logged in.");

@@ -71,13 +71,13 @@ namespace Mobile4.PlatformWrappers
 			}
 		}
 
-		public Task<DeserializedHttpResponse<T>> QueueTaskAsync<T>(Func<CancellationToken, Task<DeserializedHttpResponse<T>>> function, CancellationToken token, bool reconnectIfUnauthorized = true)
+		public Task<DeserializedHttpResponse<T>> QueueTaskAsync<T>(Func<CancellationToken, Task<DeserializedHttpResponse<T>>> function, CancellationToken token, bool waitAfterRequest = true)
 		{
 			// RunningChanged(true) fires only on the change from idle to busy.
 			if (tasksRunning.Equals(0))
 				RunningChanged?.Invoke(true);
 
-			var task = new PlatformTask<T>(function, reconnectIfUnauthorized, token);
+			var task = new PlatformTask<T>(function, waitAfterRequest, token);
 			var completionSource = task.TaskCompletionSource;
 
 			// Waiting calls are inserted at index 0 and also taken from index 0, so the most
@@ -190,7 +190,7 @@ namespace Mobile4.PlatformWrappers
 				{
 					connectionChecked = true;
 
-					var awaiter = BaseActivity.CurrentActivity.ReconnectAsync().GetAwaiter();
+					var awaiter = ConnectorHelper.ReconnectAsync(BaseActivity.CurrentActivity).GetAwaiter();
 
 					awaiter.OnCompleted(() =>
 					{

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Mobile4.Services.Database;
 using Realms;
 
 namespace Mobile4.PlatformWrappers

@@ -104,7 +104,7 @@ namespace Mobile4.PlatformWrappers
 						{
 							Name = col.Id,
 						    Label = col.Label,
-						    Type = col.ColumnValueType.ToDialogFieldType(),
+						    Type = ((ColumnValueTypeEnum)col.ColumnValueType).ToDialogFieldType(),
 						    Precision = col.LengthPrecision,
 						};
 						    
@@ -167,7 +167,7 @@ namespace Mobile4.PlatformWrappers
 						    	{
 									Name = col.Id,
 							    	Label = col.Label,
-							    	Type = col.ColumnValueType.ToDialogFieldType(),
+							    	Type = ((ColumnValueTypeEnum)col.ColumnValueType).ToDialogFieldType(),
 									String = val.String,
 							    	Numeric = val.Numeric,
 							    	DateTime = val.DateTime,

@@ -99,7 +99,7 @@ namespace Mobile4.PlatformWrappers
         }
         else
         {
-          return field;
+          return this.field;
         }
       }
 
@@ -112,7 +112,7 @@ namespace Mobile4.PlatformWrappers
         }
         else
         {
-          field = value;
+          this.field = value;
           RaisePropertyChanged(nameof(Field));
         }
       }

@@ -33,14 +33,110 @@ namespace Mobile4.PlatformWrappers
         #region Interface Wrapper<T>
 
         /// <summary>
-        /// Must not be called for TaskFormFields.
+        /// Fills the field from its platform form field: a TaskFormField (servers from version 700
+        /// on) or a workflow Field (older servers). The Id is the key part under which the task
+        /// caches that platform field. Decimal fields allow two decimal places.
         /// </summary>
-        /// <param name="platformObj">The platform TaskFormField</param>
-        public void CopyFromPlatformObject(object platformObj)
+        /// <param name="platformObj">The platform TaskFormField or Field</param>
+        public void Init(object platformObj)
         {
-            // Task form fields are built locally from their decision, not copied from a single
-            // platform object, so this path must stay unused.
-            throw new InvalidOperationException("TaskFormFieldWrapper.CopyFromPlatformObject should never be called.");
+            if (platformObj is TaskFormField taskFormField)
+            {
+                FormFieldBase item = taskFormField.Item;
+                Id = item.Id.ToString();
+                Label = item.Label;
+                HasSelectList = !string.IsNullOrEmpty((item as CommonFormField)?.SelectListGuid);
+                switch (item.FormFieldType)
+                {
+                    case FormTypeEnum.Numeric:
+                        CreateTypedField(DialogFieldTypeEnum.Integer);
+                        break;
+                    case FormTypeEnum.Decimal:
+                        CreateTypedField(DialogFieldTypeEnum.Decimal);
+                        break;
+                    case FormTypeEnum.Date:
+                        CreateTypedField(DialogFieldTypeEnum.Date);
+                        break;
+                    case FormTypeEnum.DateTime:
+                        CreateTypedField(DialogFieldTypeEnum.DateTime);
+                        break;
+                    case FormTypeEnum.Keyword:
+                        CreateTypedField(DialogFieldTypeEnum.Keyword);
+                        break;
+                    default:
+                        // Text and memo fields both take free text.
+                        CreateTypedField(DialogFieldTypeEnum.Text);
+                        break;
+                }
+            }
+            else if (platformObj is Field field)
+            {
+                Id = field.Id;
+                Label = field.Label;
+                NotEmpty = field.IsMandatory;
+                IsMultiSelect = field.IsMultiselect;
+                HasSelectList = !string.IsNullOrEmpty(field.SelectListGuid);
+                switch (field.DataType)
+                {
+                    case BpwDataType.Integer:
+                        CreateTypedField(DialogFieldTypeEnum.Integer);
+                        break;
+                    case BpwDataType.Decimal:
+                        CreateTypedField(DialogFieldTypeEnum.Decimal);
+                        break;
+                    case BpwDataType.Date:
+                        CreateTypedField(DialogFieldTypeEnum.Date);
+                        break;
+                    case BpwDataType.DateTime:
+                        CreateTypedField(DialogFieldTypeEnum.DateTime);
+                        break;
+                    default:
+                        CreateTypedField(DialogFieldTypeEnum.Text);
+                        break;
+                }
+            }
+            else
+            {
+                throw new ArgumentException("Called WrappableFactory.Create<TaskFormFieldWrapper> with an argument that is neither TaskFormField nor Field.");
+            }
+        }
+
+        /// <summary>
+        /// Sets the field type and adds its typed field to this object's Realm, so this object
+        /// must already be managed inside a write transaction.
+        /// </summary>
+        private void CreateTypedField(DialogFieldTypeEnum type)
+        {
+            DialogFieldType = (int)type;
+            switch (type)
+            {
+                case DialogFieldTypeEnum.Integer:
+                case DialogFieldTypeEnum.Decimal:
+                    var numericField = new DialogNumericFieldWrapper { Precision = type == DialogFieldTypeEnum.Decimal ? 2 : 0 };
+                    Realm.Add(numericField);
+                    NumericField = numericField;
+                    break;
+                case DialogFieldTypeEnum.Date:
+                    var dateField = new DialogDateFieldWrapper();
+                    Realm.Add(dateField);
+                    DateField = dateField;
+                    break;
+                case DialogFieldTypeEnum.DateTime:
+                    var dateTimeField = new DialogDateTimeFieldWrapper();
+                    Realm.Add(dateTimeField);
+                    DateTimeField = dateTimeField;
+                    break;
+                case DialogFieldTypeEnum.Keyword:
+                    var keywordField = new DialogKeywordFieldWrapper();
+                    Realm.Add(keywordField);
+                    KeywordField = keywordField;
+                    break;
+                default:
+                    var textField = new DialogTextFieldWrapper { Length = -1 };
+                    Realm.Add(textField);
+                    TextField = textField;
+                    break;
+            }
         }
 
         /// <summary>

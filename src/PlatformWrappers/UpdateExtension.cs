@@ -11,7 +11,7 @@ namespace Mobile4.PlatformWrappers
         /// Brings localList in line with remoteList by key and deletes local items missing
         /// remotely. Returns [updated ids, inserted ids], in that order.
         /// </summary>
-        internal static List<List<string>> UpdateList<S, L, R>(this IList<L> localList, List<R> remoteList, Func<R, string> selectRemoteKey, S realm, Func<S, R, L> createMethod) where S:Realm where L : RealmObject, Wrappable where R : class
+        internal static List<List<string>> UpdateList<S, L, R>(this IList<L> localList, List<R> remoteList, Func<R, string> remoteItemIdSelector, S realm, Func<S, R, L> wrapFactory) where S:Realm where L : RealmObject, Wrappable where R : class
         {
             var insertedItems = new List<string>();
             var updatedItems = new List<string>();
@@ -20,7 +20,7 @@ namespace Mobile4.PlatformWrappers
             // result.
             var joinedItems = localList.ToList().FullOuterJoin(remoteList,
                 localItem => localItem.Id,
-                selectRemoteKey,
+                remoteItemIdSelector,
                 (localItem, remoteItem, id) => new JoinResult<L, R>(localItem, remoteItem)
             ).ToList();
 
@@ -39,7 +39,7 @@ namespace Mobile4.PlatformWrappers
                     // The remote position is only a hint: an index past the end appends, otherwise
                     // it inserts there, so the final order can differ from remoteList.
                     var index = remoteList.IndexOf(joinedItem.RemoteItem);
-                    var newItem = createMethod(realm, joinedItem.RemoteItem);
+                    var newItem = wrapFactory(realm, joinedItem.RemoteItem);
                     if (index > localList.Count - 1)
                     {
                         localList.Add(newItem);

@@ -265,7 +265,7 @@ namespace Mobile4.PlatformWrappers
 		/// (700 and up uses the newer interface) and then by whether this is a workflow task or a
 		/// request/simple task.
 		/// </summary>
-		async System.Threading.Tasks.Task Wrappable.UpdatePlatformPropertiesAsync(System.Threading.CancellationToken token)
+		public async System.Threading.Tasks.Task UpdatePlatformPropertiesAsync(System.Threading.CancellationToken token)
 		{
 			Connector conn = Connector.Instance;
 
@@ -633,7 +633,7 @@ namespace Mobile4.PlatformWrappers
 		/// points at a deleted object, and this wrapper goes last. Must run inside a write
 		/// transaction.
 		/// </summary>
-		void Wrappable.Remove()
+		public void Remove()
 		{
 
 			if (WorkflowTask != null)

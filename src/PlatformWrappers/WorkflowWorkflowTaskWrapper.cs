@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DocuWare.WebIntegration;
 using DocuWare.Platform.ServerClient;
-using Mobile4.Utilities;
 using Newtonsoft.Json;
 using Realms;
 

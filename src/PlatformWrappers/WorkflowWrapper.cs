@@ -278,7 +278,7 @@ namespace Mobile4.PlatformWrappers
         /// would leave dangling references in the lists being walked. Tasks are removed before the
         /// workflow itself.
         /// </summary>
-        void Wrappable.Remove()
+        public void Remove()
         {
             RemoveWorkflowColumnsDefinitionWrapper();
 

@@ -61,9 +61,9 @@ namespace Mobile4.Droid.Accounts
             if (item.IsValid)
             {
                 Username.Text = item.Account.Username;
-                // Teams and in-house hosts show only the organization name; other hosts append the
+                // Cloud and in-house hosts show only the organization name; other hosts append the
                 // host in parentheses.
-                if (URLTools.DocuWareServerType(item.Account.Host) == DocuWareServerTypeEnum.Teams ||
+                if (URLTools.DocuWareServerType(item.Account.Host) == DocuWareServerTypeEnum.Cloud ||
                     URLTools.DocuWareServerType(item.Account.Host) == DocuWareServerTypeEnum.InHouse)
                 {
                     Host.Text = item.Account.Organization.Name;

@@ -394,7 +394,7 @@ namespace Mobile4.Droid.Accounts
             awaitOrganizationNotification = true;
             // With more than one STORE form, a picker is shown. Otherwise the only form is opened
             // directly, and that path expects at least one STORE form.
-            var savedStoreDialogsList = (from dg in item.Account.Organization.Dialogs where dg.Type == (int)DialogType.STORE select dg).ToList();
+            var savedStoreDialogsList = (from dg in item.Account.Organization.Dialogs where dg.Type == (int)ExtendedDialogTypes.Store select dg).ToList();
             if (savedStoreDialogsList.Count > 1)
             {
                 var intent = new Intent(this, typeof(StoreDialogsActivity));

@@ -90,7 +90,7 @@ namespace Mobile4.Droid.Accounts
 
                 // Plain dialogs show the grey mixed icon while logged out and with no fields,
                 // before any colour is applied.
-                if (!isHistoryDialog && !isTaskDialog && !Connect.Connector.Instance.IsLoggedIn && Dialog.Fields.Count == 0)
+                if (!isHistoryDialog && !isTaskDialog && !Mobile4.Connect.Connector.Instance.IsLoggedIn && Dialog.Fields.Count == 0)
                 {
                     return Resource.Drawable.ic_dialog_mixed_gray_emr_ring;
                 }

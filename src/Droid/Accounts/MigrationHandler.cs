@@ -178,7 +178,7 @@ namespace Mobile4.Droid.Accounts
                     // If a certificate issue was thrown, the certificate dialog should be shown and  another attempt is done
                     try {
                         await ConnectorHelper.ConnectAsync(account, BaseActivity.CurrentActivity);
-                        await ConnectorHelper.SaveAccount();
+                        await ConnectorHelper.SaveAccount(null, isMigrating: true);
                     }
                     catch (SavedStoreDialogsImportException) {
                         savedStoreDialogNotImported = true;
@@ -355,7 +355,7 @@ namespace Mobile4.Droid.Accounts
                             try {
                                 // This method can only throw an exception when we call the ConnectAsync method
                                 connectionAwaiter.GetResult();
-                                var saveTask = ConnectorHelper.SaveAccount();
+                                var saveTask = ConnectorHelper.SaveAccount(null, isMigrating: true);
                                 var saveAwaiter = saveTask.GetAwaiter();
                                 saveAwaiter.OnCompleted(() => {
                                     try {

@@ -210,7 +210,7 @@ namespace Mobile4.Droid.Connect
         {
             base.Init();
 
-            AddProgressIndicator(animationListener: null, dismissible: false, progressDialogText: StringResources.authenticating, indicateProgressImmediately: false);
+            AddProgressIndicator(progressText: StringResources.authenticating);
 
             SetupToolbar(StringResources.login_title, Resource.Drawable.ic_arrow_back_white_24dp, true);
 
@@ -377,10 +377,10 @@ namespace Mobile4.Droid.Connect
 
             bool asCertSelfSigned = this.Intent.GetBooleanExtra("Is_Certificate_Self_Signed", false);
 
-            // When re-entering a password for a known account, the stored copy is deleted first so
+            // A stored copy of a new account that Realm does not hold is removed by LogIn first, so
             // that saving the new one does not hit a duplicate error.
-            UniversalConnector.LogIn(connectActivity: this, newAccount: newAccount, deleteStoredAccountToPreventDuplicateError: AccountManipulationModeTrait == AccountManipulationMode.UseExistingAbsentPassword, isCertSelfSigned: asCertSelfSigned, existingAccount: existingAccount,
-                errorHandlingAlternative: (reason, exception) =>
+            UniversalConnector.LogIn(this, newAccount, isQrCodeUsed: Intent.GetBooleanExtra("Is_Qr_Code_Used", false), isSelfSignedCertificateUsed: asCertSelfSigned, existingAccount: existingAccount,
+                incidentProcessor: (reason, exception) =>
             {
                 switch (reason)
                 {

@@ -21,7 +21,6 @@ using Android.Content.PM;
 using Android.App;
 using System.Globalization;
 using Android.OS;
-using BarcodeHelperLibrary;
 
 namespace Mobile4.Droid.Connect
 {

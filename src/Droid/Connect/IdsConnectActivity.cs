@@ -18,7 +18,6 @@ using IdentityModel.Client;
 using IdentityModel.OidcClient;
 
 using Mobile4.Droid.Generic;
-using XPlatformUtils;
 
 using Mobile4.AccountsList;
 using Mobile4.Droid.Localization;
@@ -100,7 +99,7 @@ namespace Mobile4.Droid.Connect
 			{
 				UILogger.Instance.LogUIEvent(DateTime.Now,
 					UILogger.Instance.GetMappingTable().getByUIEvent(nameof(IdsConnectActivity) + ".HomeButtonPressed"));
-				LogAnalyticsUserNavigationActionEvent("SSO Login In Progress - User Action");
+				LogAnalyticsUserNavigationActionEvent("SSO Login In Progress - User Action", false);
 				GoBack();
 				return true;
 			}

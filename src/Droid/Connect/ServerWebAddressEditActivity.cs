@@ -282,7 +282,7 @@ namespace Mobile4.Droid.Connect
 			catch (InvalidCertificateException)
 			{
 				IsIndicatingProgress = false;
-				ShowErrorDialog(StringResources.TrustFailure);
+				ShowErrorDialog(StringResources.TrustFailure, false);
 			}
 			catch (Exception e)
 			{

@@ -248,7 +248,7 @@ namespace Mobile4.Droid.Dashboard
 
         void NotifyIntegrationUrlIsUnsupported()
         {
-            ShowErrorDialog(StringResources.integration_url_not_supported);
+            ShowErrorDialog(StringResources.integration_url_not_supported, false);
         }
 
         void NavigateToIntegrationUrlIfPossibleAndNeeded()
@@ -286,7 +286,7 @@ namespace Mobile4.Droid.Dashboard
                 !urlFromIntegrationUrl.Equals(CurrentAccount?.URL == null ? null : URLTools.HostWithoutPort(CurrentAccount.URL),
                     StringComparison.OrdinalIgnoreCase))
             {
-                ShowErrorDialog(StringResources.integration_url_incorrect_account);
+                ShowErrorDialog(StringResources.integration_url_incorrect_account, false);
                 return;
             }
             switch (integrationUrl.Type)
@@ -308,9 +308,9 @@ namespace Mobile4.Droid.Dashboard
                         integrationUrl.WorkflowTaskId.ToString());
                     break;
                 case IntegrationURL.IntegrationURLType.WorkflowTaskList:
-                    // Task list links are handled only for the Listener role; every other role is
-                    // reported as unsupported.
-                    if (integrationUrl.WorkflowRoleType != IntegrationURL.WorkflowRoleTypes.Listener)
+                    // Task list links are handled only for the User role (the one who gets the
+                    // tasks); the Controller role is reported as unsupported.
+                    if (integrationUrl.WorkflowRoleType != IntegrationURL.WorkflowRoleTypeEnum.User)
                     {
                         NotifyIntegrationUrlIsUnsupported();
                         return;
@@ -772,8 +772,8 @@ namespace Mobile4.Droid.Dashboard
 
                 await realmAccount.UpdatePlatformPropertiesAsync(refreshCts.Token);
 
-                // Renew dialog count if current tab is MyDocuware
-                if (fragmentNavigator.CurrentFragment.Function == DrawerFunction.MyDocuware)
+                // Renew dialog count if current tab is Lists
+                if (fragmentNavigator.CurrentFragment.Function == DrawerFunction.Lists)
                 {
                     // Get the number of results of each Tasks list
                     foreach (var dialog in realmAccount.Organization.Dialogs)

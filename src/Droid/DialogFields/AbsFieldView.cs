@@ -117,7 +117,7 @@ namespace Mobile4.Droid.DialogFields
             SetPadding(paddingHorizontal, 0, paddingHorizontal, 0);
 
             // If the field is a SuggestedTextField
-            if (iDialogField.Confidence != IntellixFieldTrust.NotVerified)
+            if ((IntellixFieldTrust)iDialogField.Confidence != IntellixFieldTrust.NotVerified)
             {
                 suggestions = new List<object>();
                 // Adds one entry per suggestion, shaped by FieldType: a string, a boxed number or
@@ -183,12 +183,12 @@ namespace Mobile4.Droid.DialogFields
         {
             // Confidence colours appear only in Store dialogs, and only if the layout contains
             // intellix_layout.
-            if (iDialogField.Confidence != IntellixFieldTrust.NotVerified && dialogType == ExtendedDialogTypes.Store)
+            if ((IntellixFieldTrust)iDialogField.Confidence != IntellixFieldTrust.NotVerified && dialogType == ExtendedDialogTypes.Store)
             {
                 intellixLayout = FindViewById(Resource.Id.intellix_layout);
                 if (intellixLayout != null)
                 {
-                    switch (iDialogField.Confidence)
+                    switch ((IntellixFieldTrust)iDialogField.Confidence)
                     {
                         // Trust values other than red, yellow and green get a transparent
                         // background.

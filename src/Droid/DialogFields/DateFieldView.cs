@@ -62,9 +62,9 @@ namespace Mobile4.Droid.DialogFields
                 date = value;
 
                 if (date.HasValue)
-                    field.Text = date.Value.LocalDateTime.Date.ToString("d", CultureInfo.CurrentCulture);
+                    this.field.Text = date.Value.LocalDateTime.Date.ToString("d", CultureInfo.CurrentCulture);
                 else
-                    field.Text = StringResources.pick_a_date;
+                    this.field.Text = StringResources.pick_a_date;
             }
         }
 

@@ -178,7 +178,7 @@ namespace Mobile4.Droid.DialogFields
                     // text into ghostField keeps the length counter current. Any failure is
                     // swallowed so that the list below is still dismissed.
                     View lastchip = this.chipContainer.GetChildAt(this.chipContainer.ChildCount - 1);
-                    EditText etLastChip = lastchip.FindViewById<EditText>(Resource.Id.etLastChip);
+                    EditText etLastChip = lastchip.FindViewById<EditText>(Resource.Id.Edit);
                     this.ghostField.Text = etLastChip.Text;
                 }
                 catch { }
@@ -211,7 +211,7 @@ namespace Mobile4.Droid.DialogFields
             // Same mirroring as on reload, so the length check below sees the current in-progress
             // text.
             View lastchip = this.chipContainer.GetChildAt(this.chipContainer.ChildCount - 1);
-            EditText etLastChip = lastchip.FindViewById<EditText>(Resource.Id.etLastChip);
+            EditText etLastChip = lastchip.FindViewById<EditText>(Resource.Id.Edit);
             this.ghostField.Text = etLastChip.Text;
 
             if (this.HasValue())

@@ -11,7 +11,6 @@ using Google.Android.Material.TextField;
 using Mobile4.PlatformWrappers;
 using Mobile4.Droid.Localization;
 using Mobile4.Droid.Util;
-using Mobile4.EventHandling;
 namespace Mobile4.Droid.DialogFields
 {
     /// <summary>
@@ -145,7 +144,7 @@ namespace Mobile4.Droid.DialogFields
             }
         }
 
-        internal override View AnchorView => field;
+        internal override View AnchorView => this.field;
 
         internal override View SelectListButton => selectListButton;
 
@@ -163,7 +162,7 @@ namespace Mobile4.Droid.DialogFields
                     // contains ", " would be split into two.
                     var selectedItems = string.IsNullOrEmpty(field.Text) ? null : Regex.Split(field.Text, valueSeparator).ToList();
 
-                    selectListManager.Refresh(suggestions: items, selectedItems: selectedItems);
+                    selectListManager.Refresh(entries: null, suggestions: items, selectedEntries: selectedItems);
                 }
                 catch (Exception e)
                 {

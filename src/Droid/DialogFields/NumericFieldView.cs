@@ -18,7 +18,6 @@ using DocuWare.Platform.ServerClient;
 using Google.Android.Material.TextField;
 using Java.Text;
 using Java.Util;
-using Mobile4.Droid.HelperClasses;
 using Mobile4.Droid.Localization;
 using Mobile4.PlatformWrappers;
 

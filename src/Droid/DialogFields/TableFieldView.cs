@@ -4,7 +4,6 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
 
-using Mobile4.Droid.Exceptions;
 using Mobile4.Droid.Localization;
 
 using DocuWare.Platform.ServerClient;
@@ -25,7 +24,7 @@ namespace Mobile4.Droid.DialogFields
         private TextInputLayout layout;
         private TextView label;
 
-        public override string StringValue => field.Text;
+        public override string StringValue => this.field.Text;
 
         public TableFieldView(Android.Content.Context context) : base(context)
         {

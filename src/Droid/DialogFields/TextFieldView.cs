@@ -12,8 +12,6 @@ using Google.Android.Material.TextField;
 using Mobile4.PlatformWrappers;
 using Mobile4.Droid.Localization;
 using Mobile4.Droid.Util;
-using Mobile4.EventHandling;
-using Mobile4.Port.Dialogs;
 using static Xamarin.Essentials.Permissions;
 
 namespace Mobile4.Droid.DialogFields
@@ -39,11 +37,11 @@ namespace Mobile4.Droid.DialogFields
 		{
 		}
 
-		public string Text => field.Text;
+		public string Text => this.field.Text;
 
 		public override bool IsDynamicValue => isAutoNumber;
 
-		public override string StringValue => field.Text;
+		public override string StringValue => this.field.Text;
 
 		internal override void Init(IDialogField iDialogField, ExtendedDialogTypes dialogType)
 		{
@@ -211,7 +209,7 @@ namespace Mobile4.Droid.DialogFields
 			}
 		}
 
-		internal override View AnchorView => field;
+		internal override View AnchorView => this.field;
 
 		internal override View SelectListButton => selectListButton;
 

@@ -11,7 +11,6 @@ using Android.Widget;
 using Google.Android.Material.TextField;
 using Mobile4.Droid.Localization;
 using Mobile4.PlatformWrappers;
-using Mobile4.Util;
 
 namespace Mobile4.Droid.DialogFields
 {

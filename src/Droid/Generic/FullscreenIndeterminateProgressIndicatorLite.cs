@@ -19,7 +19,7 @@ namespace Mobile4.Droid.Generic
 		private Button cancellationRequester = null;
 		public event EventHandler CancelRequested;
 
-		public FullscreenIndeterminateProgressIndicatorLite(View uiControl, ViewGroup parent = null)
+		public FullscreenIndeterminateProgressIndicatorLite(Android.Views.View uiControl, ViewGroup parent = null)
 		{
 			// Any missing view leaves the object unusable: UiControl stays null, IsValid is false,
 			// and every member does nothing. Nothing is added to the parent in that case.
@@ -118,7 +118,7 @@ namespace Mobile4.Droid.Generic
 			}
 		}
 
-		public View UiControl { get; private set; } = null;
+		public Android.Views.View UiControl { get; private set; } = null;
 
 		/// <summary>
 		/// <see cref="UiControl"/> gives the general indication that something is loading. We can then indicate what's loading with

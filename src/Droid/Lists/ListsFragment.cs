@@ -136,7 +136,7 @@ namespace Mobile4.Droid.Lists
                 // Clearing the shared list changes the adapter's data before Update notifies it.
                 // The rows are redrawn in the same call.
                 items.Clear();
-                var list = realmAccount.Organization.Dialogs.Where(d => d.Type == (int)QueryDefinitionTypes.Ordinary && d.IsVisible)
+                var list = realmAccount.Organization.Dialogs.Where(d => d.Type == (int)ExtendedDialogTypes.TaskList && d.IsVisible)
                      .Select(dg => new DialogListItem(realmAccount, dg, false)); // take the visible dialogs and generate the list items
                 // Sorting reads FileCabinet.Name with no null check, unlike the workflow list.
                 // Every visible dialog is expected to have a file cabinet.

@@ -228,7 +228,7 @@ namespace Mobile4.Droid.MyTasks
         private void DisplayWorkflow(WorkflowTaskParameters workflowTaskParameters) {
             WorkflowListItem listItem = adapter.GetItems().FirstOrDefault(item => item.Workflow.Id == workflowTaskParameters.workflowId);
             if (listItem == null) {
-                (Activity as BaseActivity).ShowErrorDialog(Localization.StringResources.workflow_doesnt_exist);
+                (Activity as BaseActivity).ShowErrorDialog(Localization.StringResources.workflow_doesnt_exist, false);
                 return;
             }
             DisplayWorkflow(listItem, workflowTaskParameters.workflowInstanceId, workflowTaskParameters.workflowTaskId);

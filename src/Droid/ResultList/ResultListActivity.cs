@@ -1262,7 +1262,7 @@ namespace Mobile4.Droid.ResultList
                     // A finished or failed upload is removed from the database and the screen is
                     // locked until the list has been laid out again. A completed upload also
                     // re-queries so the new document appears.
-                    if (uploadStatus != UploadStatusEnum.Running)
+                    if (uploadStatus != UploadStatusEnum.Progress)
                     {
                         locked = true;
                         // Realm objects are tied to their thread, so the file cabinet is passed to

@@ -19,7 +19,6 @@ using Mobile4.Droid.Util;
 using DocuWare.Platform.ServerClient;
 using Mobile4.Droid.Share;
 using Android.Graphics;
-using Mobile4.Droid.Text;
 using Android.Runtime;
 using AndroidX.Interpolator.View.Animation;
 using AndroidX.ViewPager.Widget;
@@ -140,7 +139,7 @@ namespace Mobile4.Droid.ResultList
             // reply cannot write into a row that now shows another item.
             if (holder.ItemView.Tag != null)
             {
-                var tagholder = holder.ItemView.Tag.JavaCast<Util.JWrapper<CancellationTokenSource>>();
+                var tagholder = holder.ItemView.Tag.JavaCast<JWrapper<CancellationTokenSource>>();
                 var cts = tagholder.Data;
                 if (cts != null && !cts.IsCancellationRequested)
                 {
@@ -152,7 +151,7 @@ namespace Mobile4.Droid.ResultList
             // this view can cancel it.
             var context = new CancellationTokenSource();
             var token = context.Token;
-            holder.ItemView.Tag = new Util.JWrapper<CancellationTokenSource>
+            holder.ItemView.Tag = new JWrapper<CancellationTokenSource>
             {
                 Data = context
             };
@@ -767,7 +766,7 @@ namespace Mobile4.Droid.ResultList
             {
                 ResultItem changedItem = null;
 
-                if (uploadStatus == UploadStatusEnum.Uploading)
+                if (uploadStatus == UploadStatusEnum.Progress)
                 {
                     // Only the uploaded document items are in front
                     var uploadingItems = fileCabinetWrapper.Uploads.Count;
@@ -781,7 +780,7 @@ namespace Mobile4.Droid.ResultList
                     }
                 }
 
-                // If no uploading item matches (or the status is not Uploading), the whole list is
+                // If no uploading item matches (or the status is not Progress), the whole list is
                 // rebuilt instead of refreshing one row.
                 if (changedItem == null)
                 {

@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using ZXing;
 using ZXing.Common;
 using ZXing.QrCode;
+using Result = ZXing.Result;
 
 namespace Mobile4.Droid.Scan
 {
@@ -31,7 +32,7 @@ namespace Mobile4.Droid.Scan
         private Activity activity;
         public bool isAnalyzing;
         internal bool resultFound;
-        internal BarcodeReader barcodeReader;
+        internal BarcodeReaderGeneric barcodeReader;
         internal Task processingTask;
 
         public Scanner2View(Activity activity, Action<Result> scanResultCallback) : base(activity.ApplicationContext)

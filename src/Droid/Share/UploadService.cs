@@ -74,7 +74,7 @@ namespace Mobile4.Droid.Share
 
             var account = accounts.FirstOrDefault(r => r.IsEqualToAccount(Mobile4.Connect.Connector.Instance.CurrentAccount));
 
-            FileCabinetWrapper fileCabinet = account.Organization.FileCabinets.FirstOrDefault(f => f.Id == intent.GetStringExtra(StringResources.FileCabinet_Id_Extra));
+            FileCabinetWrapper fileCabinet = account.Organization.FileCabinets.FirstOrDefault(f => f.Id == intent.GetStringExtra(Util.Constants.FileCabinet_Id_Key));
 
             IList<string> files = intent.GetStringArrayListExtra("Upload");
 
@@ -190,8 +190,8 @@ namespace Mobile4.Droid.Share
                             {
                                 Intent uploadNotificationIntent = new Intent();
                                 uploadNotificationIntent.SetAction("Upload");
-                                uploadNotificationIntent.PutExtra(UploadNotification.Document_Id, fileUploadId);
-                                uploadNotificationIntent.PutExtra(UploadNotification.Upload_Status, success ? (int)UploadStatusEnum.Completed : (int)UploadStatusEnum.Error);
+                                uploadNotificationIntent.PutExtra(Util.Constants.Document_Id_Key, fileUploadId);
+                                uploadNotificationIntent.PutExtra(Util.Constants.Upload_Status_Key, success ? (int)UploadStatusEnum.Completed : (int)UploadStatusEnum.Error);
                                 SendBroadcast(uploadNotificationIntent);
                             }
                             else
@@ -244,14 +244,14 @@ namespace Mobile4.Droid.Share
                                         repeatIntent.PutExtra("Upload_Error_401", true);
                                     }
 
-                                    repeatIntent.PutExtra(UploadParameters.Upload_Notification, true);
+                                    repeatIntent.PutExtra(Util.Constants.Upload_Notification_Key, true);
 
                                     // The file cabinet extras are added only when the account and
                                     // file cabinet still exist.
                                     if (!noAccount)
                                     {
-                                        repeatIntent.PutExtra(UploadParameters.File_Cabinet, sessionWrapper.FileCabinet.Name);
-                                        repeatIntent.PutExtra(StringResources.FileCabinet_Id_Extra, sessionWrapper.FileCabinet.Id);
+                                        repeatIntent.PutExtra(Util.Constants.FileCabinet_Key, sessionWrapper.FileCabinet.Name);
+                                        repeatIntent.PutExtra(Util.Constants.FileCabinet_Id_Key, sessionWrapper.FileCabinet.Id);
                                     }
 
                                     repeatIntent.SetFlags(ActivityFlags.NewTask | ActivityFlags.ClearTask);
@@ -282,12 +282,12 @@ namespace Mobile4.Droid.Share
                                             // Every exception is marked as an upload error and
                                             // serialized with its type names, so the receiving
                                             // activity can rebuild the exact exception types.
-                                            e.Data.Add(UploadParameters.Upload_Error, true);
+                                            e.Data.Add(Util.Constants.Upload_Errors_Key, true);
                                             var serializedExc = JsonConvert.SerializeObject(e, e.GetType(), Formatting.Indented, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All });
                                             exceptions.Add(serializedExc);
                                         }
 
-                                        repeatIntent.PutStringArrayListExtra(UploadParameters.Upload_Error, exceptions);
+                                        repeatIntent.PutStringArrayListExtra(Util.Constants.Upload_Errors_Key, exceptions);
                                     }
 
                                     if (createNotification == true)
@@ -456,8 +456,8 @@ namespace Mobile4.Droid.Share
                         {
                             var uploadNotificationIntent = new Intent();
                             uploadNotificationIntent.SetAction("Upload");
-                            uploadNotificationIntent.PutExtra(UploadNotification.Document_Id, fileUploadInfo.Id);
-                            uploadNotificationIntent.PutExtra(UploadNotification.Upload_Status, (int)UploadStatusEnum.Uploading);
+                            uploadNotificationIntent.PutExtra(Util.Constants.Document_Id_Key, fileUploadInfo.Id);
+                            uploadNotificationIntent.PutExtra(Util.Constants.Upload_Status_Key, (int)UploadStatusEnum.Progress);
                             SendBroadcast(uploadNotificationIntent);
                         }
 
@@ -626,9 +626,9 @@ namespace Mobile4.Droid.Share
         {
             if (intent.Action == "Upload")
             {
-                var documentId = intent.GetStringExtra(UploadNotification.Document_Id);
-                // A missing status is read as Uploading.
-                var progress = (UploadStatusEnum)intent.GetIntExtra(UploadNotification.Upload_Status, (int)UploadStatusEnum.Uploading);
+                var documentId = intent.GetStringExtra(Util.Constants.Document_Id_Key);
+                // A missing status is read as Progress.
+                var progress = (UploadStatusEnum)intent.GetIntExtra(Util.Constants.Upload_Status_Key, (int)UploadStatusEnum.Progress);
 
                 // An instance built with the parameterless constructor has no listener and throws
                 // here.

@@ -8,6 +8,7 @@ namespace Mobile4.Droid.Share
         Progress,
         Canceled,
         Completed,
-        Clear
+        Clear,
+        Error
     }
 }

@@ -16,8 +16,6 @@ using Mobile4.Droid.Localization;
 using Mobile4.PlatformWrappers;
 using AndroidX.RecyclerView.Widget;
 using Mobile4.AccountsList;
-using Mobile4.PlatformWrappers.Abstractions;
-using Mobile4.PlatformWrappers.Catalog;
 
 namespace Mobile4.Droid.StoreDialogs
 {

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Net;
 using Mobile4.Connect;
 using Mobile4.PlatformWrappers;
-using Mobile4.PlatformWrappers.Abstractions;
 
 namespace Mobile4.Droid.Viewer
 {

@@ -37,7 +37,7 @@ using Mobile4.ErrorHandling;
 using Mobile4.PlatformWrappers;
 using Mobile4.Upload;
 
-using Mobile4.Droid.DebugInfoBackend;
+using DebugInfoBackend;
 using Mobile4.Droid.DialogFields;
 using Mobile4.Droid.Localization;
 using Mobile4.Droid.Util;
@@ -440,7 +440,7 @@ namespace Mobile4.Droid.Viewer
                         // server reports one.
                         documentsCount = dialog.CachedDocuments.Count > 0 ? dialog.CachedDocuments.Count : dialog.CachedDocuments.Items.Count;
                         document = dialog.CachedDocuments.Items[currentDocument];
-                        location = (dialog.Type == (int)DialogTypeEnum.SmartList) ? "List" : "Search";
+                        location = (dialog.Type == (int)ExtendedDialogTypes.TaskList) ? "List" : "Search";
 
                         ShowDocument();
                     }
@@ -515,7 +515,7 @@ namespace Mobile4.Droid.Viewer
                                     // Stamps are offered only with a valid cabinet, at least one
                                     // stamp, a licence other than BasicService, and the stamp
                                     // right.
-                                    bottomSheet.StampsEnabled = fileCabinet != null && fileCabinet.IsValid && fileCabinet.Stamps.Count > 0 && license != DWProductTypes.BasicService && fileCabinet.Rights.Contains((int)FileCabinetRightIndexEnum.StampsInFileCabinet);
+                                    bottomSheet.StampsEnabled = fileCabinet != null && fileCabinet.IsValid && fileCabinet.Stamps.Count > 0 && license != DWProductTypes.BasicService && fileCabinet.Rights.Contains((int)Right.StampsInFileCabinet);
                                 }
                             }
                             catch (Exception e)
@@ -590,7 +590,7 @@ namespace Mobile4.Droid.Viewer
 
                 // A recreated activity skips the network reload and shows the cached state. A
                 // missing display right is reported, but the pager is still filled.
-                if (fileCabinet.Rights.Contains((int)FileCabinetRightIndexEnum.ShowDocument) && Connector.Instance.IsLoggedIn && !activityRecreated)
+                if (fileCabinet.Rights.Contains((int)Right.ShowDocument) && Connector.Instance.IsLoggedIn && !activityRecreated)
                 {
                     LoadDocument();
                 }
@@ -598,7 +598,7 @@ namespace Mobile4.Droid.Viewer
                 {
                     UpdatePager();
 
-                    if (!fileCabinet.Rights.Contains((int)FileCabinetRightIndexEnum.ShowDocument))
+                    if (!fileCabinet.Rights.Contains((int)Right.ShowDocument))
                     {
                         ExceptionHandler.Handle(new NoRightToDisplayException());
                     }
@@ -865,7 +865,7 @@ namespace Mobile4.Droid.Viewer
 
                 // Without a stamp, a decision shows no page preview. Stamp mode is still entered
                 // through the menu and the bars.
-                if (decision.TakenByStamp && !document.IsDBRecord && fileCabinet.Rights.Contains((int)FileCabinetRightIndexEnum.StampsInFileCabinet))
+                if (decision.TakenByStamp && !document.IsDBRecord && fileCabinet.Rights.Contains((int)Right.StampsInFileCabinet))
                 {
                     IsIndicatingProgress = true;
 
@@ -1032,9 +1032,9 @@ namespace Mobile4.Droid.Viewer
 
                     var reportDictionary = new Dictionary<string, string>();
                     reportDictionary.Add("Moved by the user", stampManuallyMoved.ToString());
-                    if (stamp.StampType == (int)StampTypeEnum.TextStamp)
+                    if (stamp.StampType == (int)StampTypes.TextStamp)
                         reportDictionary.Add("Type", "TextStamp");
-                    else if (stamp.StampType == (int)StampTypeEnum.BitmapStamp)
+                    else if (stamp.StampType == (int)StampTypes.BitmapStamp)
                         reportDictionary.Add("Type", "BitmapStamp");
                     else
                         reportDictionary.Add("Type", "StrokeStamp");
@@ -1088,7 +1088,7 @@ namespace Mobile4.Droid.Viewer
             // The order matters. A decision taken by stamp wins over auto-stamp, and both need a
             // data-bearing document and the stamp right. Otherwise the decision is confirmed
             // without a stamp.
-            if (decision.TakenByStamp && !document.IsDBRecord && fileCabinet.Rights.Contains((int)FileCabinetRightIndexEnum.StampsInFileCabinet))
+            if (decision.TakenByStamp && !document.IsDBRecord && fileCabinet.Rights.Contains((int)Right.StampsInFileCabinet))
             {
                 var pageWrapper = document.Sections[sectionWithStamp].Pages[pageWithStamp];
 
@@ -1159,7 +1159,7 @@ namespace Mobile4.Droid.Viewer
                     }
                 });
             }
-            else if (decision.AutoStamp && !document.IsDBRecord && fileCabinet.Rights.Contains((int)FileCabinetRightIndexEnum.StampsInFileCabinet))
+            else if (decision.AutoStamp && !document.IsDBRecord && fileCabinet.Rights.Contains((int)Right.StampsInFileCabinet))
             {
                 var pageWrapper = document.Sections[sectionWithStamp].Pages[pageWithStamp];
 

@@ -1,0 +1,41 @@
+// The start: boots the app on the Android stand-in as a phone does, then reads commands from standard input,
+// one a line, and prints the screen after each (the stand-in's HostConsole does the work; `help` lists them).
+// Usage: dotnet run --project host -- [--device DIR]
+using System;
+using Android.StandIn;
+
+namespace Mobile4.Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string device = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--device" && i + 1 < args.Length)
+                {
+                    device = args[++i];
+                }
+                else
+                {
+                    Console.Error.WriteLine("usage: host [--device DIR]");
+                    return 2;
+                }
+            }
+            // The device's network switch (offline/online) reaches the document server replacement.
+            Android.Net.NetworkState.Changed += (s, e) => DocuWare.Services.Http.Client.ServerReplacement.Online = Android.Net.NetworkState.Online;
+            HostConsole.Start(typeof(Mobile4.Droid.Resource).Assembly, device);
+            Console.Write(HostConsole.Screen());
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (!HostConsole.Execute(line, Console.Out))
+                {
+                    break;
+                }
+            }
+            return 0;
+        }
+    }
+}

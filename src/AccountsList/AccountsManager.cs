@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+
+namespace Mobile4.AccountsList
+{
+    /// <summary>
+    /// The app's access to the stored accounts; the platform's account list does the work and is
+    /// set once at start.
+    /// </summary>
+    public class AccountsManager
+    {
+        private static readonly AccountsManager instance = new AccountsManager();
+
+        private AccountsManager()
+        {
+        }
+
+        public static AccountsManager Instance
+        {
+            get
+            {
+                return instance;
+            }
+        }
+
+        public IAccountsList AccountsList { get; set; }
+
+        public List<Account> Accounts
+        {
+            get
+            {
+                return AccountsList.Accounts;
+            }
+        }
+
+        public Account CreateAccount(Account.Data accountData)
+        {
+            return AccountsList.CreateAccount(accountData);
+        }
+
+        public Account CreateAccount(string urlBase, string organization, string username, string password)
+        {
+            return CreateAccount(new Account.Data(urlBase, organization, username, password));
+        }
+
+        /// <summary>
+        /// id is the access token and sessionExpires its expiry.
+        /// </summary>
+        public Account CreateAccount(string serverHost, string organizationName, string username, string password, string id, DateTime sessionExpires)
+        {
+            return CreateAccount(new Account.Data(serverHost, organizationName, username, password, id, sessionExpires));
+        }
+
+        public void AddAccount(Account account)
+        {
+            AccountsList.AddAccount(account);
+        }
+
+        public void RemoveAccount(Account account)
+        {
+            AccountsList.RemoveAccount(account);
+        }
+    }
+}

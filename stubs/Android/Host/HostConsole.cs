@@ -1,0 +1,788 @@
+// Part of the Android platform stand-in (not of the platform's API): what a person holding the device sees
+// and does, for the console host (host/Program.cs). HostConsole.Start boots the app on a device folder;
+// Execute runs one command line (see Help) and Screen() describes the screen: the top activity's title, its
+// options menu, its visible views as an indented tree (id name, type, text, state, list items with index),
+// then dialogs, popups, snackbars, toasts, notifications, the launcher badge, URLs handed to the browser and
+// the network state. All of it runs on the calling thread, which becomes the device's main thread.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Android.App;
+using Android.Content;
+using Android.Content.Res;
+using Android.Hardware.Camera2;
+using Android.OS;
+using Android.Views;
+using Android.Widget;
+using AndroidX.RecyclerView.Widget;
+using AndroidX.SwipeRefreshLayout.Widget;
+using AndroidX.ViewPager.Widget;
+
+namespace Android.StandIn
+{
+    public static class HostConsole
+    {
+        public const string Help =
+            "commands: screen | tap ID [N] | longtap ID [N] | type ID TEXT | menu ID | button TEXT | swipe ID N | back |\n" +
+            "          open URL | share FILE... | camera IMAGE | wait | offline | online | restart | quit\n" +
+            "ID: a view id name (as in Resource.Id) or number, or OUTER/INNER for a view inside another; N: item index of a list;\n" +
+            "    type into a container types into its first edit field; menu home = the toolbar's up button";
+
+        /// <summary>Longer texts are cut in the screen's description.</summary>
+        public const int MaxTextLength = 160;
+
+        private static int externalShown;
+
+        /// <summary>The app's assembly (holds the Resource class and the activities).</summary>
+        public static Assembly AppAssembly { get; private set; }
+
+        /// <summary>Boots the device: device folder, system services, the app's Application, the launcher activity.</summary>
+        public static void Start(Assembly appAssembly, string deviceFolder)
+        {
+            AppAssembly = appAssembly;
+            AppResources.AppAssembly = appAssembly;
+            // ANDROID_LOG=1 in the environment writes the app's Log lines to standard error.
+            Android.Util.Log.Enabled = System.Environment.GetEnvironmentVariable("ANDROID_LOG") == "1";
+            if (deviceFolder != null)
+            {
+                ActivityManagerStandIn.DeviceFolder = deviceFolder;
+            }
+            ActivityManagerStandIn.RegisterSystemService(Context.CameraService, c => CameraManager.Instance);
+            Launch();
+        }
+
+        private static void Launch()
+        {
+            ActivityManagerStandIn.StartApplication();
+            Idle();
+            ActivityManagerStandIn.Launch();
+            Idle();
+        }
+
+        /// <summary>
+        /// Pumps the main thread until nothing has been due for quietMillis (background work may post to it);
+        /// delays of up to a second (animations, debounces) are fast-forwarded.
+        /// </summary>
+        public static void Idle(int maxMillis = 10000, int quietMillis = 200)
+        {
+            Looper.MainLooper.RunUntilIdle(maxMillis, quietMillis, 1000);
+            if (Compose())
+            {
+                Looper.MainLooper.RunUntilIdle(maxMillis, quietMillis, 1000);
+            }
+        }
+
+        /// <summary>
+        /// The display draws the shown windows: a TextureView on the screen that has no surface yet gets one and
+        /// its listener is told (OnSurfaceTextureAvailable), as the first draw of a hardware window does.
+        /// True if any did.
+        /// </summary>
+        private static bool Compose()
+        {
+            var textures = new List<TextureView>();
+            foreach (var root in Roots())
+            {
+                CollectTextures(root, textures);
+            }
+            bool any = false;
+            foreach (var texture in textures)
+            {
+                if (texture.SurfaceTexture == null && texture.IsShown)
+                {
+                    var metrics = Resources.Instance.DisplayMetrics;
+                    int width = texture.Width > 0 ? texture.Width : metrics.WidthPixels;
+                    int height = texture.Height > 0 ? texture.Height : metrics.WidthPixels;
+                    var surface = new Android.Graphics.SurfaceTexture(0);
+                    texture.SurfaceTexture = surface;
+                    texture.SurfaceTextureListener?.OnSurfaceTextureAvailable(surface, width, height);
+                    any = true;
+                }
+            }
+            return any;
+        }
+
+        private static void CollectTextures(View view, List<TextureView> list)
+        {
+            if (view == null || view.Visibility != ViewStates.Visible)
+            {
+                return;
+            }
+            if (view is TextureView texture)
+            {
+                list.Add(texture);
+            }
+            if (view is ViewGroup group)
+            {
+                for (int i = 0; i < group.ChildCount; i++)
+                {
+                    CollectTextures(group.GetChildAt(i), list);
+                }
+            }
+        }
+
+        /// <summary>Runs one command; returns false for quit. Output (the screen, or an error) goes to output.</summary>
+        public static bool Execute(string line, TextWriter output)
+        {
+            line = line?.Trim();
+            if (string.IsNullOrEmpty(line) || line.StartsWith("#"))
+            {
+                return true;
+            }
+            string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            string command = words[0].ToLowerInvariant();
+            string rest = line.Substring(words[0].Length).Trim();
+            try
+            {
+                // Work posted while the host waited for input runs first, as it would have on a device.
+                Looper.MainLooper.RunUntilIdle(2000, 0, 0);
+                switch (command)
+                {
+                    case "quit":
+                    case "exit":
+                        ActivityManagerStandIn.Shutdown();
+                        return false;
+                    case "screen":
+                        break;
+                    case "wait":
+                        Idle(30000, 1000);
+                        break;
+                    case "tap":
+                        Tap(words, false);
+                        break;
+                    case "longtap":
+                        Tap(words, true);
+                        break;
+                    case "type":
+                        TypeText(words, rest);
+                        break;
+                    case "menu":
+                        Menu(Arg(words, 1));
+                        break;
+                    case "button":
+                        Button(rest);
+                        break;
+                    case "swipe":
+                        Swipe(words);
+                        break;
+                    case "back":
+                        ActivityManagerStandIn.Back();
+                        break;
+                    case "open":
+                        ActivityManagerStandIn.DeliverIntent(new Intent(Intent.ActionView, Android.Net.Uri.Parse(Arg(words, 1))));
+                        break;
+                    case "share":
+                        Share(words.Skip(1).ToArray());
+                        break;
+                    case "camera":
+                        CameraFrames.SetPicture(Path.GetFullPath(Arg(words, 1)));
+                        break;
+                    case "offline":
+                        Android.Net.NetworkState.Online = false;
+                        break;
+                    case "online":
+                        Android.Net.NetworkState.Online = true;
+                        break;
+                    case "restart":
+                        ActivityManagerStandIn.Shutdown();
+                        Launch();
+                        break;
+                    case "help":
+                        output.WriteLine(Help);
+                        return true;
+                    default:
+                        output.WriteLine("unknown command: " + command);
+                        output.WriteLine(Help);
+                        return true;
+                }
+                Idle();
+            }
+            catch (Exception e)
+            {
+                output.WriteLine("error: " + (e is TargetInvocationException && e.InnerException != null ? e.InnerException : e).Message);
+                Idle();
+            }
+            output.Write(Screen());
+            return true;
+        }
+
+        private static string Arg(string[] words, int index)
+        {
+            if (words.Length <= index)
+            {
+                throw new ArgumentException("missing argument; " + Help);
+            }
+            return words[index];
+        }
+
+        #region finding views
+
+        /// <summary>The id of a view id name (app's Resource.Id, or android's: "content", "home", ...) or number.</summary>
+        public static int IdOf(string name)
+        {
+            if (int.TryParse(name, out int number))
+            {
+                return number;
+            }
+            if (name.StartsWith("android:", StringComparison.Ordinal))
+            {
+                name = name.Substring("android:".Length);
+            }
+            int id = AppResources.IdOf("id", name);
+            if (id != 0)
+            {
+                return id;
+            }
+            foreach (var f in typeof(Android.Resource.Id).GetFields(BindingFlags.Public | BindingFlags.Static))
+            {
+                if (string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return Convert.ToInt32(f.GetValue(null));
+                }
+            }
+            throw new ArgumentException("no view id named " + name);
+        }
+
+        /// <summary>The name of a view id, or null.</summary>
+        public static string NameOfId(int id)
+        {
+            if (id == View.NoId || id == 0)
+            {
+                return null;
+            }
+            string name = AppResources.NameOf("id", id);
+            if (name != null)
+            {
+                return name;
+            }
+            foreach (var f in typeof(Android.Resource.Id).GetFields(BindingFlags.Public | BindingFlags.Static))
+            {
+                if (f.FieldType == typeof(int) && (int)f.GetValue(null) == id)
+                {
+                    return "android:" + f.Name;
+                }
+            }
+            return id.ToString();
+        }
+
+        /// <summary>The roots the user can touch, frontmost first: popups, dialogs, snackbars, the top activity.</summary>
+        private static IEnumerable<View> Roots()
+        {
+            foreach (var p in ActivityManagerStandIn.Popups.OfType<PopupWindow>().Reverse())
+            {
+                if (p.ContentView != null)
+                {
+                    yield return p.ContentView;
+                }
+            }
+            foreach (var d in ActivityManagerStandIn.Dialogs.ToArray().Reverse())
+            {
+                yield return d.Window.DecorView;
+            }
+            foreach (var s in ActivityManagerStandIn.Snackbars.ToArray().Reverse())
+            {
+                yield return s.View;
+            }
+            var top = ActivityManagerStandIn.Top;
+            if (top != null)
+            {
+                yield return top.Window.DecorView;
+            }
+        }
+
+        /// <summary>The shown view with this id (frontmost window first); "a/b" is the view b inside the view a.</summary>
+        private static View Find(string idName)
+        {
+            int slash = idName.LastIndexOf('/');
+            if (slash > 0)
+            {
+                var outer = Find(idName.Substring(0, slash));
+                return FindIn(outer, IdOf(idName.Substring(slash + 1)), true)
+                    ?? throw new InvalidOperationException("no view " + idName + " on the screen");
+            }
+            int id = IdOf(idName);
+            View hidden = null;
+            foreach (var root in Roots())
+            {
+                var found = FindIn(root, id, true) ;
+                if (found != null)
+                {
+                    return found;
+                }
+                hidden ??= FindIn(root, id, false);
+            }
+            if (hidden != null)
+            {
+                throw new InvalidOperationException(idName + " is not shown");
+            }
+            throw new InvalidOperationException("no view " + idName + " on the screen");
+        }
+
+        private static View FindIn(View view, int id, bool visibleOnly)
+        {
+            if (view == null || (visibleOnly && !Shown(view)))
+            {
+                return null;
+            }
+            if (view.Id == id)
+            {
+                return view;
+            }
+            if (view is ViewPager pager && visibleOnly)
+            {
+                return FindIn(pager.CurrentPageView, id, true);
+            }
+            if (view is ViewGroup group)
+            {
+                for (int i = 0; i < group.ChildCount; i++)
+                {
+                    var found = FindIn(group.GetChildAt(i), id, visibleOnly);
+                    if (found != null)
+                    {
+                        return found;
+                    }
+                }
+            }
+            return null;
+        }
+
+        #endregion
+
+        #region commands
+
+        private static void Tap(string[] words, bool longTap)
+        {
+            var view = Find(Arg(words, 1));
+            if (words.Length > 2)
+            {
+                view = Item(view, int.Parse(words[2]));
+            }
+            Touch(view, longTap);
+        }
+
+        private static View Item(View list, int index)
+        {
+            if (list is RecyclerView recycler)
+            {
+                var holder = recycler.FindViewHolderForAdapterPosition(index);
+                if (holder == null)
+                {
+                    throw new InvalidOperationException("the list has no item " + index);
+                }
+                return holder.ItemView;
+            }
+            throw new InvalidOperationException("not a list: " + Describe(list));
+        }
+
+        /// <summary>A touch reaches the view, or the nearest ancestor that takes it (as touch dispatch would).</summary>
+        private static void Touch(View view, bool longTap)
+        {
+            for (var v = view; v != null; v = v.Parent as View)
+            {
+                if (!v.Enabled)
+                {
+                    throw new InvalidOperationException(Describe(v) + " is disabled");
+                }
+                bool takes = longTap ? v.LongClickable || v is Button : v.HasOnClickListeners || v.Clickable || v is Button || v is ICheckable;
+                if (takes || v.Parent is RecyclerView || v.Parent == null)
+                {
+                    if (longTap)
+                    {
+                        v.PerformLongClick();
+                    }
+                    else
+                    {
+                        v.PerformClick();
+                    }
+                    return;
+                }
+            }
+        }
+
+        private static void TypeText(string[] words, string rest)
+        {
+            string idName = Arg(words, 1);
+            string text = rest.Substring(idName.Length).TrimStart();
+            var view = Find(idName);
+            var field = view as TextView ?? FirstEditText(view);
+            if (field == null)
+            {
+                throw new InvalidOperationException(idName + " is not a text field");
+            }
+            if (!field.Enabled)
+            {
+                throw new InvalidOperationException(idName + " is disabled");
+            }
+            field.RequestFocus();
+            field.Text = text;
+            if (field is EditText)
+            {
+                field.SetSelection(text.Length);
+            }
+        }
+
+        /// <summary>The first shown edit field inside a container (an input layout around its editor).</summary>
+        private static EditText FirstEditText(View view)
+        {
+            if (!Shown(view))
+            {
+                return null;
+            }
+            if (view is EditText edit)
+            {
+                return edit;
+            }
+            if (view is ViewGroup group)
+            {
+                for (int i = 0; i < group.ChildCount; i++)
+                {
+                    var found = FirstEditText(group.GetChildAt(i));
+                    if (found != null)
+                    {
+                        return found;
+                    }
+                }
+            }
+            return null;
+        }
+
+        private static void Menu(string idName)
+        {
+            if (idName == "home" || idName == "up")
+            {
+                ActivityManagerStandIn.SelectHome();
+                return;
+            }
+            if (!ActivityManagerStandIn.SelectMenuItem(IdOf(idName)))
+            {
+                throw new InvalidOperationException("no enabled menu item " + idName);
+            }
+        }
+
+        private static void Button(string text)
+        {
+            if (ActivityManagerStandIn.PressButton(text))
+            {
+                return;
+            }
+            foreach (var root in Roots())
+            {
+                var button = FindText(root, text);
+                if (button != null)
+                {
+                    Touch(button, false);
+                    return;
+                }
+            }
+            throw new InvalidOperationException("no button \"" + text + "\"");
+        }
+
+        private static TextView FindText(View view, string text)
+        {
+            if (!Shown(view))
+            {
+                return null;
+            }
+            if (view is TextView tv && string.Equals(tv.Text?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                return tv;
+            }
+            if (view is ViewGroup group)
+            {
+                for (int i = 0; i < group.ChildCount; i++)
+                {
+                    var found = FindText(group.GetChildAt(i), text);
+                    if (found != null)
+                    {
+                        return found;
+                    }
+                }
+            }
+            return null;
+        }
+
+        private static void Swipe(string[] words)
+        {
+            var view = Find(Arg(words, 1));
+            switch (view)
+            {
+                case RecyclerView recycler:
+                    if (recycler.ItemTouchHelper == null || !recycler.ItemTouchHelper.Swipe(int.Parse(Arg(words, 2))))
+                    {
+                        throw new InvalidOperationException("the item cannot be swiped");
+                    }
+                    break;
+                case ViewPager pager:
+                    pager.SetCurrentItem(int.Parse(Arg(words, 2)), true);
+                    break;
+                case SwipeRefreshLayout refresh:
+                    refresh.StartRefresh();
+                    break;
+                default:
+                    throw new InvalidOperationException(Describe(view) + " cannot be swiped");
+            }
+        }
+
+        private static void Share(string[] files)
+        {
+            if (files.Length == 0)
+            {
+                throw new ArgumentException("share needs at least one file");
+            }
+            var uris = files.Select(f => Android.Net.Uri.FromFile(new Java.IO.File(Path.GetFullPath(f)))).ToList();
+            var types = uris.Select(u => ActivityManagerStandIn.Application.ContentResolver.GetType(u) ?? "application/octet-stream").Distinct().ToList();
+            string type = types.Count == 1 ? types[0] : types.Select(t => t.Split('/')[0]).Distinct().Count() == 1 ? types[0].Split('/')[0] + "/*" : "*/*";
+            Intent intent;
+            if (uris.Count == 1)
+            {
+                intent = new Intent(Intent.ActionSend).SetType(type).PutExtra(Intent.ExtraStream, uris[0]);
+            }
+            else
+            {
+                intent = new Intent(Intent.ActionSendMultiple).SetType(type).PutParcelableArrayListExtra(Intent.ExtraStream, uris.Cast<IParcelable>().ToList());
+            }
+            ActivityManagerStandIn.DeliverIntent(intent);
+        }
+
+        #endregion
+
+        #region the screen
+
+        /// <summary>What the screen shows now.</summary>
+        public static string Screen()
+        {
+            var sb = new StringBuilder();
+            var top = ActivityManagerStandIn.Top;
+            if (top == null)
+            {
+                sb.AppendLine("== (no activity: home screen) ==");
+            }
+            else
+            {
+                sb.AppendLine("== " + top.GetType().Name + ": " + (top.Title ?? "") + " ==");
+                var menu = top.OptionsMenu;
+                if (menu != null)
+                {
+                    var items = new List<string>();
+                    for (int i = 0; i < menu.Size(); i++)
+                    {
+                        var item = menu.GetItem(i);
+                        if (item.IsVisible)
+                        {
+                            items.Add((NameOfId(item.ItemId) ?? "?") + (item.TitleFormatted != null ? " \"" + item.TitleFormatted + "\"" : "") + (item.IsEnabled ? "" : " (disabled)"));
+                        }
+                    }
+                    if (items.Count > 0)
+                    {
+                        sb.AppendLine("menu: " + string.Join(", ", items));
+                    }
+                }
+                Tree(sb, top.Window.DecorView, 1);
+            }
+            foreach (var d in ActivityManagerStandIn.Dialogs.ToArray())
+            {
+                sb.AppendLine("-- dialog" + (d.TitleText != null ? ": " + d.TitleText : "") + " --");
+                int before = sb.Length;
+                Tree(sb, d.Window.DecorView, 1);
+                if (d is AlertDialog alert && alert.Message != null && sb.ToString(before, sb.Length - before).IndexOf(alert.Message, StringComparison.Ordinal) < 0)
+                {
+                    sb.AppendLine("  \"" + alert.Message + "\"");
+                }
+            }
+            foreach (var p in ActivityManagerStandIn.Popups.OfType<PopupWindow>().ToArray())
+            {
+                sb.AppendLine("-- popup --");
+                Tree(sb, p.ContentView, 1);
+            }
+            foreach (var s in ActivityManagerStandIn.Snackbars.ToArray())
+            {
+                sb.AppendLine("-- snackbar --");
+                Tree(sb, s.View, 1);
+            }
+            foreach (var t in ActivityManagerStandIn.Toasts.OfType<Toast>().ToArray())
+            {
+                sb.AppendLine("toast: " + t.Text);
+            }
+            ActivityManagerStandIn.Toasts.Clear();
+            foreach (var n in ActivityManagerStandIn.Notifications.ToArray())
+            {
+                sb.AppendLine("notification #" + n.Id + ": " + Notification(n.Notification));
+            }
+            if (ME.Leolin.Shortcutbadger.ShortcutBadger.BadgeCount != 0)
+            {
+                sb.AppendLine("badge: " + ME.Leolin.Shortcutbadger.ShortcutBadger.BadgeCount);
+            }
+            var external = ActivityManagerStandIn.ExternalIntents;
+            for (; externalShown < external.Count; externalShown++)
+            {
+                var intent = external[externalShown];
+                if (intent.Action == Intent.ActionView && intent.Data != null)
+                {
+                    sb.AppendLine("browser: " + intent.DataString);
+                }
+                else
+                {
+                    sb.AppendLine("other app: " + intent.Action + (intent.Type != null ? " " + intent.Type : "") + (intent.DataString != null ? " " + intent.DataString : ""));
+                }
+            }
+            if (externalShown > external.Count)
+            {
+                externalShown = external.Count;
+            }
+            if (!Android.Net.NetworkState.Online)
+            {
+                sb.AppendLine("(device offline)");
+            }
+            return sb.ToString();
+        }
+
+        private static string Notification(Notification n)
+        {
+            var parts = new List<string>();
+            if (n.ContentTitle != null)
+            {
+                parts.Add(n.ContentTitle);
+            }
+            if (n.ContentText != null)
+            {
+                parts.Add(n.ContentText);
+            }
+            if (n.ProgressMax > 0 || n.ProgressIndeterminate)
+            {
+                parts.Add(n.ProgressIndeterminate ? "(busy)" : "(" + n.Progress + "/" + n.ProgressMax + ")");
+            }
+            var rv = n.ContentView;
+            if (rv != null)
+            {
+                foreach (var t in rv.Texts)
+                {
+                    if (!rv.Visibilities.TryGetValue(t.Key, out var vis) || vis == ViewStates.Visible)
+                    {
+                        parts.Add(t.Value);
+                    }
+                }
+                foreach (var p in rv.Progress.Values)
+                {
+                    parts.Add(p.Indeterminate ? "(busy)" : "(" + p.Progress + "/" + p.Max + ")");
+                }
+            }
+            return string.Join(" | ", parts);
+        }
+
+        /// <summary>A closed drawer of a DrawerLayout lies off the screen.</summary>
+        private static bool Shown(View view)
+        {
+            if (view == null || view.Visibility != ViewStates.Visible)
+            {
+                return false;
+            }
+            if (view.Parent is AndroidX.DrawerLayout.Widget.DrawerLayout drawers)
+            {
+                foreach (var side in new[] { (int)GravityFlags.Start, (int)GravityFlags.End })
+                {
+                    if (view == drawers.FindDrawer(side) && !drawers.IsDrawerOpen(side))
+                    {
+                        return false;
+                    }
+                }
+            }
+            return true;
+        }
+
+        private static void Tree(StringBuilder sb, View view, int depth, string prefix = null)
+        {
+            if (!Shown(view))
+            {
+                return;
+            }
+            string line = Describe(view);
+            bool shown = prefix != null || line != null;
+            if (shown)
+            {
+                sb.Append(' ', depth * 2).Append(prefix).Append(line ?? view.GetType().Name).AppendLine();
+                depth++;
+            }
+            switch (view)
+            {
+                case RecyclerView recycler:
+                    for (int i = 0; i < recycler.ViewHolders.Count; i++)
+                    {
+                        Tree(sb, recycler.ViewHolders[i].ItemView, depth, "#" + i + " ");
+                    }
+                    return;
+                case ViewPager pager:
+                    Tree(sb, pager.CurrentPageView, depth, "page " + pager.CurrentItem + "/" + (pager.Adapter?.Count ?? 0) + " ");
+                    return;
+                case ViewGroup group:
+                    for (int i = 0; i < group.ChildCount; i++)
+                    {
+                        Tree(sb, group.GetChildAt(i), depth);
+                    }
+                    return;
+            }
+        }
+
+        /// <summary>One line for a view, or null for a plain container without id (its children are shown in its place).</summary>
+        private static string Describe(View view)
+        {
+            var parts = new List<string>();
+            string id = NameOfId(view.Id);
+            if (string.Equals(id, "android:content", StringComparison.OrdinalIgnoreCase))
+            {
+                id = null;
+            }
+            if (id != null)
+            {
+                parts.Add(id);
+            }
+            parts.Add(view.GetType().Name);
+            switch (view)
+            {
+                case TextView tv:
+                    bool password = (tv.InputType & Android.Text.InputTypes.TextVariationPassword) == Android.Text.InputTypes.TextVariationPassword
+                        && (tv.InputType & (Android.Text.InputTypes)15) == Android.Text.InputTypes.ClassText;
+                    string text = tv.Text ?? "";
+                    if (text.Length > 0)
+                    {
+                        string shown = password ? new string('•', text.Length) : text.Replace("\n", "\\n");
+                        if (shown.Length > MaxTextLength)
+                        {
+                            shown = shown.Substring(0, MaxTextLength) + "…(" + text.Length + " characters)";
+                        }
+                        parts.Add("\"" + shown + "\"");
+                    }
+                    else if (!string.IsNullOrEmpty(tv.Hint))
+                    {
+                        parts.Add("hint \"" + tv.Hint + "\"");
+                    }
+                    break;
+                case ImageView iv when iv.ImageResourceId != 0:
+                    parts.Add("image " + (AppResources.NameOf("drawable", iv.ImageResourceId) ?? AppResources.NameOf("mipmap", iv.ImageResourceId) ?? iv.ImageResourceId.ToString()));
+                    break;
+                case ProgressBar pb:
+                    parts.Add(pb.Indeterminate ? "(busy)" : "(" + pb.Progress + "/" + pb.Max + ")");
+                    break;
+                case SwipeRefreshLayout srl when srl.Refreshing:
+                    parts.Add("(refreshing)");
+                    break;
+            }
+            if (view is ICheckable checkable)
+            {
+                parts.Add(checkable.Checked ? "[x]" : "[ ]");
+            }
+            if (!view.Enabled)
+            {
+                parts.Add("(disabled)");
+            }
+            if (id == null && parts.Count == 1 && !view.HasOnClickListeners)
+            {
+                return null;
+            }
+            return string.Join(" ", parts);
+        }
+
+        #endregion
+    }
+}
