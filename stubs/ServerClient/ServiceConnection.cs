@@ -8,9 +8,10 @@
 //   ServiceConnection.CreateWithTokenAsync(Uri serviceUri, string token,
 //       string organization = null, HttpMessageHandler httpClientHandler = null, CancellationToken cancellationToken = default)
 //   ServiceConnection.GetIdentityServiceUrlAsync(Uri serviceUri, HttpMessageHandler httpClientHandler = null, CancellationToken cancellationToken = default)
-//       -> the identity service URL of the data file (where single sign-on is tried)
+//       -> the identity service URL of the data file when serviceUri is the data file's "SsoServerUrl"
+//          (where single sign-on is tried), else null (sign-in with user name and password)
 //   connection.Disconnect() / connection.DisconnectAsync(): ends the session; later calls answer 401.
-// - serviceUri: its host and port must be the data file's "ServerUrl" host and port (any path is accepted);
+// - serviceUri: its host and port must be the data file's "ServerUrl" or "SsoServerUrl" host and port (any path is accepted);
 //   another host throws HttpRequestException, as an unreachable server does. So does any call while
 //   ServerReplacement.Online is false (the host's "offline" command).
 // - organization: null or "" picks the user's organization; otherwise its name or id must match.
@@ -85,7 +86,7 @@ namespace DocuWare.Platform.ServerClient
             {
                 Server server = Server.Current;
                 server.CheckReachable(serviceUri);
-                return Task.FromResult(server.Data.IdentityServiceUrl);
+                return Task.FromResult(Server.Answers(serviceUri, server.Data.SsoServerUrl) ? server.Data.IdentityServiceUrl : null);
             }
             catch (Exception e)
             {

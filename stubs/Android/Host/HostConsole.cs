@@ -28,7 +28,8 @@ namespace Android.StandIn
         public const string Help =
             "commands: screen | tap ID [N] | longtap ID [N] | type ID TEXT | menu ID | button TEXT | swipe ID N | back |\n" +
             "          open URL | share FILE... | camera IMAGE | wait | offline | online | restart | quit\n" +
-            "ID: a view id name (as in Resource.Id) or number, or OUTER/INNER for a view inside another; N: item index of a list;\n" +
+            "ID: a view id name (as in Resource.Id) or number; OUTER/INNER: a view inside another; ID#K: the K-th (from 0) of the\n" +
+            "    shown views with that id; N: item index of a list;\n" +
             "    type into a container types into its first edit field; menu home = the toolbar's up button";
 
         /// <summary>Longer texts are cut in the screen's description.</summary>
@@ -302,6 +303,20 @@ namespace Android.StandIn
                 return FindIn(outer, IdOf(idName.Substring(slash + 1)), true)
                     ?? throw new InvalidOperationException("no view " + idName + " on the screen");
             }
+            int hash = idName.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(idName.Substring(hash + 1), out int index))
+            {
+                var all = new List<View>();
+                foreach (var root in Roots())
+                {
+                    FindAll(root, IdOf(idName.Substring(0, hash)), all);
+                }
+                if (index < 0 || index >= all.Count)
+                {
+                    throw new InvalidOperationException("there are " + all.Count + " views " + idName.Substring(0, hash) + " on the screen");
+                }
+                return all[index];
+            }
             int id = IdOf(idName);
             View hidden = null;
             foreach (var root in Roots())
@@ -318,6 +333,37 @@ namespace Android.StandIn
                 throw new InvalidOperationException(idName + " is not shown");
             }
             throw new InvalidOperationException("no view " + idName + " on the screen");
+        }
+
+        /// <summary>Every shown view with this id, in the order of the screen's description.</summary>
+        private static void FindAll(View view, int id, List<View> found)
+        {
+            if (!Shown(view))
+            {
+                return;
+            }
+            if (view.Id == id)
+            {
+                found.Add(view);
+            }
+            switch (view)
+            {
+                case RecyclerView recycler:
+                    foreach (var holder in recycler.ViewHolders)
+                    {
+                        FindAll(holder.ItemView, id, found);
+                    }
+                    break;
+                case ViewPager pager:
+                    FindAll(pager.CurrentPageView, id, found);
+                    break;
+                case ViewGroup group:
+                    for (int i = 0; i < group.ChildCount; i++)
+                    {
+                        FindAll(group.GetChildAt(i), id, found);
+                    }
+                    break;
+            }
         }
 
         private static View FindIn(View view, int id, bool visibleOnly)
@@ -776,7 +822,8 @@ namespace Android.StandIn
             {
                 parts.Add("(disabled)");
             }
-            if (id == null && parts.Count == 1 && !view.HasOnClickListeners)
+            // A plain container of the platform without id says nothing; the app's own view classes name what they are.
+            if (id == null && parts.Count == 1 && !view.HasOnClickListeners && view.GetType().Assembly == typeof(View).Assembly)
             {
                 return null;
             }

@@ -12,6 +12,8 @@ namespace DocumentServer
     internal class ServerData
     {
         public string ServerUrl;
+        // A second address of the same server, the one whose sign-in goes through the identity service.
+        public string SsoServerUrl;
         public string IdentityServiceUrl;
         public string Version = "7.4.2";
         public List<OrgData> Organizations = new List<OrgData>();

@@ -120,11 +120,21 @@ namespace DocumentServer
             {
                 throw Errors.Unreachable(serviceUri?.Host);
             }
-            Uri own = new Uri(Data.ServerUrl);
-            if (serviceUri == null || !string.Equals(serviceUri.Host, own.Host, StringComparison.OrdinalIgnoreCase) || serviceUri.Port != own.Port)
+            if (!Answers(serviceUri, Data.ServerUrl) && !Answers(serviceUri, Data.SsoServerUrl))
             {
                 throw Errors.Unreachable(serviceUri?.Host);
             }
+        }
+
+        /// <summary>True if the address has the host and port of the given server address.</summary>
+        public static bool Answers(Uri serviceUri, string serverUrl)
+        {
+            if (serviceUri == null || serverUrl == null)
+            {
+                return false;
+            }
+            Uri own = new Uri(serverUrl);
+            return string.Equals(serviceUri.Host, own.Host, StringComparison.OrdinalIgnoreCase) && serviceUri.Port == own.Port;
         }
 
         public Session Login(Uri serviceUri, string userName, string password, string token, string organization)
