@@ -35,6 +35,8 @@ namespace Mobile4.Host
                     break;
                 }
             }
+            // The app's own background threads (the database thread, the task poller) end with its process.
+            Environment.Exit(0);
             return 0;
         }
     }

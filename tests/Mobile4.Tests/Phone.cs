@@ -1,8 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
-using Android.App;
-using Android.StandIn;
-using DocuWare.Services.Http.Client;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,37 +10,52 @@ using Xunit;
 namespace Mobile4.Tests
 {
     /// <summary>
-    /// Starts the app on the Android stand-in as the host does (a new device folder, the server replacement's
-    /// starting data) and drives it with the host's commands.
+    /// Runs the program as README's start command does, in a process of its own (a phone's app process: its
+    /// singletons and its server replacement start afresh), on a device folder that keeps preferences, accounts,
+    /// the database and files from one run to the next, and drives it with the host's commands.
     /// </summary>
-    public sealed class Phone : IDisposable
+    public static class Phone
     {
-        public string Device { get; }
+        public const string LogInCommands =
+            "tap addButton|menu action_single_text|tap manualConnectionTrigger|type error_text_view localhost:5555|" +
+            "menu action_single_text|wait|type organization_editor Peters Engineering|type username_editor anna|" +
+            "type password_editor Anna#2024|menu action_single_text|wait";
 
-        public Phone(string device = null)
+        public static string NewDevice()
         {
-            Device = device ?? Path.Combine(Path.GetTempPath(), "mobile4-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Device);
-            ServerReplacement.Reset();
-            HostConsole.Start(typeof(Mobile4.Droid.Resource).Assembly, Device);
+            string device = Path.Combine(Path.GetTempPath(), "mobile4-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(device);
+            return device;
         }
 
-        /// <summary>Runs host commands, one a line, and returns the screen after the last.</summary>
-        public string Do(params string[] commands)
+        /// <summary>
+        /// Starts the program on the device folder, feeds it the commands (a command may hold several, split by
+        /// '|') and quits; returns the screens it printed: the first screen, then one per command.
+        /// </summary>
+        public static List<string> Run(string device, params string[] commands)
         {
-            foreach (var command in commands)
+            var start = new ProcessStartInfo("dotnet")
             {
-                var output = new StringWriter();
-                HostConsole.Execute(command, output);
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "host.dll"));
+            start.ArgumentList.Add("--device");
+            start.ArgumentList.Add(device);
+            using var process = Process.Start(start);
+            var output = process.StandardOutput.ReadToEndAsync();
+            var errors = process.StandardError.ReadToEndAsync();
+            foreach (var command in commands.SelectMany(c => c.Split('|')))
+            {
+                process.StandardInput.WriteLine(command);
             }
-            return Screen;
-        }
-
-        public string Screen => HostConsole.Screen();
-
-        public void Dispose()
-        {
-            ActivityManagerStandIn.Shutdown();
+            process.StandardInput.WriteLine("quit");
+            process.StandardInput.Close();
+            Assert.True(process.WaitForExit(120000), "the program did not end");
+            File.WriteAllText(Path.Combine(device, "last-run.txt"), output.Result + errors.Result);
+            return output.Result.Split("\n== ").Select((s, i) => i == 0 ? s : "== " + s).ToList();
         }
     }
 }

@@ -7,9 +7,23 @@ namespace Mobile4.Tests
         [Fact]
         public void EmptyDeviceOpensTheAccountsScreen()
         {
-            using var phone = new Phone();
-            Assert.Contains("== AccountsActivity", phone.Screen);
-            Assert.Contains("no_accounts_text", phone.Screen);
+            var screens = Phone.Run(Phone.NewDevice());
+            Assert.StartsWith("== AccountsActivity", screens[0]);
+            Assert.Contains("no_accounts_text", screens[0]);
+        }
+
+        [Fact]
+        public void PasswordLoginStoresTheAccountAndTheNextStartConnectsToIt()
+        {
+            string device = Phone.NewDevice();
+            var screens = Phone.Run(device, Phone.LogInCommands, "back", "wait");
+            Assert.Contains("\"Contracts search\"", screens[^2]);
+            Assert.StartsWith("== DashboardActivity", screens[^1]);
+
+            var restarted = Phone.Run(device, "wait");
+            Assert.StartsWith("== DashboardActivity", restarted[0]);
+            Assert.Contains("connection_status_text TextView \"Connected\"", restarted[0]);
+            Assert.Contains("\"Contracts search\"", restarted[^1]);
         }
     }
 }
