@@ -19,6 +19,13 @@ namespace Mobile4.Tests
             var screens = Phone.Run(device, Phone.LogInCommands, "back", "wait");
             Assert.Contains("\"Contracts search\"", screens[^2]);
             Assert.StartsWith("== DashboardActivity", screens[^1]);
+            foreach (var file in System.IO.Directory.GetFiles(device, "*", System.IO.SearchOption.AllDirectories))
+            {
+                if (!file.EndsWith("last-run.txt"))
+                {
+                    Assert.DoesNotContain("Anna#2024", System.IO.File.ReadAllText(file));
+                }
+            }
 
             var restarted = Phone.Run(device, "wait");
             Assert.StartsWith("== DashboardActivity", restarted[0]);
