@@ -25,11 +25,21 @@ namespace Mobile4.Host
             }
             // The device's network switch (offline/online) reaches the document server replacement.
             Android.Net.NetworkState.Changed += (s, e) => DocuWare.Services.Http.Client.ServerReplacement.Online = Android.Net.NetworkState.Online;
+            // The identity service stand-in (single sign-on) listens once the app first calls it.
+            IdentityService.Service.StartWhenFirstCalled();
+            // The analytics and crash reporting stand-in writes its log into the device folder.
+            Microsoft.AppCenter.AppCenter.LogFolder = System.IO.Path.GetFullPath(device ?? Android.App.ActivityManagerStandIn.DeviceFolder);
             HostConsole.Start(typeof(Mobile4.Droid.Resource).Assembly, device);
             Console.Write(HostConsole.Screen());
             string line;
             while ((line = Console.ReadLine()) != null)
             {
+                // "task-done ID": another user completes the workflow task ID on the document server replacement.
+                if (line.StartsWith("task-done ", StringComparison.Ordinal))
+                {
+                    DocuWare.Services.Http.Client.ServerReplacement.CompleteTask(line.Substring("task-done ".Length).Trim());
+                    line = "screen";
+                }
                 if (!HostConsole.Execute(line, Console.Out))
                 {
                     break;

@@ -44,11 +44,13 @@ namespace Mobile4.AccountsList
         }
 
         /// <summary>
-        /// id is the access token and sessionExpires its expiry.
+        /// id is the access token and sessionExpires its expiry. serverHost may lack the scheme
+        /// (a stored account's host): the address is then the stored account's on that host.
         /// </summary>
         public Account CreateAccount(string serverHost, string organizationName, string username, string password, string id, DateTime sessionExpires)
         {
-            return CreateAccount(new Account.Data(serverHost, organizationName, username, password, id, sessionExpires));
+            string url = Accounts.Find(a => string.Equals(URLTools.UrlWithoutScheme(a.URL), URLTools.UrlWithoutScheme(serverHost), StringComparison.OrdinalIgnoreCase))?.URL ?? serverHost;
+            return CreateAccount(new Account.Data(url, organizationName, username, password, id, sessionExpires));
         }
 
         public void AddAccount(Account account)

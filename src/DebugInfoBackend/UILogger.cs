@@ -518,12 +518,12 @@ namespace DebugInfoBackend
                 table.put("0x62", "QrCodeGuideDisplay.HomeButtonPressed");
                 table.put("0x63", "QrCodeGuideDisplay.ContinuePressed");
                 table.put("0x64", "QRScanActivity.ManualConnectionRequested");
-                table.put("0x65", "ServerWebAddressEditor.OnCreate");
-                table.put("0x66", "ServerWebAddressEditor.OnOptionsItemSelected");
-                table.put("0x67", "ServerWebAddressEditor.HomeButtonPressed");
-                table.put("0x68", "ServerWebAddressEditor.ContinueWithActionBarButton");
-                table.put("0x69", "ServerWebAddressEditor.ContinueWithKeyboardEnterButton");
-                table.put("0x6A", "ServerWebAddressEditor.ServerConnectionAttemptCancelled");
+                table.put("0x65", "ServerWebAddressEditActivity.OnCreate");
+                table.put("0x66", "ServerWebAddressEditActivity.OnOptionsItemSelected");
+                table.put("0x67", "ServerWebAddressEditActivity.HomeButtonPressed");
+                table.put("0x68", "ServerWebAddressEditActivity.ContinueWithActionBarButton");
+                table.put("0x69", "ServerWebAddressEditActivity.ContinueWithKeyboardEnterButton");
+                table.put("0x6A", "ServerWebAddressEditActivity.ServerConnectionAttemptCancelled");
                 table.put("0x6C", "BaseActivity.ActionBarSingleTextButtonPressed");
             }
 

@@ -160,7 +160,9 @@ namespace Mobile4.Droid
                 ConnectionError?.Invoke();
             }
 
-            // Only unexpected errors reach crash tracking, with the UI event log attached.
+            // Only unexpected errors reach crash tracking, with the UI event log attached. An earlier one is
+            // forgotten, so Close rethrows only the error of its own dialog.
+            lastException = null;
             if (!ErrorHandling.ExceptionHelper.IsUserPresentableError(e, IsUserPresentableError) && !ErrorHandling.ExceptionHelper.IsServerError(e, IsServerError))
             {
                 lastException = e;

@@ -240,7 +240,7 @@ namespace Mobile4.PlatformWrappers
             }
         }
 
-        public async System.Threading.Tasks.Task UpdateWorkflowsAsync(System.Threading.CancellationToken token = default)
+        public async System.Threading.Tasks.Task UpdateWorkflowsAsync(System.Threading.CancellationToken token)
         {
             Connector conn = Connector.Instance;
             if (!conn.IsLoggedIn) throw new DisconnectedException("Called OrganizationWrapper.UpdateWorkflowsAsync while not logged in.");

@@ -55,7 +55,7 @@ namespace Mobile4.WebIntegration
                     throw new IntegrationURLException(exceptionText);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is IntegrationURLException))
             {
                 throw new IntegrationURLException(e);
             }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 
 namespace Microsoft.AppCenter
 {
@@ -41,7 +42,11 @@ namespace Microsoft.AppCenter
                     AppDomain.CurrentDomain.UnhandledException += (sender, args) =>
                         Log("Crash", Describe(args.ExceptionObject as Exception));
                 }
-                if (CrashedInLastSession)
+                // The report is processed after start-up (on the caller's thread when it has a queue), as the
+                // service does in the background: the app first learns of the crash, then gives the attachments.
+                if (CrashedInLastSession && SynchronizationContext.Current != null)
+                    SynchronizationContext.Current.Post(_ => Crashes.Crashes.ReportLastCrash(), null);
+                else if (CrashedInLastSession)
                     Crashes.Crashes.ReportLastCrash();
             }
         }

@@ -27,7 +27,7 @@ namespace Microsoft.AppCenter.Crashes
         }
 
         /// <summary>
-        /// Logs the last session's crash report with the attachments the app gives for it.
+        /// Logs the last session's crash report with the attachments the app gives for it (name, type, length, text).
         /// </summary>
         internal static void ReportLastCrash()
         {
@@ -35,7 +35,7 @@ namespace Microsoft.AppCenter.Crashes
             if (attachments == null)
                 return;
             foreach (var attachment in attachments)
-                AppCenter.Log("ErrorAttachment", attachment.FileName, attachment.ContentType, attachment.Data.Length.ToString());
+                AppCenter.Log("ErrorAttachment", attachment.FileName, attachment.ContentType, attachment.Data.Length.ToString(), System.Text.Encoding.UTF8.GetString(attachment.Data));
         }
     }
 }

@@ -66,19 +66,16 @@ namespace DocuWare.Platform.ServerClient
             return Rel.Run(Conn, s => s.NextSequenceElement(Id, request));
         }
 
-        /// <summary>Uploads one file as a new document; the file's stream is read in blocks (which drives a progress-reporting stream).</summary>
+        /// <summary>Uploads one file as a new document; the file's stream is read in blocks (which drives a progress-reporting stream),
+        /// away from the caller's thread, as a request body is sent.</summary>
         public Task<DeserializedHttpResponse<Document>> EasyUploadSingleDocumentAsync(IFileUploadInfo file, Document document, CancellationToken cancellationToken = default)
         {
-            try
+            return Task.Run(() =>
             {
                 Conn.Session.Check();
                 byte[] bytes = DocumentServer.Server.ReadUpload(file, cancellationToken);
                 return Rel.Run(Conn, s => s.Upload(Id, file.Name, bytes, document));
-            }
-            catch (Exception e)
-            {
-                return Task.FromException<DeserializedHttpResponse<Document>>(e);
-            }
+            });
         }
     }
 

@@ -12,7 +12,7 @@
 //          (where single sign-on is tried), else null (sign-in with user name and password)
 //   connection.Disconnect() / connection.DisconnectAsync(): ends the session; later calls answer 401.
 // - serviceUri: its host and port must be the data file's "ServerUrl" or "SsoServerUrl" host and port (any path is accepted);
-//   another host throws HttpRequestException, as an unreachable server does. So does any call while
+//   another host throws WebException (ConnectFailure), as an unreachable server does. So does any call while
 //   ServerReplacement.Online is false (the host's "offline" command).
 // - organization: null or "" picks the user's organization; otherwise its name or id must match.
 // - a wrong user, password, organization or token throws HttpClientRequestException with StatusCode 401
@@ -158,6 +158,11 @@ namespace DocuWare.Platform.ServerClient
                     result = work(session);
                 }
                 return Task.FromResult(new DeserializedHttpResponse<T>(result));
+            }
+            catch (Exception e) when (!(e is DocuWare.Services.Http.Client.HttpClientRequestException || e is System.Net.WebException || e is OperationCanceledException))
+            {
+                // A fault inside the server itself (its data do not fit together) answers 500, as a server does.
+                return Task.FromException<DeserializedHttpResponse<T>>(DocumentServer.Errors.Make(System.Net.HttpStatusCode.InternalServerError, 0, e.Message));
             }
             catch (Exception e)
             {

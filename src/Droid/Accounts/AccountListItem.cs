@@ -52,6 +52,9 @@ namespace Mobile4.Droid.Accounts
             {
                 childItemList.Add(new LabelListItem(Account, Mobile3Localization.store_dialogs_section));
                 childItemList.AddRange(storeDialogs);
+                childItemList.Add(new LabelListItem(Account, Mobile3Localization.saved_store_dialogs_section));
+                childItemList.AddRange(Account.Organization.SavedStoreDialogs.Select(dg => new DialogListItem(Account, dg, true)));
+                childItemList.Add(new LabelListItem(Account, Mobile3Localization.add));
             }
             if (searchDialogs.Count > 0)
             {

@@ -289,7 +289,10 @@ namespace Mobile4.Droid.Connect
 				IsIndicatingProgress = false;
 				string endPointAddress = ServerWebAddressComplete;
 				if (URLTools.IsDefaultURL(endPointAddress))
+				{
+					ErrorOccurred = true;
 					ExceptionHandler.Handle(e);
+				}
 				else
 				{
 					ServerWebAddress = URLTools.Host(ServerWebAddress);

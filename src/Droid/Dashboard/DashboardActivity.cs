@@ -241,8 +241,17 @@ namespace Mobile4.Droid.Dashboard
             base.OnNewIntent(intent);
 
             // With LaunchMode.SingleTask a link tapped while the activity already exists arrives
-            // here instead of OnCreate, so the stored link is replaced with the new one.
+            // here instead of OnCreate, so the stored link is replaced with the new one. The screens
+            // above were cleared and this one comes to the front, so its dialogs show here.
             rawNavigationLink = intent.DataString;
+            CurrentActivity = this;
+            // A share arriving here switches the living dashboard to upload mode, as OnCreate does.
+            if (intent.HasExtra("Upload"))
+            {
+                Intent = intent;
+                isFileUploadRequested = true;
+                toolbar.SetNavigationIcon(Resource.Drawable.action_close);
+            }
             NavigateToIntegrationUrlIfPossibleAndNeeded();
         }
 
@@ -613,7 +622,7 @@ namespace Mobile4.Droid.Dashboard
 
         // The exception type is read from the "$type" field. A missing, unknown or non-Exception
         // type falls back to plain Exception, so the cast below cannot fail on the type.
-        private static Exception ReadException(string json)
+        internal static Exception ReadException(string json)
         {
             var jObject = JObject.Parse(json);
             var typeName = (string)jObject["$type"];

@@ -50,6 +50,7 @@ namespace Mobile4.Droid.Dashboard
         private DrawerListItem searchesFunction;
         private DrawerListItem documentTraysFunction;
         private DrawerListItem licensesFunction;
+        private DrawerListItem uploadsFunction;
 
         private int myTasksCount;
         private int listsCount;
@@ -78,6 +79,7 @@ namespace Mobile4.Droid.Dashboard
             searchesFunction = new DrawerListItem(DrawerFunction.Searches);
             documentTraysFunction = new DrawerListItem(DrawerFunction.DocumentTrays);
             licensesFunction = new DrawerListItem(DrawerFunction.Licenses);
+            uploadsFunction = new DrawerListItem(DrawerFunction.Uploads);
 
             switch (selectedFunction)
             {
@@ -96,6 +98,10 @@ namespace Mobile4.Droid.Dashboard
                 case DrawerFunction.DocumentTrays:
                     documentTraysFunction.IsSelected = true;
                     selectedFunctionItem = documentTraysFunction;
+                    break;
+                case DrawerFunction.Uploads:
+                    uploadsFunction.IsSelected = true;
+                    selectedFunctionItem = uploadsFunction;
                     break;
             }
 
@@ -191,7 +197,7 @@ namespace Mobile4.Droid.Dashboard
         }
 
         /// <summary>
-        /// Order is tasks, lists, trays, searches, licenses. Searches and licenses are always
+        /// Order is tasks, lists, trays, searches, uploads, licenses. Searches and licenses are always
         /// present. My tasks is listed only while the count is above zero, so a count of 0 hides it
         /// entirely.
         /// </summary>
@@ -215,6 +221,13 @@ namespace Mobile4.Droid.Dashboard
             }
 
             this.functionsItems.Add(searchesFunction);
+
+            // The uploads are listed while the upload service runs.
+            if (Share.UploadService.IsRunning)
+            {
+                this.functionsItems.Add(uploadsFunction);
+            }
+
             this.functionsItems.Add(licensesFunction);
         }
 
@@ -392,6 +405,8 @@ namespace Mobile4.Droid.Dashboard
                     return functionsItems.Contains(searchesFunction);
                 case DrawerFunction.DocumentTrays:
                     return functionsItems.Contains(documentTraysFunction);
+                case DrawerFunction.Uploads:
+                    return functionsItems.Contains(uploadsFunction);
                 default:
                     return false;
             }
@@ -483,6 +498,8 @@ namespace Mobile4.Droid.Dashboard
                         return StringResources.searches;
                     case DrawerFunction.DocumentTrays:
                         return StringResources.document_trays_section;
+                    case DrawerFunction.Uploads:
+                        return StringResources.uploads;
                     case DrawerFunction.Licenses:
                         return StringResources.licenses;
                     case DrawerFunction.ManageAccounts:

@@ -59,13 +59,15 @@ namespace Mobile4.Droid.Dashboard
                     return StringResources.searches;
                 case DrawerFunction.DocumentTrays:
                     return StringResources.document_trays_section;
+                case DrawerFunction.Uploads:
+                    return StringResources.uploads;
             }
 
             return null;
         }
 
         /// <summary>
-        /// Only the four drawer sections have fragments. Any other value gives null, and Show
+        /// Only the five drawer sections have fragments. Any other value gives null, and Show
         /// rejects it with an exception.
         /// </summary>
         private static BaseFragment CreateFragment(DrawerFunction function)
@@ -80,20 +82,23 @@ namespace Mobile4.Droid.Dashboard
                     return new SearchesFragment();
                 case DrawerFunction.DocumentTrays:
                     return new DocumentTraysFragment();
+                case DrawerFunction.Uploads:
+                    return new Uploads.UploadsFragment();
             }
 
             return null;
         }
 
         /// <summary>
-        /// Showing the current section again reuses the fragment and only updates the title and
-        /// arguments. The first call adds the fragment, and later calls replace it.
+        /// Showing the current section again without arguments reuses the fragment and only updates
+        /// the title; with arguments a new fragment gets them before it is added. The first call
+        /// adds the fragment, and later calls replace it.
         /// </summary>
         internal void Show(DrawerFunction function, string title = null, Bundle args = null)
         {
             BaseFragment tempFragment = CurrentFragment;
             bool isFirstTime = tempFragment == null;
-            bool isTheSame = !isFirstTime && tempFragment.Function == function;
+            bool isTheSame = !isFirstTime && tempFragment.Function == function && args == null;
             if (isTheSame == false)
             {
                 tempFragment = CreateFragment(function);
@@ -107,8 +112,6 @@ namespace Mobile4.Droid.Dashboard
 
             if (args != null)
             {
-                // On the reused fragment, setting Arguments after the fragment has been added can
-                // be refused by Android.
                 tempFragment.Arguments = args;
             }
 

@@ -70,12 +70,12 @@ namespace Mobile4.Droid.DialogFields
         }
 
         /// <summary>
-        /// The first extra found in the order Dialog, Document_Title, Stamp gives the toolbar
-        /// title. It is null if none of them is present.
+        /// The first extra found in the order Dialog, Document_Title, Stamp, Decision gives the
+        /// toolbar title. It is null if none of them is present.
         /// </summary>
         string TitleKey()
         {
-            string[] keys = { "Dialog", "Document_Title", "Stamp" };
+            string[] keys = { "Dialog", "Document_Title", "Stamp", "Decision" };
 
             Intent intent = Intent;
             foreach (var key in keys)
@@ -147,7 +147,7 @@ namespace Mobile4.Droid.DialogFields
                                                                 );
             }
             else
-                account = Connector.Instance.CurrentAccount;
+                account = Connector.Instance.CurrentAccount ?? Mobile4.Droid.Connect.ConnectorHelper.LoadCurrentAccount(this);
 
             var realmAccounts = RealmHelper.Instance.Realm.All<RealmAccount>().ToList();
             RealmAccount acc = realmAccounts.FirstOrDefault(r => r.IsEqualToAccount(account));
@@ -223,7 +223,7 @@ namespace Mobile4.Droid.DialogFields
                 else if (Intent.HasExtra("Dialog_Id"))
                 {
                     iDialog = acc.Organization.Dialogs.FirstOrDefault(d => d.Id == Intent.GetStringExtra("Dialog_Id"));
-                    if(iDialog.DialogType == ExtendedDialogTypes.Store)
+                    if(iDialog?.DialogType == ExtendedDialogTypes.Store)
                     {
                         // The saved copies of this store dialog are kept so that their fields can
                         // be synchronised after the platform refresh.
@@ -1247,7 +1247,7 @@ namespace Mobile4.Droid.DialogFields
                 // Ok results carrying a 404 code are passed up to the caller and close this
                 // screen. A hidden workflow dialog code is the exception, so this screen stays
                 // open for it.
-                if ((data?.GetIntExtra("Error_404", 0) != 0) && data.GetIntExtra("Error_404", 0) != (int)ErrorCode.WorkflowHiddenDialogError)
+                if ((data?.GetIntExtra("Error_404", 0) ?? 0) != 0 && data.GetIntExtra("Error_404", 0) != (int)ErrorCode.WorkflowHiddenDialogError)
                 {
                     Intent intent = new Intent();
                     intent.PutExtra("Error_404", data.GetIntExtra("Error_404", 0));

@@ -170,7 +170,7 @@ namespace Mobile4.Droid.DocumentTrays
                     }
                     else
                     {
-                        emptyDocumentTraysText.Text = StringResources.no_search_dialogs;
+                        emptyDocumentTraysText.Text = StringResources.no_document_trays;
                         emptyDocumentTraysText.SetTextColor(Color.Black);
                         emptyDocumentTraysText.Alpha = (float)0.87;
                         emptyDocumentTraysText.Clickable = false;

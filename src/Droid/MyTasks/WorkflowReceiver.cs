@@ -70,7 +70,7 @@ namespace Mobile4.Droid.MyTasks
                         var realmAccount = realm.All<RealmAccount>().ToList().FirstOrDefault(r => r.IsEqualToAccount(accountToConnect));
                         if(realmAccount != null)
                         {
-                            await realmAccount.Organization.UpdateWorkflowsAsync();
+                            await realmAccount.Organization.UpdateWorkflowsAsync(System.Threading.CancellationToken.None);
 
                             // The account is looked up again after the update so that the badge is
                             // read from the refreshed data.

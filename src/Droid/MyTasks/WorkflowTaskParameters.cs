@@ -89,7 +89,14 @@ namespace Mobile4.Droid.MyTasks
         /// <returns>The task to open or null if the intent does not contain valid parameters.</returns>
         public static WorkflowTaskParameters GetAndRemoveFrom(Intent intent)
         {
-            return GetAndRemoveFrom(intent?.Extras);
+            // Extras is a copy: the edited bundle is put back into the intent.
+            var extras = intent?.Extras;
+            var retval = GetAndRemoveFrom(extras);
+            if (extras != null)
+            {
+                intent.ReplaceExtras(extras);
+            }
+            return retval;
         }
 
         /// <summary>

@@ -388,7 +388,8 @@ namespace Mobile4.Droid.ResultList
                     Intent.RemoveExtra("Upload_Error");
                     foreach (string error in errors)
                     {
-                        ShowErrorDialog(error, false);
+                        // Each error comes serialized with its type; it is rebuilt and shown as the error it is.
+                        ExceptionHandler.Handle(Dashboard.DashboardActivity.ReadException(error));
                     }
                 }
 

@@ -1,6 +1,9 @@
+using System.Linq;
 using Android.OS;
 using Android.Views;
+using Android.Widget;
 using Mobile4.Droid.Dashboard;
+using Mobile4.Droid.Share;
 using Mobile4.Droid.Uploads;
 namespace Mobile4.Droid.Uploads
 {
@@ -17,8 +20,35 @@ namespace Mobile4.Droid.Uploads
         /// </summary>
         internal override DrawerFunction Function => DrawerFunction.Uploads;
 
+        public override void OnResume()
+        {
+            base.OnResume();
+            SynchronizeUI();
+        }
+
+        /// <summary>
+        /// Shows each file still being uploaded with its progress, and follows the progress.
+        /// </summary>
         public override void SynchronizeUI()
         {
+            var container = View as ViewGroup;
+            if (container == null)
+            {
+                return;
+            }
+            container.RemoveAllViews();
+            var files = ShareHelper.Instance.Files;
+            container.AddView(new TextView(Activity) { Text = string.Join("\n", files.Select(f => f.Name + "  " + f.Progress + " %")) });
+            foreach (var file in files)
+            {
+                file.OnProgress -= OnFileProgress;
+                file.OnProgress += OnFileProgress;
+            }
+        }
+
+        private void OnFileProgress(object sender, int progress)
+        {
+            Activity?.RunOnUiThread(SynchronizeUI);
         }
     }
 }

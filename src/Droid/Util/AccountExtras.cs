@@ -52,11 +52,12 @@ namespace Mobile4.Droid.Util
         }
 
         /// <summary>
-        /// The stored record of the connector's current account, or null.
+        /// The stored record of the connector's current account (before any session, the remembered
+        /// one, as when the app starts offline), or null.
         /// </summary>
         public static RealmAccount CurrentRealmAccount()
         {
-            Account account = Connector.Instance.CurrentAccount;
+            Account account = Connector.Instance.CurrentAccount ?? Mobile4.Droid.Connect.ConnectorHelper.LoadCurrentAccount(BaseActivity.CurrentActivity);
             if (account == null)
             {
                 return null;

@@ -73,6 +73,8 @@ namespace Android.App
         public static Application StartApplication(Type applicationType = null)
         {
             Looper.PrepareMainLooper();
+            // As on the device, .NET's personal folder (Environment.SpecialFolder.Personal) is the app's files folder.
+            System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Directory.CreateDirectory(Path.Combine(AppDataFolder, "files")).FullName);
             if (Application != null)
             {
                 return Application;
@@ -269,7 +271,9 @@ namespace Android.App
                 {
                     System.Uri parsed;
                     string host = System.Uri.TryCreate(uri, UriKind.Absolute, out parsed) ? parsed.Host : "";
-                    if (!hosts.Any(h => h == "*" || string.Equals(h, host, StringComparison.OrdinalIgnoreCase)))
+                    // A host starting with "*" matches any host ending with the rest (as "*.example.com").
+                    if (!hosts.Any(h => h == "*" || string.Equals(h, host, StringComparison.OrdinalIgnoreCase)
+                        || h.StartsWith("*", StringComparison.Ordinal) && host.EndsWith(h.Substring(1), StringComparison.OrdinalIgnoreCase)))
                     {
                         return false;
                     }
@@ -467,6 +471,15 @@ namespace Android.App
                 throw new ActivityNotFoundException("No Activity found to handle " + intent);
             }
             ExternalActivityStarted?.Invoke(intent);
+        }
+
+        /// <summary>Another app's activity (the browser stand-in) closes and hands an intent to the device in one step, so the
+        /// activity below it gets the intent (OnNewIntent) before it resumes.</summary>
+        internal static void FinishAndDeliver(Activity activity, Intent intent)
+        {
+            MarkFinishing(activity, false);
+            DeliverIntent(intent);
+            Settle();
         }
 
         /// <summary>Activity.Finish.</summary>

@@ -215,6 +215,8 @@ namespace Android.App
         {
             cancelled = true;
             Registry.Remove(this);
+            // As on the device, the alarms that would send it are dropped with it.
+            ActivityManagerStandIn.Alarms.RemoveAll(a => a.Operation == this);
         }
 
         /// <summary>Performs the operation: starts the activity (as a new task), sends the broadcast or starts the service.</summary>

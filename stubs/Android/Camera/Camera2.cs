@@ -4,7 +4,8 @@
 // (CameraFrames.SetPicture: an image file) into every ImageReader among the request's targets, about
 // ten a second, as a luminance (Y) plane scaled to the reader's size: the next FramesPerPicture frames
 // after each SetPicture (the user holds the picture before the camera for a moment), then none until the
-// next picture, so the device can fall idle between the host's commands.
+// next picture, so the device can fall idle between the host's commands. Closing the camera ends that moment:
+// the frames left of the picture are dropped.
 // CameraManager.Instance is the object GetSystemService(Context.CameraService) hands out.
 using System;
 using System.Collections.Generic;
@@ -42,6 +43,15 @@ namespace Android.Hardware.Camera2
                 picture = bitmap;
                 framesLeft = bitmap == null ? 0 : FramesPerPicture;
                 scaled = default;
+            }
+        }
+
+        /// <summary>The camera was closed: the user no longer holds the picture before it.</summary>
+        internal static void Withdraw()
+        {
+            lock (typeof(CameraFrames))
+            {
+                framesLeft = 0;
             }
         }
 
@@ -230,6 +240,7 @@ namespace Android.Hardware.Camera2
         public void Close()
         {
             IsClosed = true;
+            CameraFrames.Withdraw();
             lock (sessions)
             {
                 foreach (var s in sessions)

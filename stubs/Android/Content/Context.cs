@@ -432,6 +432,7 @@ namespace Android.Content
                 case "tiff": return "image/tiff";
                 case "bmp": return "image/bmp";
                 case "txt": return "text/plain";
+                case "zip": return "application/zip";
                 case "doc": return "application/msword";
                 case "docx": return "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
                 case "xls": return "application/vnd.ms-excel";

@@ -26,11 +26,12 @@ namespace Android.StandIn
     public static class HostConsole
     {
         public const string Help =
-            "commands: screen | tap ID [N] | longtap ID [N] | type ID TEXT | menu ID | button TEXT | swipe ID N | back |\n" +
-            "          open URL | share FILE... | camera IMAGE | wait | offline | online | restart | quit\n" +
+            "commands: screen | tap ID [N] | longtap ID [N] | type ID TEXT | menu ID | button TEXT | swipe ID N | back | home |\n" +
+            "          open URL | share FILE... | camera IMAGE | notification N [ID] | launch | wait | offline | online | restart | quit\n" +
             "ID: a view id name (as in Resource.Id) or number; OUTER/INNER: a view inside another; ID#K: the K-th (from 0) of the\n" +
             "    shown views with that id; N: item index of a list;\n" +
-            "    type into a container types into its first edit field; menu home = the toolbar's up button";
+            "    type into a container types into its first edit field, or sets its date (yyyy-MM-dd) or time (HH:mm) picker;\n" +
+            "    menu home = the toolbar's up button";
 
         /// <summary>Longer texts are cut in the screen's description.</summary>
         public const int MaxTextLength = 160;
@@ -52,8 +53,17 @@ namespace Android.StandIn
                 ActivityManagerStandIn.DeviceFolder = deviceFolder;
             }
             ActivityManagerStandIn.RegisterSystemService(Context.CameraService, c => CameraManager.Instance);
+            // The device's network switch stays as it was left when the app's process ends (flight mode).
+            if (File.Exists(OfflineMarker))
+            {
+                Android.Net.NetworkState.Online = false;
+            }
+            Browser.Install();
             Launch();
         }
+
+        /// <summary>The file in the device folder that says the device's network is off.</summary>
+        private static string OfflineMarker => Path.Combine(ActivityManagerStandIn.DeviceFolder, "network-offline");
 
         private static void Launch()
         {
@@ -171,6 +181,9 @@ namespace Android.StandIn
                     case "back":
                         ActivityManagerStandIn.Back();
                         break;
+                    case "home":
+                        ActivityManagerStandIn.MoveToBackground();
+                        break;
                     case "open":
                         ActivityManagerStandIn.DeliverIntent(new Intent(Intent.ActionView, Android.Net.Uri.Parse(Arg(words, 1))));
                         break;
@@ -180,11 +193,19 @@ namespace Android.StandIn
                     case "camera":
                         CameraFrames.SetPicture(Path.GetFullPath(Arg(words, 1)));
                         break;
+                    case "notification":
+                        TapNotification(words);
+                        break;
+                    case "launch":
+                        ActivityManagerStandIn.Launch();
+                        break;
                     case "offline":
                         Android.Net.NetworkState.Online = false;
+                        File.WriteAllText(OfflineMarker, "");
                         break;
                     case "online":
                         Android.Net.NetworkState.Online = true;
+                        File.Delete(OfflineMarker);
                         break;
                     case "restart":
                         ActivityManagerStandIn.Shutdown();
@@ -202,7 +223,16 @@ namespace Android.StandIn
             }
             catch (Exception e)
             {
-                output.WriteLine("error: " + (e is TargetInvocationException && e.InnerException != null ? e.InnerException : e).Message);
+                var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                // An exception that comes out of the app's own code ends the app's process, as on a device: reported
+                // as a crash, then left unhandled (the process's crash handlers see it).
+                if (new System.Diagnostics.StackTrace(error).GetFrames().Any(f => f.GetMethod()?.DeclaringType?.Assembly == AppAssembly))
+                {
+                    output.WriteLine("crash: " + error.GetType().FullName + ": " + error.Message);
+                    output.Flush();
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+                }
+                output.WriteLine("error: " + error.Message);
                 Idle();
             }
             output.Write(Screen());
@@ -431,6 +461,11 @@ namespace Android.StandIn
                 {
                     throw new InvalidOperationException(Describe(v) + " is disabled");
                 }
+                // A view that the app made unclickable after giving it a click listener does nothing with the touch.
+                if (!longTap && v.HasOnClickListeners && !v.Clickable && !(v is Button))
+                {
+                    return;
+                }
                 bool takes = longTap ? v.LongClickable || v is Button : v.HasOnClickListeners || v.Clickable || v is Button || v is ICheckable;
                 if (takes || v.Parent is RecyclerView || v.Parent == null)
                 {
@@ -452,6 +487,19 @@ namespace Android.StandIn
             string idName = Arg(words, 1);
             string text = rest.Substring(idName.Length).TrimStart();
             var view = Find(idName);
+            // A date or time picker (in its dialog) takes "yyyy-MM-dd" or "HH:mm", as the user turns its wheels.
+            if (FirstOf<DatePicker>(view) is DatePicker datePicker)
+            {
+                datePicker.DateTime = DateTime.ParseExact(text, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                return;
+            }
+            if (FirstOf<TimePicker>(view) is TimePicker timePicker)
+            {
+                var time = TimeSpan.ParseExact(text, "h\\:mm", System.Globalization.CultureInfo.InvariantCulture);
+                timePicker.Hour = time.Hours;
+                timePicker.Minute = time.Minutes;
+                return;
+            }
             var field = view as TextView ?? FirstEditText(view);
             if (field == null)
             {
@@ -467,6 +515,30 @@ namespace Android.StandIn
             {
                 field.SetSelection(text.Length);
             }
+        }
+
+        /// <summary>The view itself or the first shown view of that type inside it.</summary>
+        private static T FirstOf<T>(View view) where T : View
+        {
+            if (!Shown(view))
+            {
+                return null;
+            }
+            if (view is T found)
+            {
+                return found;
+            }
+            if (view is ViewGroup group)
+            {
+                for (int i = 0; i < group.ChildCount; i++)
+                {
+                    if (FirstOf<T>(group.GetChildAt(i)) is T inner)
+                    {
+                        return inner;
+                    }
+                }
+            }
+            return null;
         }
 
         /// <summary>The first shown edit field inside a container (an input layout around its editor).</summary>
@@ -571,6 +643,26 @@ namespace Android.StandIn
             }
         }
 
+        /// <summary>notification N: the user taps notification #N; notification N ID: the view ID of its own layout.</summary>
+        private static void TapNotification(string[] words)
+        {
+            int id = int.Parse(Arg(words, 1));
+            if (words.Length < 3)
+            {
+                if (!ActivityManagerStandIn.TapNotification(id))
+                {
+                    throw new InvalidOperationException("no notification #" + id);
+                }
+                return;
+            }
+            var layout = ActivityManagerStandIn.Notifications.LastOrDefault(x => x.Id == id)?.Notification.ContentView;
+            if (layout == null || !layout.ClickIntents.TryGetValue(IdOf(words[2]), out PendingIntent click))
+            {
+                throw new InvalidOperationException("notification #" + id + " has no view " + words[2] + " to tap");
+            }
+            click.Send();
+        }
+
         private static void Share(string[] files)
         {
             if (files.Length == 0)
@@ -660,6 +752,10 @@ namespace Android.StandIn
             {
                 sb.AppendLine("badge: " + ME.Leolin.Shortcutbadger.ShortcutBadger.BadgeCount);
             }
+            foreach (var a in ActivityManagerStandIn.Alarms.ToArray())
+            {
+                sb.AppendLine("alarm: " + a);
+            }
             var external = ActivityManagerStandIn.ExternalIntents;
             for (; externalShown < external.Count; externalShown++)
             {
@@ -667,6 +763,12 @@ namespace Android.StandIn
                 if (intent.Action == Intent.ActionView && intent.Data != null)
                 {
                     sb.AppendLine("browser: " + intent.DataString);
+                }
+                else if (intent.Action == Intent.ActionChooser && intent.GetParcelableExtra(Intent.ExtraIntent) is Intent target)
+                {
+                    // The share chooser: what is sent, and the file behind a FileProvider URI.
+                    string stream = target.GetParcelableExtra(Intent.ExtraStream)?.ToString();
+                    sb.AppendLine("share chooser: " + target.Action + " " + target.Type + " " + stream + " -> " + ActivityManagerStandIn.PathOfUri(stream));
                 }
                 else
                 {
@@ -759,7 +861,7 @@ namespace Android.StandIn
                     }
                     return;
                 case ViewPager pager:
-                    Tree(sb, pager.CurrentPageView, depth, "page " + pager.CurrentItem + "/" + (pager.Adapter?.Count ?? 0) + " ");
+                    Tree(sb, pager.CurrentPageView, depth, "page " + pager.CurrentItem + " of " + (pager.Adapter?.Count ?? 0) + ": ");
                     return;
                 case ViewGroup group:
                     for (int i = 0; i < group.ChildCount; i++)
@@ -807,11 +909,23 @@ namespace Android.StandIn
                 case ImageView iv when iv.ImageResourceId != 0:
                     parts.Add("image " + (AppResources.NameOf("drawable", iv.ImageResourceId) ?? AppResources.NameOf("mipmap", iv.ImageResourceId) ?? iv.ImageResourceId.ToString()));
                     break;
+                case ImageView iv when iv.Drawable is Android.Graphics.Drawables.BitmapDrawable bd && bd.Bitmap != null:
+                    parts.Add("bitmap " + bd.Bitmap.Width + "x" + bd.Bitmap.Height);
+                    break;
                 case ProgressBar pb:
                     parts.Add(pb.Indeterminate ? "(busy)" : "(" + pb.Progress + "/" + pb.Max + ")");
                     break;
                 case SwipeRefreshLayout srl when srl.Refreshing:
                     parts.Add("(refreshing)");
+                    break;
+                case Google.Android.Material.TextField.TextInputLayout til when !string.IsNullOrWhiteSpace(til.Error):
+                    parts.Add("error \"" + til.Error + "\"");
+                    break;
+                case DatePicker dp:
+                    parts.Add(dp.DateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+                    break;
+                case TimePicker tp:
+                    parts.Add(tp.Hour.ToString("00") + ":" + tp.Minute.ToString("00"));
                     break;
             }
             if (view is ICheckable checkable)

@@ -134,6 +134,25 @@ namespace AndroidX.RecyclerView.Widget
             }
         }
 
+        /// <summary>Binds these items again in their holders; a changed count or view type rebuilds the list.</summary>
+        internal void Rebind(int positionStart, int itemCount)
+        {
+            if (rebuilding || adapter == null || holders.Count != adapter.ItemCount)
+            {
+                Rebuild();
+                return;
+            }
+            for (int i = Math.Max(0, positionStart); i < positionStart + itemCount && i < holders.Count; i++)
+            {
+                if (adapter.GetItemViewType(i) != holders[i].ItemViewType)
+                {
+                    Rebuild();
+                    return;
+                }
+                adapter.OnBindViewHolder(holders[i], i);
+            }
+        }
+
         private void RebuildOnce()
         {
             var pool = new Dictionary<int, Queue<ViewHolder>>();
@@ -197,6 +216,15 @@ namespace AndroidX.RecyclerView.Widget
             {
             }
 
+            /// <summary>Changed items are bound again in place, the others keep their views (as on a device).</summary>
+            private void Changed(int positionStart, int itemCount)
+            {
+                foreach (var owner in Owners.ToArray())
+                {
+                    owner.Rebind(positionStart, itemCount);
+                }
+            }
+
             private void Changed()
             {
                 foreach (var owner in Owners.ToArray())
@@ -207,13 +235,13 @@ namespace AndroidX.RecyclerView.Widget
 
             public void NotifyDataSetChanged() => Changed();
 
-            public void NotifyItemChanged(int position) => Changed();
+            public void NotifyItemChanged(int position) => Changed(position, 1);
 
             public void NotifyItemInserted(int position) => Changed();
 
             public void NotifyItemRemoved(int position) => Changed();
 
-            public void NotifyItemRangeChanged(int positionStart, int itemCount) => Changed();
+            public void NotifyItemRangeChanged(int positionStart, int itemCount) => Changed(positionStart, itemCount);
 
             public void NotifyItemRangeInserted(int positionStart, int itemCount) => Changed();
 

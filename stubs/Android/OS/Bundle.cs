@@ -143,7 +143,8 @@ namespace Android.OS
 
     public static class Build
     {
-        public static string Manufacturer => "StandIn";
+        /// <summary>The stand-in device's maker: "StandIn", or ANDROID_MANUFACTURER from the environment (e.g. samsung).</summary>
+        public static string Manufacturer => System.Environment.GetEnvironmentVariable("ANDROID_MANUFACTURER") ?? "StandIn";
         public static string Model => "StandIn Phone";
         public static string Brand => "standin";
         public static string Device => "standin";

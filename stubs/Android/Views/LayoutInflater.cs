@@ -254,6 +254,11 @@ namespace Android.Views
                     p.SetValue(view, isChecked == "true");
                 }
             }
+            // android:animateLayoutChanges gives a view group its LayoutTransition, as on the device.
+            if (view is ViewGroup && attrs.GetAttributeValue(AndroidNs.NamespaceName, "animateLayoutChanges") == "true")
+            {
+                view.LayoutTransition = new Android.Animation.LayoutTransition();
+            }
             string src = attrs.GetAttributeValue(AndroidNs.NamespaceName, "src") ?? attrs.GetAttributeValue(null, "srcCompat");
             if (src != null && src.StartsWith("@", StringComparison.Ordinal))
             {

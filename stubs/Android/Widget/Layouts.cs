@@ -48,9 +48,18 @@ namespace Android.Widget
         {
         }
 
+        public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs)
+        {
+            return new LayoutParams(Context, attrs);
+        }
+
         public new class LayoutParams : ViewGroup.MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height)
+            {
+            }
+
+            public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs)
             {
             }
 
@@ -78,9 +87,18 @@ namespace Android.Widget
 
         public Orientation Orientation { get; set; } = Orientation.Horizontal;
 
+        public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs)
+        {
+            return new LayoutParams(Context, attrs);
+        }
+
         public new class LayoutParams : ViewGroup.MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height)
+            {
+            }
+
+            public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs)
             {
             }
 
@@ -113,9 +131,18 @@ namespace Android.Widget
         {
         }
 
+        public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs)
+        {
+            return new LayoutParams(Context, attrs);
+        }
+
         public new class LayoutParams : ViewGroup.MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height)
+            {
+            }
+
+            public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs)
             {
             }
 

@@ -97,7 +97,11 @@ namespace DocumentServer
             }
         }
 
-        /// <summary>Reads an upload's file in blocks (a stream that reports progress sees every block).</summary>
+        /// <summary>The time the device's link takes to send one block of an upload (4 KB in 0.3 s): an upload
+        /// takes long enough to be watched and cancelled.</summary>
+        public const int UploadBlockMillis = 300;
+
+        /// <summary>Reads an upload's file in blocks at the link's pace (a stream that reports progress sees every block).</summary>
         public static byte[] ReadUpload(IFileUploadInfo file, CancellationToken cancellationToken)
         {
             using (Stream stream = file.CreateStream())
@@ -107,6 +111,7 @@ namespace DocumentServer
                 int read;
                 while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
+                    cancellationToken.WaitHandle.WaitOne(UploadBlockMillis);
                     cancellationToken.ThrowIfCancellationRequested();
                     copy.Write(buffer, 0, read);
                 }
@@ -197,6 +202,28 @@ namespace DocumentServer
             return string.Equals(org.Name, organization, StringComparison.OrdinalIgnoreCase) || string.Equals(org.Id, organization, StringComparison.OrdinalIgnoreCase);
         }
 
+        public bool CheckPassword(string userName, string password, string organization)
+        {
+            lock (this)
+            {
+                return Data.Organizations.Any(o => (string.IsNullOrEmpty(organization) || MatchesOrganization(o, organization))
+                    && o.Users.Any(u => string.Equals(u.Name, userName, StringComparison.OrdinalIgnoreCase) && u.Password == password));
+            }
+        }
+
+        public bool CompleteTask(string taskId)
+        {
+            lock (this)
+            {
+                TaskData task = Data.Organizations.SelectMany(o => o.Workflows).SelectMany(w => w.Tasks).FirstOrDefault(t => t.Id == taskId && !t.Done);
+                if (task != null)
+                {
+                    task.Done = true;
+                }
+                return task != null;
+            }
+        }
+
         public string IssueToken(string userName, string organization)
         {
             lock (this)
@@ -223,9 +250,10 @@ namespace DocumentServer
     /// <summary>The errors the document server answers with.</summary>
     internal static class Errors
     {
-        public static HttpRequestException Unreachable(string host)
+        /// <summary>What the native HTTP handler raises when no connection can be made.</summary>
+        public static WebException Unreachable(string host)
         {
-            return new HttpRequestException("The server " + host + " could not be reached (no such host or no network).", new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.HostNotFound));
+            return new WebException("The server " + host + " could not be reached (no such host or no network).", WebExceptionStatus.ConnectFailure);
         }
 
         public static HttpClientRequestException Make(HttpStatusCode status, int internalCode, string message)
@@ -238,7 +266,9 @@ namespace DocumentServer
                 Status = status.ToString(),
                 Exception = "ServerException"
             };
-            return new HttpClientRequestException(status, error);
+            // The client library's exception names the request's address: here the server's own.
+            Uri.TryCreate(Server.Current.Data.ServerUrl, UriKind.Absolute, out Uri uri);
+            return new HttpClientRequestException(status, error, uri: uri);
         }
 
         public static HttpClientRequestException Unauthorized(string message)
@@ -267,7 +297,7 @@ namespace DocuWare.Services.Http.Client
 {
     /// <summary>
     /// Settings of the in-process replacement of the document server (for the host and the tests):
-    /// - Online: false makes every call (and every sign-in) fail with HttpRequestException as an unreachable
+    /// - Online: false makes every call (and every sign-in) fail with WebException (ConnectFailure) as an unreachable
     ///   server does (the host's offline/online commands).
     /// - DataFile: the data file to load; when null, the environment variable named by DataFileVariable
     ///   (SERVER_REPLACEMENT_DATA), else server-data.json next to the assembly.
@@ -275,6 +305,9 @@ namespace DocuWare.Services.Http.Client
     ///   sessions opened before answer 401 (and so are renewed by the app).
     /// - IssueToken(user, organization): a token that CreateWithTokenAsync accepts for that user
     ///   (for the identity service stand-in).
+    /// - IdentityServiceUrl, CheckPassword(user, password, organization): the data file's identity service address and
+    ///   its check of a user's password (for the identity service stand-in).
+    /// - CompleteTask(taskId): another user completes an open workflow task; it leaves the lists and counts.
     /// </summary>
     public static class ServerReplacement
     {
@@ -299,6 +332,18 @@ namespace DocuWare.Services.Http.Client
         public static string IssueToken(string userName, string organization = null)
         {
             return DocumentServer.Server.Current.IssueToken(userName, organization);
+        }
+
+        public static string IdentityServiceUrl => DocumentServer.Server.Current.Data.IdentityServiceUrl;
+
+        public static bool CheckPassword(string userName, string password, string organization = null)
+        {
+            return DocumentServer.Server.Current.CheckPassword(userName, password, organization);
+        }
+
+        public static bool CompleteTask(string taskId)
+        {
+            return DocumentServer.Server.Current.CompleteTask(taskId);
         }
     }
 }

@@ -311,6 +311,12 @@ namespace DocumentServer
             }
             CheckLock(doc);
             ApplyFields(cabinet, doc, info?.Field);
+            // The dialog's field used as the document name gives the document its title.
+            DialogFieldData nameField = Org.Dialogs.FirstOrDefault(d => d.Id == info?.DialogId)?.Fields.FirstOrDefault(f => f.UsedAsDocumentName);
+            if (nameField != null && doc.Values.TryGetValue(nameField.DBName, out object name) && name != null)
+            {
+                doc.Title = Values.Display(name);
+            }
             doc.Values["DWMODDATETIME"] = DateTime.UtcNow;
             DocumentIndexFields result = new DocumentIndexFields();
             result.Field.AddRange(MakeDocument(cabinet, doc).Fields);
@@ -673,6 +679,7 @@ namespace DocumentServer
                 switch (item)
                 {
                     case DecisionStampPlacement decision:
+                        ConfirmDecisionByStamp(decision);
                         AddMark(section, pageNum, new PageMark { StampId = "decision-" + decision.DecisionId, Color = "#008000", X = decision.Location?.X ?? 0, Y = decision.Location?.Y ?? 0, Text = "Decision " + decision.DecisionId });
                         break;
                     case DocuWare.Platform.Bpw.Schemas.DecisionStampPlacement bpwDecision:

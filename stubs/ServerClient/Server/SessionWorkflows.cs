@@ -296,6 +296,24 @@ namespace DocumentServer
             return "Confirmed";
         }
 
+        /// <summary>A decision stamp placed on a page (servers 7.0+) confirms that decision of its task.</summary>
+        internal void ConfirmDecisionByStamp(DecisionStampPlacement placement)
+        {
+            WorkflowData w = WorkflowData(placement.WorkflowId);
+            TaskData t = TaskData(w, placement.TaskId);
+            DecisionData d = t.Decisions.FirstOrDefault(x => x.Id == placement.DecisionId) ?? throw Errors.NotFound(Codes.DecisionRemoved, "The decision is not available.");
+            foreach (FormFieldData field in d.FormFields.Where(f => f.Mandatory))
+            {
+                object value = placement.Field?.OfType<DecisionFormFieldValue>().FirstOrDefault(v => v.Id == field.Id)?.TypedValue?.Item;
+                if (value == null || (value is string s && s.Length == 0))
+                {
+                    throw Errors.BadRequest("The field " + (field.Label ?? field.Id.ToString(CultureInfo.InvariantCulture)) + " must be filled in.");
+                }
+            }
+            t.Done = true;
+            t.Confirmed = d.Label;
+        }
+
         // ---- requests (my tasks) ----
 
         private RequestData RequestData(string id)
