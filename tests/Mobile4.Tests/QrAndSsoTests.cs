@@ -73,6 +73,9 @@ namespace Mobile4.Tests
             Assert.StartsWith("== AccountsActivity", screens[^1]);
             Assert.Contains("username TextView \"tom\"", screens[^1]);
             Assert.Contains("host TextView \"Peters Engineering (localhost:5557", screens[^1]);
+
+            // The next start of the program signs in with the stored token.
+            Assert.Contains("connection_status_text TextView \"Connected\"", Phone.Run(device, "back")[0]);
         }
 
         [Fact]

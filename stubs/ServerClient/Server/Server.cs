@@ -22,7 +22,9 @@ namespace DocumentServer
         private static readonly object loadLock = new object();
 
         public ServerData Data;
-        public Dictionary<string, UserData> IssuedTokens = new Dictionary<string, UserData>();
+        // Issued tokens are signed with a key made from the data file, so that a later start of the program (a new
+        // process, a new server replacement) accepts them until they expire, as the real server does.
+        private byte[] tokenKey;
 
         public static Server Current
         {
@@ -64,7 +66,7 @@ namespace DocumentServer
         public static Server Load(string path)
         {
             ServerData data = JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(path));
-            Server server = new Server { Data = data };
+            Server server = new Server { Data = data, tokenKey = System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path)) };
             foreach (OrgData org in data.Organizations)
             {
                 foreach (CabinetData cabinet in org.FileCabinets)
@@ -151,9 +153,12 @@ namespace DocumentServer
                 OrgData org = null;
                 if (token != null)
                 {
-                    if (IssuedTokens.TryGetValue(token, out user))
+                    string[] parts = token.Split('.');
+                    if (parts.Length == 4 && parts[3] == Sign(parts[0] + "." + parts[1] + "." + parts[2])
+                        && long.Parse(parts[2]) > DateTime.UtcNow.Ticks)
                     {
-                        org = Data.Organizations.First(o => o.Users.Contains(user));
+                        org = Data.Organizations.FirstOrDefault(o => o.Id == parts[1]);
+                        user = org?.Users.FirstOrDefault(u => u.Name == parts[0]);
                     }
                     else
                     {
@@ -224,6 +229,11 @@ namespace DocumentServer
             }
         }
 
+        private string Sign(string content)
+        {
+            return Convert.ToHexString(System.Security.Cryptography.HMACSHA256.HashData(tokenKey, System.Text.Encoding.UTF8.GetBytes(content)));
+        }
+
         public string IssueToken(string userName, string organization)
         {
             lock (this)
@@ -237,9 +247,8 @@ namespace DocumentServer
                     UserData user = org.Users.FirstOrDefault(u => string.Equals(u.Name, userName, StringComparison.OrdinalIgnoreCase));
                     if (user != null)
                     {
-                        string token = Guid.NewGuid().ToString("N");
-                        IssuedTokens[token] = user;
-                        return token;
+                        string content = user.Name + "." + org.Id + "." + DateTime.UtcNow.AddHours(1).Ticks;
+                        return content + "." + Sign(content);
                     }
                 }
                 throw new ArgumentException("No user " + userName);
