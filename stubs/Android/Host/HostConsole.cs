@@ -435,7 +435,29 @@ namespace Android.StandIn
             {
                 view = Item(view, int.Parse(words[2]));
             }
+            // A view of the app's own that takes no clicks but handles touches itself (a page of the viewer) gets the tap
+            // as a touch at its centre; when it does not take that touch, the tap goes on as a click.
+            if (!longTap && !view.HasOnClickListeners && !view.Clickable
+                && view.GetType().GetMethod("OnTouchEvent", new[] { typeof(MotionEvent) }).DeclaringType.Assembly != typeof(View).Assembly
+                && TouchAtCentre(view))
+            {
+                return;
+            }
             Touch(view, longTap);
+        }
+
+        /// <summary>Down and Up at the view's centre; a view not laid out yet gets its measured size first.</summary>
+        private static bool TouchAtCentre(View view)
+        {
+            if (view.Width == 0 || view.Height == 0)
+            {
+                view.Measure(0, 0);
+                view.Layout(view.Left, view.Top, view.Left + view.MeasuredWidth, view.Top + view.MeasuredHeight);
+            }
+            float x = view.Width / 2f;
+            float y = view.Height / 2f;
+            view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, x, y, 0));
+            return view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, x, y, 0));
         }
 
         private static View Item(View list, int index)
