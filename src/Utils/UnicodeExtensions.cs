@@ -66,13 +66,13 @@ namespace Mobile4.Utils
 
     private static string TransformLigatures(this string input)
     {
-      var inputFormD = input.Normalize(NormalizationForm.FormKD);
+      var inputFormD = input;
       foreach (var kvp in converter)
       {
         inputFormD = inputFormD.Replace(kvp.Key, kvp.Value);
       }
 
-      return inputFormD;
+      return inputFormD.Normalize(NormalizationForm.FormKD);
     }
 
 

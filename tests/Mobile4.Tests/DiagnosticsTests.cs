@@ -55,6 +55,7 @@ namespace Mobile4.Tests
         {
             Assert.Equal("Report 2024_ draft_v2_", "Report 2024: draft/v2?".ToFileName());
             Assert.Equal("Cafe", "Café".ToFileName());
+            Assert.Equal("Mueller Strasse", "Müller Straße".ToFileName());
         }
     }
 }
