@@ -29,6 +29,8 @@ namespace Mobile4.Host
             IdentityService.Service.StartWhenFirstCalled();
             // The analytics and crash reporting stand-in writes its log into the device folder.
             Microsoft.AppCenter.AppCenter.LogFolder = System.IO.Path.GetFullPath(device ?? Android.App.ActivityManagerStandIn.DeviceFolder);
+            // The document server replacement keeps its state in the device folder across starts.
+            DocuWare.Services.Http.Client.ServerReplacement.DeviceFolder = Microsoft.AppCenter.AppCenter.LogFolder;
             HostConsole.Start(typeof(Mobile4.Droid.Resource).Assembly, device);
             Console.Write(HostConsole.Screen());
             string line;

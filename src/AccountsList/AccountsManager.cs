@@ -40,7 +40,7 @@ namespace Mobile4.AccountsList
 
         public Account CreateAccount(string urlBase, string organization, string username, string password)
         {
-            return CreateAccount(new Account.Data(urlBase, organization, username, password));
+            return CreateAccount(urlBase, organization, username, password, null, default);
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace Mobile4.AccountsList
         /// </summary>
         public Account CreateAccount(string serverHost, string organizationName, string username, string password, string id, DateTime sessionExpires)
         {
-            string url = Accounts.Find(a => string.Equals(URLTools.UrlWithoutScheme(a.URL), URLTools.UrlWithoutScheme(serverHost), StringComparison.OrdinalIgnoreCase))?.URL ?? serverHost;
+            string url = URLTools.IsValidUrl(serverHost) ? serverHost : Accounts.Find(a => string.Equals(URLTools.UrlWithoutScheme(a.URL), URLTools.UrlWithoutScheme(serverHost), StringComparison.OrdinalIgnoreCase))?.URL ?? serverHost;
             return CreateAccount(new Account.Data(url, organizationName, username, password, id, sessionExpires));
         }
 

@@ -48,7 +48,8 @@ namespace Mobile4.Connect
         public ServiceConnection ServiceConnection { get; private set; }
 
         /// <summary>
-        /// The account of the last session; it stays after a disconnect so that a reconnect knows
+        /// The account of the last session, or before the first session the account first asked
+        /// to connect; it stays after a disconnect or a failed connect so that a reconnect knows
         /// whom to sign in.
         /// </summary>
         public Account CurrentAccount { get; private set; }
@@ -73,6 +74,7 @@ namespace Mobile4.Connect
         public async Task ConnectAsync(Account account, CancellationToken token)
         {
             var serviceUri = new Uri(account.URL);
+            CurrentAccount ??= account;
             ServiceConnection connection;
             if (account.IsIdSAccount)
             {

@@ -1,6 +1,7 @@
 // Stands in for the connection object of the server client library: the entry point of a session with
 // the document server, whose service description, organizations and top-level relations hang off it.
-// Here the "server" is the in-process replacement in Server/ (state loaded from server-data.json).
+// Here the "server" is the in-process replacement in Server/ (state loaded from server-data.json, or from the
+// state file that earlier starts left in the device folder).
 //
 // FOR THE CONNECTION CORE (Mobile4.Connect.Connector) - the factory and its errors:
 //   ServiceConnection.CreateAsync(Uri serviceUri, string userName, string password,

@@ -30,7 +30,10 @@ namespace Mobile4.Tests
             return Copy(oneAccount);
         }
 
-        /// <summary>A copy of a device with anna and then tom (current, licence type 2) logged in.</summary>
+        /// <summary>
+        /// A copy of a device with anna and then tom (current, licence type 2; SSL switch on, organization left blank)
+        /// logged in.
+        /// </summary>
         private static string AnnaAndTomDevice()
         {
             Build();
@@ -48,7 +51,8 @@ namespace Mobile4.Tests
                 string device = Phone.NewDevice();
                 Phone.Run(device, Phone.LogInCommands, "back", "wait");
                 oneAccount = Copy(device);
-                Phone.Run(device, OpenAccounts + "|tap recycler_view 0", LogIn("tom", "Tom#2024"), "back|wait");
+                Phone.Run(device, OpenAccounts + "|tap recycler_view 0", ToAddress.Replace("5555|", "5555|tap connection_security_edit_switch|") +
+                    "|type username_editor tom|type password_editor Tom#2024|menu action_single_text|wait", "back|wait");
                 twoAccounts = device;
             }
         }
@@ -101,6 +105,7 @@ namespace Mobile4.Tests
             var screens = Steps(device, "menu home", "tap recycler_view 1|wait", "home");
             Assert.Contains("connection_status_text TextView \"Connected\"", screens[0]);
             Assert.Equal("username TextView \"tom\"", Header(screens[1]));
+            Assert.Contains("https://localhost:5555|Peters Engineering|tom", Accounts(device));
             foreach (var section in new[] { "My tasks", "Lists", "Searches", "Licenses" })
             {
                 Assert.Contains("function TextView \"" + section + "\"", screens[1]);
@@ -165,6 +170,15 @@ namespace Mobile4.Tests
             Assert.Contains(Strings.incorrect_username_password_organization, screens[5]);
             Assert.StartsWith("== AccountsActivity", screens[6]);
             Assert.Equal("username TextView \"anna\"", Header(screens[7]));
+
+            // The user changed to tom, a wrong password, then given up: anna stays stored as she was.
+            string device = AnnaDevice();
+            Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0|tap background_card#0|menu action_single_text|wait",
+                "type username_editor tom|type password_editor wrong|menu action_single_text|wait|back|back|back|wait");
+            Assert.DoesNotContain("|tom", Accounts(device));
+            var next = Steps(device, "wait|menu home");
+            Assert.DoesNotContain(Strings.upgrading_accounts, next[0]);
+            Assert.Equal("username TextView \"anna\"", Header(next[1]));
         }
 
         [Fact]
@@ -186,7 +200,7 @@ namespace Mobile4.Tests
         {
             string device = AnnaDevice();
             var screens = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0",
-                "tap upload#0|tap upload#1|tap upload#2|tap btn_da_check_upload#1", "back|wait");
+                "tap upload#0|tap upload#1|tap upload#2|tap btn_da_check_upload#2", "back|wait");
             Assert.Contains("basket TextView \"Inbox\"\n          upload CheckableImageView [ ]", screens[2]);
             Assert.DoesNotContain("\"Contracts search\"", screens[3]);
             Assert.Contains("\"Quick search\"", screens[3]);
@@ -199,20 +213,22 @@ namespace Mobile4.Tests
         public void Job9StoreDialogPresetsAreAddedOpenedAndSwipedAway()
         {
             const string add = "tap fileCabinetDialogLabelMessage#3|wait|wait";
+            const string pick = "tap recyclerView 0|wait";
             const string preset = "da_dialog TextView \"Store contract\"";
             string device = AnnaDevice();
-            var screens = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0", add, "menu menu_action",
-                "type field#0 Acme|menu menu_action|wait", add + "|type field#0 Beta|menu menu_action|wait",
-                "tap da_dialog#2|wait|wait", "back", "swipe accounts_recycler 8", "button Undo",
-                "swipe accounts_recycler 8", "back|wait");
+            var screens = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0", add, pick, "menu menu_action",
+                "type field#0 Acme|menu menu_action|wait", add + "|" + pick + "|type field#0 Beta|menu menu_action|wait",
+                "tap da_dialog#3|wait|wait", "back", "swipe accounts_recycler 9", "button Undo",
+                "swipe accounts_recycler 9", "back|wait");
             Assert.Contains("fileCabinetDialogLabelMessage TextView \"Add\"", screens[1]);
-            Assert.StartsWith("== DialogFieldsActivity: Store contract", screens[2]);
-            Assert.Contains(Strings.field_empty_error, screens[3]);
-            Assert.Contains("\"Saved store dialogs\"\n      #8 FrameLayout", screens[4]);
-            Assert.Equal(3, screens[5].Split(preset).Length - 1);
-            Assert.Contains("field TextInputEditText \"Beta\"", screens[6]);
-            Assert.Contains(Strings.saved_store_dialog_deleted, screens[8]);
-            Assert.Equal(3, screens[9].Split(preset).Length - 1);
+            Assert.Contains("dialogTv TextView \"Store archive record\"", screens[2]);
+            Assert.StartsWith("== DialogFieldsActivity: Store contract", screens[3]);
+            Assert.Contains(Strings.field_empty_error, screens[4]);
+            Assert.Contains("\"Saved store dialogs\"\n      #9 FrameLayout", screens[5]);
+            Assert.Equal(3, screens[6].Split(preset).Length - 1);
+            Assert.Contains("field TextInputEditText \"Beta\"", screens[7]);
+            Assert.Contains(Strings.saved_store_dialog_deleted, screens[9]);
+            Assert.Equal(3, screens[10].Split(preset).Length - 1);
 
             var next = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0");
             Assert.Equal(2, next[1].Split(preset).Length - 1);
@@ -222,13 +238,15 @@ namespace Mobile4.Tests
         public void Job10SwitchingAccountsFromTheDrawerAndReconnectingFromTheBar()
         {
             var screens = Steps(AnnaAndTomDevice(), "wait|" + OpenAccounts, "tap recycler_view 0|wait|menu home",
-                "offline|tap recycler_view 0|wait", "button Close|online", "tap connection_status_button", "wait|menu home");
+                "offline|tap recycler_view 0|wait", "button Close|online", "tap connection_status_button", "wait|menu home",
+                "tap recycler_view 0|wait|menu home");
             Assert.Contains("username TextView \"anna\"", screens[1]);
             Assert.Equal("username TextView \"anna\"", Header(screens[2]));
             Assert.Contains("connection_status_button TextView \"Log in\"", screens[3]);
             Assert.Contains("connection_status_text TextView \"Offline\"", screens[4]);
             Assert.Contains("connection_status_text TextView \"Connected\"", screens[5]);
             Assert.Equal("username TextView \"anna\"", Header(screens[6]));
+            Assert.Equal("username TextView \"tom\"", Header(screens[7]));
         }
 
         [Fact]

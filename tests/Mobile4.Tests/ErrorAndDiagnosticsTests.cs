@@ -18,7 +18,6 @@ namespace Mobile4.Tests
     {
         const string ListCabinetGone = "f1c00000-0000-4000-8000-000000000099";
         const string PersonnelSearch = "d1a00000-0000-4000-8000-000000000011";
-        const string PersonnelCabinet = "f1c00000-0000-4000-8000-000000000002";
 
         #region jobs through the screens
 
@@ -87,20 +86,24 @@ namespace Mobile4.Tests
             Assert.Contains("\tTrackEvent\tLogin\t", File.ReadAllText(analytics));
             Assert.Contains("Connection state: Connected\n", File.ReadAllText(Path.Combine(files, "devMessage.txt")));
 
-            // A search dialog whose file cabinet is gone makes an unexpected error: tracked with the event log,
-            // shown, and after Close rethrown: the app crashes.
-            var screens = RunWithServerData(device, data => RemoveCabinet(data, PersonnelCabinet), "button Close", "screen");
-            Assert.Contains("-- dialog: " + StringResources.error, Assert.Single(screens));
-            Assert.EndsWith("crash: System.NullReferenceException: Object reference not set to an instance of an object.\n", screens[0]);
+            // A stamp field of the cabinet is a memo field, a type the app builds no stamp field for: loading the
+            // stamps with the result list makes an unexpected error: tracked with the event log, shown, and after
+            // Close rethrown: the app crashes.
+            var screens = RunWithServerData(device,
+                data => data["Organizations"][0]["FileCabinets"][0]["Stamps"].AsArray().First(s => (string)s["Name"] == "Received")["FormFields"][0]["Type"] = "Memo",
+                "tap search_recycler_view 0|wait|menu menu_action|wait", "button Close");
+            Assert.StartsWith("== ResultListActivity: Contracts search", screens[^1]);
+            Assert.Contains("-- dialog: " + StringResources.error, screens[^1]);
+            Assert.EndsWith("crash: System.ArgumentException: Called StampFormFieldWrapper.CreateTypedField with StampFormField.DWFieldType that is neither Date, DateTime, Numeric, Decimal, Text nor Keyword.\n", screens[^1]);
             var log = File.ReadAllLines(analytics);
-            Assert.Contains("\tTrackError\tSystem.NullReferenceException", log[^2]);
-            Assert.Contains("0xF0|System.NullReferenceException;", log[^2]);
-            Assert.Contains("\tCrash\tSystem.NullReferenceException", log[^1]);
+            Assert.Contains("\tTrackError\tSystem.ArgumentException", log[^2]);
+            Assert.Contains("0xF0|System.ArgumentException;", log[^2]);
+            Assert.Contains("\tCrash\tSystem.ArgumentException", log[^1]);
 
             // The next start reports the crash with the event buffer and the developer message of the crashed run.
             Phone.Run(device, "wait");
             log = File.ReadAllLines(analytics);
-            Assert.Contains(log, l => l.Contains("\tErrorAttachment\tEventLog.txt\tText/txt\t") && l.Contains(": SearchesFragment.OnResume;"));
+            Assert.Contains(log, l => l.Contains("\tErrorAttachment\tEventLog.txt\tText/txt\t") && l.Contains(": ResultListActivity.OnResume;"));
             Assert.Contains(log, l => l.Contains("\tErrorAttachment\tdevMessage.txt\ttext/plain\t") && l.Contains("Support ID: "));
         }
 
@@ -143,12 +146,6 @@ namespace Mobile4.Tests
             {
                 Environment.SetEnvironmentVariable(ServerReplacement.DataFileVariable, null);
             }
-        }
-
-        static void RemoveCabinet(JsonNode data, string id)
-        {
-            var cabinets = data["Organizations"][0]["FileCabinets"].AsArray();
-            cabinets.Remove(cabinets.First(c => (string)c["Id"] == id));
         }
 
         static JsonNode TaskList(JsonNode data)

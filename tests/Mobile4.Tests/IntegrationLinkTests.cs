@@ -9,7 +9,7 @@ namespace Mobile4.Tests
     {
         private const string Server = "localhost:5555/docserver";
         private const string Contracts = "f1c00000-0000-4000-8000-000000000001";
-        private const string ContractReview = "e1f00000-0000-4000-8000-000000000002";
+        private const string InvoiceApproval = "e1f00000-0000-4000-8000-000000000001";
 
         private static string Open(string url) => "open " + url + "|wait";
 
@@ -26,8 +26,8 @@ namespace Mobile4.Tests
                 "back|wait",
                 Open("dwmobile://" + Server + "/Integration?type=RESULT_VIEWER&fileCabinet=" + Contracts + "&docId=3"),
                 "back|wait",
-                Open("dwmobile://" + Server + "/Integration?type=WORKFLOW_TASK_INFO&workflowId=" + ContractReview +
-                    "&workflowInstanceId=b2000000-0000-4000-8000-000000000002&workflowTaskId=a2000000-0000-4000-8000-000000000002"),
+                Open("dwmobile://" + Server + "/Integration?type=WORKFLOW_TASK_INFO&workflowId=" + InvoiceApproval +
+                    "&workflowInstanceId=b1000000-0000-4000-8000-000000000001&workflowTaskId=a1000000-0000-4000-8000-000000000001"),
                 "back|wait",
                 Open("https://peters.docuware.cloud/DocuWare/Platform/WebClient/Integration?type=RESULT_VIEWER&fileCabinet=" + Contracts + "&docId=3"),
                 "button Close",
@@ -41,7 +41,7 @@ namespace Mobile4.Tests
             Assert.StartsWith("== ViewerActivity", screens[7]);
             Assert.StartsWith("== ResultListActivity: Contracts ==", screens[8]);
             Assert.StartsWith("== ViewerActivity", screens[11]);
-            Assert.StartsWith("== ResultListActivity: Contract review", screens[12]);
+            Assert.StartsWith("== ResultListActivity: Invoice approval", screens[12]);
             Assert.Contains(StringResources.integration_url_incorrect_account, screens[15]);
             Assert.Contains(StringResources.integration_url_not_supported, screens[18]);
         }

@@ -106,17 +106,22 @@ namespace Mobile4.Tests
         public void OfflineOpensCachedDialogsAndListsAndDisablesTheRest()
         {
             string device = LoggedInDevice();
-            Phone.Run(device, OpenContractsSearch, Search, "back|back|menu home|tap recycler_view 1|wait", "tap recyclerView_lists 0|wait", "back|wait|offline");
+            Phone.Run(device, OpenContractsSearch, Search, "back|back|menu home|tap recycler_view 1|wait", "tap recyclerView_lists 0|wait|tap rvResultList 0|wait|back|wait", "back|wait|offline");
 
-            var screens = Phone.Run(device, "button Close", "tap recyclerView_lists 0|wait", "back|menu home|tap recycler_view 3|wait",
+            // Invoice 2024-130 has no cached pages: nothing opens, and the cached Invoice 2024-117 still does.
+            var screens = Phone.Run(device, "button Close", "tap recyclerView_lists 0|wait", "tap rvResultList 1|wait|tap rvResultList 0|wait",
+                "back|back|menu home|tap recycler_view 3|wait",
                 "tap search_recycler_view 1", "tap search_recycler_view 0|wait");
 
             Assert.Contains("connection_status_text TextView \"Offline\"", screens[0]);
             Assert.Equal(new[] { "Invoice 2024-117", "Invoice 2024-130" }, Documents(screens[3]));
             Assert.Contains("menuitemSort \"Sort\" (disabled)", screens[3]);
+            Assert.StartsWith("== ResultListActivity", screens[5]);
+            Assert.StartsWith("== ViewerActivity: Invoice 2024-117", screens[7]);
+            Assert.Contains("Image PageView bitmap", screens[7]);
             // Quick search was never opened: no cached fields, its row is disabled.
-            Assert.Matches("#1 layout LinearLayout\\s+icon ImageView image empty_dialog", screens[7]);
-            Assert.StartsWith("== DashboardActivity", screens[8]);
+            Assert.Matches("#1 layout LinearLayout\\s+icon ImageView image empty_dialog", screens[12]);
+            Assert.StartsWith("== DashboardActivity", screens[13]);
             Assert.StartsWith("== DialogFieldsActivity: Contracts search", screens[^1]);
             Assert.Contains("snackbar_text TextView \"Offline\"", screens[^1]);
             Assert.Contains("label TextView \"Company\"", screens[^1]);

@@ -38,39 +38,45 @@ namespace Mobile4.Tests
         {
             var screens = Phone.Run(Phone.NewDevice(), LogIn("anna", "Anna#2024"),
                 Drawer, "tap recycler_view 0|wait", "tap recyclerView_my_tasks 2|wait", "tap rvResultList 0|wait", "back|wait|back|wait",
-                "task-done t2000000-0000-4000-8000-000000000001", "task-done a2000000-0000-4000-8000-000000000002",
-                "tap recyclerView_my_tasks 1|wait");
+                "task-done a2000000-0000-4000-8000-000000000001", "task-done a2000000-0000-4000-8000-000000000002",
+                "tap recyclerView_my_tasks 1|wait", "swipe refresher 0|wait");
 
-            Assert.Contains("\"My tasks\"", screens[^15]);
-            string workflows = screens[^13];
+            Assert.Contains("\"My tasks\"", screens[^17]);
+            string workflows = screens[^15];
             Assert.StartsWith("== DashboardActivity: My tasks", workflows);
             Assert.True(workflows.IndexOf("\"Received requests\"") < workflows.IndexOf("\"Contract review\"")
                 && workflows.IndexOf("\"Contract review\"") < workflows.IndexOf("\"Invoice approval\""));
-            Assert.StartsWith("== ResultListActivity: Invoice approval", screens[^11]);
-            Assert.Equal(3, screens[^11].Split("Card_Layout").Length - 1);
-            Assert.StartsWith("== ViewerActivity: Contract Peters Engineering 2024", screens[^9]);
-            Assert.Contains("Image PageView bitmap", screens[^9]);
-            // Both tasks of "Contract review" are gone on the server: its list closes silently.
-            Assert.StartsWith("== DashboardActivity: My tasks", screens[^1]);
-            Assert.DoesNotContain("-- dialog", screens[^1]);
+            Assert.StartsWith("== ResultListActivity: Invoice approval", screens[^13]);
+            Assert.Equal(3, screens[^13].Split("Card_Layout").Length - 1);
+            Assert.StartsWith("== ViewerActivity: Contract Peters Engineering 2024", screens[^11]);
+            Assert.Contains("Image PageView bitmap", screens[^11]);
+            // Both tasks of "Contract review" are gone on the server: its list closes silently; refreshed, My Tasks no longer lists it.
+            Assert.StartsWith("== DashboardActivity: My tasks", screens[^3]);
+            Assert.DoesNotContain("-- dialog", screens[^3]);
+            Assert.DoesNotContain("\"Contract review\"", screens[^1]);
+            Assert.Contains("\"Invoice approval\"", screens[^1]);
         }
 
         [Fact]
-        public void PollingUpdatesTheTaskCountAndBadgeAndTheBackgroundAlarmIsSetAndCancelled()
+        public void PollingUpdatesTheTaskCountAndBadgeAndTheBackgroundAlarmIsSetRunsItsReceiverAndIsCancelled()
         {
             Environment.SetEnvironmentVariable("ANDROID_MANUFACTURER", "samsung");
             try
             {
                 // The app polls every 10 s of real time; eleven waits (each at least a second) span a poll.
                 var screens = Phone.Run(Phone.NewDevice(), LogIn("anna", "Anna#2024"),
-                    "task-done t1000000-0000-4000-8000-000000000001", string.Join("|", Enumerable.Repeat("wait", 11)), Drawer,
-                    "home", "restart");
+                    "task-done a1000000-0000-4000-8000-000000000001", string.Join("|", Enumerable.Repeat("wait", 11)), Drawer,
+                    "home", "task-done a1000000-0000-4000-8000-000000000002", "alarm", "restart");
 
-                Assert.Contains("badge: 7", screens[^16]);
-                Assert.Contains("counterText TextView \"6\"", screens[^3]);
+                Assert.Contains("badge: 7", screens[^18]);
+                Assert.Contains("counterText TextView \"6\"", screens[^5]);
+                Assert.Contains("badge: 6", screens[^5]);
+                Assert.Contains("alarm: ElapsedRealtimeWakeup", screens[^4]);
+                Assert.Contains("every 3600000 -> PendingIntent{Broadcast: Intent { cmp=mobile4.droid/Mobile4.Droid.MyTasks.WorkflowReceiver }}", screens[^4]);
+                // In the background the app leaves the badge; the alarm's receiver runs in a process of its own (":remote")
+                // and its badge shows here.
                 Assert.Contains("badge: 6", screens[^3]);
-                Assert.Contains("alarm: ElapsedRealtimeWakeup", screens[^2]);
-                Assert.Contains("every 3600000 -> PendingIntent{Broadcast: Intent { cmp=mobile4.droid/Mobile4.Droid.MyTasks.WorkflowReceiver }}", screens[^2]);
+                Assert.Contains("badge: 5", screens[^2]);
                 Assert.DoesNotContain("alarm:", screens[^1]);
             }
             finally

@@ -124,18 +124,23 @@ namespace Mobile4.Tests
         [Fact]
         public void ADecisionWithAFormCompletesTheTaskOnTheServerAndRemovesItLocally()
         {
-            var screens = Run(LoggedInDevice(), "menu home|tap recycler_view 0|wait|tap recyclerView_my_tasks 2|wait",
+            string device = LoggedInDevice();
+            var screens = Run(device, "menu home|tap recycler_view 0|wait|tap recyclerView_my_tasks 2|wait",
                 "tap rvResultList 2|wait", Sheet("layout_decisions"), "tap recyclerView 1|wait",
-                "type field#1 12.345|menu menu_action|wait", "type field#0 Duplicate|type field#1 12.34|menu menu_action|wait", Done,
-                "restart|wait|menu home|tap recycler_view 0|wait|tap recyclerView_my_tasks 2|wait");
-            Assert.StartsWith("== ViewerActivity: Invoice 2024-117", screens[^7]);
-            Assert.Contains("result_label TextView \"Reject\"", screens[^6]);
-            Assert.StartsWith("== DialogFieldsActivity: Reject", screens[^5]);
-            Assert.Contains("error \"Only 2 digits after the decimal separator are allowed.\"", screens[^4]);
-            Assert.Contains("menu: apply_stamp_decision_action \"" + StringResources.confirm_button + "\"", screens[^3]);
-            Assert.StartsWith("== ResultListActivity: Invoice approval", screens[^2]);
-            Assert.DoesNotContain("\"Invoice 2024-117\"", screens[^2]);
-            // A new start asks the server again: the task is gone there too.
+                "type field#1 12.345|menu menu_action|wait", "type field#1 12.34|menu menu_action|wait", Done,
+                "button Close|wait|" + Sheet("layout_decisions") + "|tap recyclerView 1|wait", "type field#0 Duplicate|menu menu_action|wait", Done);
+            Assert.StartsWith("== ViewerActivity: Invoice 2024-117", screens[^9]);
+            Assert.Contains("result_label TextView \"Reject\"", screens[^8]);
+            Assert.StartsWith("== DialogFieldsActivity: Reject", screens[^7]);
+            Assert.Contains("error \"Only 2 digits after the decimal separator are allowed.\"", screens[^6]);
+            Assert.Contains("menu: apply_stamp_decision_action \"" + StringResources.confirm_button + "\"", screens[^5]);
+            // The mandatory reason left empty: the server's message, then the decision can be taken again.
+            Assert.Contains("android:Message TextView \"The field Reason must be filled in.\"", screens[^4]);
+            Assert.StartsWith("== DialogFieldsActivity: Reject", screens[^3]);
+            Assert.StartsWith("== ResultListActivity: Invoice approval", screens[^1]);
+            Assert.DoesNotContain("\"Invoice 2024-117\"", screens[^1]);
+            // A new start of the program asks the server again: the task is gone there too.
+            screens = Run(device, "menu home|tap recycler_view 0|wait|tap recyclerView_my_tasks 2|wait");
             Assert.StartsWith("== ResultListActivity: Invoice approval", screens[^1]);
             Assert.Equal(2, screens[^1].Split("Card_Layout").Length - 1);
             Assert.DoesNotContain("\"Invoice 2024-117\"", screens[^1]);
@@ -144,10 +149,13 @@ namespace Mobile4.Tests
         [Fact]
         public void IndexDataShowsTheValuesSavesThemRenamesTheDocumentAndStaysReadOnlyWithoutTheRight()
         {
+            // Saved untouched, then found again: the keywords "maintenance, annual" stay two.
             var screens = Run(LoggedInDevice(), ContractsSearch, "tap rvResultList 5|wait", Sheet("layout_index_data"),
+                "menu menu_action|wait|back|wait|back|wait|menu menu_action|wait|tap rvResultList 5|wait|" + Sheet("layout_index_data"),
                 "type field#0 |menu menu_action|wait");
             Assert.Contains("field TextInputEditText \"Anna Berger\"", screens[^2]);
             Assert.Contains("chip_date RelativeLayout (disabled)", screens[^2]);
+            Assert.Equal(2, screens[^2].Split("deleteChip").Length - 1);
             Assert.Contains("error \"" + StringResources.field_empty_error + "\"", screens[^1]);
 
             screens = Run(LoggedInDevice(), ArchiveSearch, "tap rvResultList 0|wait",
@@ -167,15 +175,22 @@ namespace Mobile4.Tests
         public void ATrayDocumentIsStoredWithTheEnteredValuesIntoTheCabinet()
         {
             var screens = Run(LoggedInDevice(), "menu home|tap recycler_view 2|wait|tap DocumentTraysFragment_Recycler 0|wait",
-                "tap rvResultList 0|wait", Sheet("layout_store"), "type field#0 |menu menu_action|wait",
+                "tap rvResultList 0|wait", Sheet("layout_store"), "tap recyclerView 0|wait", "type field#0 |menu menu_action|wait",
                 "type field#0 Nordwind Trading|type field#1 Eva Klein|menu menu_action|wait",
                 "menu home|wait|menu home|tap recycler_view 3|wait", "tap search_recycler_view 0|wait|type field#1 Nordwind Trading|menu menu_action|wait");
             Assert.StartsWith("== ViewerActivity: photo_receipt", screens[^6]);
+            Assert.Contains("dialogTv TextView \"Store archive record\"", screens[^6]);
             Assert.StartsWith("== DialogFieldsActivity: Store contract", screens[^5]);
             Assert.Contains("error \"" + StringResources.field_empty_error + "\"", screens[^4]);
             Assert.StartsWith("== ResultListActivity: Inbox", screens[^3]);
             Assert.DoesNotContain("\"photo_receipt\"", screens[^3]);
             Assert.Contains("Document_Name TextView \"photo_receipt\"", screens[^1]);
+
+            // The tray's suggestions fill the store dialog, typed by the fields of the cabinet it stores into.
+            screens = Run(LoggedInDevice(), "menu home|tap recycler_view 2|wait|tap DocumentTraysFragment_Recycler 0|wait",
+                "tap rvResultList 1|wait", Sheet("layout_store") + "|tap recyclerView 0|wait");
+            Assert.StartsWith("== DialogFieldsActivity: Store contract", screens[^1]);
+            Assert.Contains("field TextInputEditText \"99.90\"", screens[^1]);
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace Mobile4.Droid.Accounts
 
         public override string PrimaryText => dialog.DisplayName;
 
-        public override string SecondaryText => dialog.FileCabinet.Name;
+        public override string SecondaryText => dialog.FileCabinet?.Name;
 
         public override bool IsVisible
         {

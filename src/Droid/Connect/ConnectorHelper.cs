@@ -300,6 +300,8 @@ namespace Mobile4.Droid.Connect
                 if (editedAccount != null)
                 {
                     await editedAccount.UpdatePlatformPropertiesAsync(source.Token);
+                    // The remembered account takes the organization name the server filled in.
+                    StoreCurrentAccount(account, Application.Context);
 
                     // Migration imports saved presets; otherwise the workflow timer starts only
                     // when that license is installed.

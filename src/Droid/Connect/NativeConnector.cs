@@ -41,7 +41,7 @@ namespace Mobile4.Droid.Connect
         {
             get
             {
-                var preferences = PreferenceManager.GetDefaultSharedPreferences(BaseActivity.CurrentActivity);
+                var preferences = PreferenceManager.GetDefaultSharedPreferences(Application.Context);
                 // The key must match exactly as written, or the stored id will not be found; when
                 // nothing is stored this is null.
                 return preferences.GetString("Device_ÚUID", null);

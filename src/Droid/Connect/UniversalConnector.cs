@@ -201,6 +201,12 @@ namespace Mobile4.Droid.Connect
                 catch (Exception e)
                 {
                     BaseActivity.isConnecting = false;
+                    // A failed connection, too, rolls the merged manager entry back.
+                    if (existingAccount != null)
+                    {
+                        newAccount.SavedStoreDialogsString = existingAccount.SavedStoreDialogsString;
+                        newAccount.Update(existingAccount.AccountData);
+                    }
 
                     incidentProcessor?.Invoke(Reason.ConnectionGeneralError, e);
                 }

@@ -858,17 +858,13 @@ namespace Mobile4.Droid.DialogFields
                 else if (viewType == typeof(KeywordFieldView))
                 {
                     KeywordFieldView keywordView = view as KeywordFieldView;
-                    // Keywords are cleared before the new ones are added only for a saved store
-                    // dialog (index >= 0), a search or a decision. In every other case the entered
-                    // keywords are appended to the ones already stored on the field.
-                    if (index >= 0 || dialogType == ExtendedDialogTypes.Search || iDialog is DecisionWrapper)
-                    {
-                        var keywordsToRemove = fields[i].KeywordField.Keywords.ToList();
-                        fields[i].KeywordField.Keywords.Clear();
-                        // The removed keyword objects are deleted from the realm as well as
-                        // unlinked, so they do not remain as orphaned rows.
-                        keywordsToRemove.ForEach(realm.Remove);
-                    }
+                    // The stored keywords are replaced by the entered ones, which the form
+                    // loaded from them.
+                    var keywordsToRemove = fields[i].KeywordField.Keywords.ToList();
+                    fields[i].KeywordField.Keywords.Clear();
+                    // The removed keyword objects are deleted from the realm as well as
+                    // unlinked, so they do not remain as orphaned rows.
+                    keywordsToRemove.ForEach(realm.Remove);
                     foreach(string keyword in keywordView.Keywords)
                     {
                         var dialogKeyword = new KeywordWrapper { Keyword = keyword };
@@ -885,12 +881,9 @@ namespace Mobile4.Droid.DialogFields
                     MultiSelectFieldView multiSelectView = view as MultiSelectFieldView;
                     // The same clear-then-add rule as for keyword fields applies to the values of
                     // a multi-select field.
-                    if (index >= 0 || dialogType == ExtendedDialogTypes.Search || iDialog is DecisionWrapper)
-                    {
-                        var valuesToRemove = fields[i].DecisionMultiSelectField.Values.ToList();
-                        fields[i].DecisionMultiSelectField.Values.Clear();
-                        valuesToRemove.ForEach(realm.Remove);
-                    }
+                    var valuesToRemove = fields[i].DecisionMultiSelectField.Values.ToList();
+                    fields[i].DecisionMultiSelectField.Values.Clear();
+                    valuesToRemove.ForEach(realm.Remove);
                     foreach (string value in multiSelectView.Values)
                     {
                         var dialogKeyword = new KeywordWrapper { Keyword = value };

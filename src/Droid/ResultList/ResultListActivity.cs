@@ -1092,12 +1092,12 @@ namespace Mobile4.Droid.ResultList
             logger.LogUIEvent(DateTime.Now, logger.GetMappingTable().getByUIEvent("ResultListActivity.OnResultItemClick"));
 
             Connector connector = Connector.Instance;
-            // Offline, a document opens only if its first section has cached pages. The lock that
-            // was set above stays in place until the next resume.
+            // Offline, a document opens only if its first section has cached pages.
             if (!connector.IsLoggedIn)
             {
                 if (documentWrapper.Sections.Count == 0 || documentWrapper.Sections[0].Pages.Count == 0)
                 {
+                    locked = false;
                     return;
                 }
             }

@@ -144,7 +144,7 @@ namespace Mobile4.Droid.Searches
                 var dialogItems = allSearchDialogs.Where(dg => dg.IsVisible)
                     .Select(dg => new DialogListItem(storageLocationAccount, dg, false)).ToList();
                 // Sorted by file cabinet name, then by dialog display name.
-                var dialogItemsOrdered = dialogItems.OrderBy(d => d.Dialog.FileCabinet.Name).ThenBy(d => d.Dialog.DisplayName);
+                var dialogItemsOrdered = dialogItems.OrderBy(d => d.Dialog.FileCabinet?.Name).ThenBy(d => d.Dialog.DisplayName);
                 items.AddRange(dialogItemsOrdered);
                 adapter.Update(items);
 

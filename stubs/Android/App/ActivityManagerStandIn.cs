@@ -6,7 +6,7 @@
 //   Back() — the back key; SelectMenuItem(id) / SelectHome() — options menu of the top activity (Top.OptionsMenu)
 //   Dialogs (showing dialogs, last = front), Snackbars, Toasts, Popups (a2's Toast/PopupWindow add themselves),
 //   PressButton(text) — a button of the front dialog or a snackbar action
-//   Notifications, TapNotification(id), PressNotificationAction(id, index); Alarms, FireAlarms()
+//   Notifications, TapNotification(id), PressNotificationAction(id, index); Alarms, FireAlarms(), StartReceiverProcess
 //   ExternalIntents + ExternalActivityStarted — intents no app activity handles (browser, store, chooser)
 //   ChangeOrientation(o), MoveToBackground() / BringToForeground(), Shutdown() — end everything (for a restart)
 //   RegisterSystemService(name, factory) — GetSystemService answers (camera, connectivity, account, ...)
@@ -412,9 +412,10 @@ namespace Android.App
                 if (existing != null)
                 {
                     int index = stack.IndexOf(existing);
+                    // Android finishes the cleared ones as Canceled without data, whatever result they had set.
                     foreach (var above in stack.Skip(index + 1).ToArray())
                     {
-                        MarkFinishing(above, true);
+                        MarkFinishing(above, true, true);
                     }
                     if (singleTop || mode != LaunchMode.Multiple)
                     {
@@ -431,7 +432,7 @@ namespace Android.App
                         Settle();
                         return;
                     }
-                    MarkFinishing(existing, true);
+                    MarkFinishing(existing, true, true);
                 }
             }
 
@@ -493,7 +494,7 @@ namespace Android.App
             Settle();
         }
 
-        private static void MarkFinishing(Activity activity, bool deliverResult)
+        private static void MarkFinishing(Activity activity, bool deliverResult, bool cleared = false)
         {
             if (activity.IsFinishing)
             {
@@ -506,8 +507,8 @@ namespace Android.App
             if (deliverResult && to != null && to.State != ActivityState.Destroyed && !to.IsFinishing)
             {
                 int code = activity.RequestCode;
-                var result = activity.ResultCode;
-                var data = activity.ResultData;
+                var result = cleared ? Result.Canceled : activity.ResultCode;
+                var data = cleared ? null : activity.ResultData;
                 to.PendingResults.Add(() => to.PerformActivityResult(code, result, data));
             }
         }
@@ -674,6 +675,7 @@ namespace Android.App
                 {
                     Dialogs.Remove(d);
                 }
+                Snackbars.RemoveAll(s => s.View.RootView == a.Window.DecorView);
             }
         }
 
@@ -874,7 +876,7 @@ namespace Android.App
         #region services and receivers
 
         private static readonly Dictionary<Type, Service> services = new Dictionary<Type, Service>();
-        private static readonly List<(IServiceConnection Conn, Type Type, Intent Intent, bool Connected)> bindings = new List<(IServiceConnection, Type, Intent, bool)>();
+        private static readonly List<(IServiceConnection Conn, Type Type, Intent Intent, bool Connected, bool AutoCreate)> bindings = new List<(IServiceConnection, Type, Intent, bool, bool)>();
         private static readonly Dictionary<Type, IBinder> binders = new Dictionary<Type, IBinder>();
         private static readonly HashSet<Type> unboundWantsRebind = new HashSet<Type>();
         private static readonly HashSet<Type> startedServices = new HashSet<Type>();
@@ -956,9 +958,10 @@ namespace Android.App
             Looper.MainLooper.Enqueue(() => DestroyIfUnused(type), 0);
         }
 
+        // As on Android, only bindings made with Bind.AutoCreate keep a service that is not started.
         private static void DestroyIfUnused(Type type)
         {
-            if (!services.TryGetValue(type, out var service) || startedServices.Contains(type) || bindings.Any(b => b.Type == type))
+            if (!services.TryGetValue(type, out var service) || startedServices.Contains(type) || bindings.Any(b => b.Type == type && b.AutoCreate))
             {
                 return;
             }
@@ -977,7 +980,7 @@ namespace Android.App
                 throw new Java.Lang.IllegalArgumentException("Service Intent must be explicit: " + intent);
             }
             var copy = new Intent(intent);
-            bindings.Add((conn, type, copy, false));
+            bindings.Add((conn, type, copy, false, (flags & Bind.AutoCreate) != 0));
             Looper.MainLooper.Enqueue(() =>
             {
                 if (!bindings.Any(b => b.Conn == conn && b.Type == type && !b.Connected))
@@ -1004,7 +1007,7 @@ namespace Android.App
             {
                 return;
             }
-            bindings[index] = (conn, type, intent, true);
+            bindings[index] = (conn, type, intent, true, bindings[index].AutoCreate);
             var service = services[type];
             if (!binders.TryGetValue(type, out var binder))
             {
@@ -1078,9 +1081,18 @@ namespace Android.App
             Looper.MainLooper.Enqueue(() => DispatchBroadcast(copy), 0);
         }
 
+        /// <summary>Host: runs a receiver declared in another process (Process = ":remote") in a new process of the app;
+        /// unset (in that process), such receivers run here.</summary>
+        public static Action<Type> StartReceiverProcess { get; set; }
+
         private static void DispatchBroadcast(Intent intent)
         {
             var type = ResolveComponent(intent, typeof(BroadcastReceiver));
+            if (type != null && type.GetCustomAttribute<BroadcastReceiverAttribute>()?.Process != null && StartReceiverProcess != null)
+            {
+                StartReceiverProcess(type);
+                return;
+            }
             if (type != null)
             {
                 ((BroadcastReceiver)Activator.CreateInstance(type)).OnReceive(Application, intent);

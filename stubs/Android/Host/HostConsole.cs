@@ -1,5 +1,6 @@
 // Part of the Android platform stand-in (not of the platform's API): what a person holding the device sees
-// and does, for the console host (host/Program.cs). HostConsole.Start boots the app on a device folder;
+// and does, for the console host (host/Program.cs). HostConsole.Start boots the app on a device folder (in the process
+// started for a receiver declared in another process: the Application and that receiver);
 // Execute runs one command line (see Help) and Screen() describes the screen: the top activity's title, its
 // options menu, its visible views as an indented tree (id name, type, text, state, list items with index),
 // then dialogs, popups, snackbars, toasts, notifications, the launcher badge, URLs handed to the browser and
@@ -27,7 +28,7 @@ namespace Android.StandIn
     {
         public const string Help =
             "commands: screen | tap ID [N] | longtap ID [N] | type ID TEXT | menu ID | button TEXT | swipe ID N | back | home |\n" +
-            "          open URL | share FILE... | camera IMAGE | notification N [ID] | launch | wait | offline | online | restart | quit\n" +
+            "          open URL | share FILE... | camera IMAGE | notification N [ID] | launch | alarm | wait | offline | online | restart | quit\n" +
             "ID: a view id name (as in Resource.Id) or number; OUTER/INNER: a view inside another; ID#K: the K-th (from 0) of the\n" +
             "    shown views with that id; N: item index of a list;\n" +
             "    type into a container types into its first edit field, or sets its date (yyyy-MM-dd) or time (HH:mm) picker;\n" +
@@ -53,17 +54,66 @@ namespace Android.StandIn
                 ActivityManagerStandIn.DeviceFolder = deviceFolder;
             }
             ActivityManagerStandIn.RegisterSystemService(Context.CameraService, c => CameraManager.Instance);
+            // An exception that the app's own code lets through in a lifecycle method or in queued work ends its process too.
+            var reportOther = Looper.UnhandledException;
+            Looper.UnhandledException = e =>
+            {
+                if (FromApp(e))
+                {
+                    Crash(e, Console.Out);
+                }
+                reportOther(e);
+            };
             // The device's network switch stays as it was left when the app's process ends (flight mode).
             if (File.Exists(OfflineMarker))
             {
                 Android.Net.NetworkState.Online = false;
             }
             Browser.Install();
+            string receiver = System.Environment.GetEnvironmentVariable(ReceiverProcess);
+            if (receiver != null)
+            {
+                RunReceiver(AppAssembly.GetType(receiver));
+                return;
+            }
+            ActivityManagerStandIn.StartReceiverProcess = StartReceiverProcess;
             Launch();
         }
 
         /// <summary>The file in the device folder that says the device's network is off.</summary>
         private static string OfflineMarker => Path.Combine(ActivityManagerStandIn.DeviceFolder, "network-offline");
+
+        /// <summary>Set in the environment of a start of the program that is the process of a receiver declared in another
+        /// process of the app: the receiver's class.</summary>
+        private const string ReceiverProcess = "ANDROID_RECEIVER_PROCESS";
+
+        /// <summary>The notifications that the receiver's process left (their screen lines): the device's notification shade shows them.</summary>
+        private static string OtherProcessNotifications => Path.Combine(ActivityManagerStandIn.DeviceFolder, "notifications-of-receiver-process");
+
+        /// <summary>A new start of the program on the same device folder runs the receiver; its screen goes to standard error.</summary>
+        private static void StartReceiverProcess(Type receiver)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo(System.Environment.ProcessPath) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            foreach (var arg in System.Environment.GetCommandLineArgs().Skip(Path.GetFileNameWithoutExtension(System.Environment.ProcessPath) == "dotnet" ? 0 : 1))
+            {
+                start.ArgumentList.Add(arg);
+            }
+            start.Environment[ReceiverProcess] = receiver.FullName;
+            using var process = System.Diagnostics.Process.Start(start);
+            process.StandardInput.Close();
+            Console.Error.Write(process.StandardOutput.ReadToEnd());
+            process.WaitForExit();
+        }
+
+        /// <summary>The receiver's process: the app's Application, then the broadcast to the receiver, no activity.</summary>
+        private static void RunReceiver(Type receiver)
+        {
+            ActivityManagerStandIn.StartApplication();
+            Idle();
+            ActivityManagerStandIn.Application.SendBroadcast(new Intent(ActivityManagerStandIn.Application, receiver));
+            Idle(30000, 1000);
+            File.WriteAllLines(OtherProcessNotifications, ActivityManagerStandIn.Notifications.Select(n => "notification #" + n.Id + ": " + Notification(n.Notification)));
+        }
 
         private static void Launch()
         {
@@ -199,6 +249,9 @@ namespace Android.StandIn
                     case "launch":
                         ActivityManagerStandIn.Launch();
                         break;
+                    case "alarm":
+                        ActivityManagerStandIn.FireAlarms();
+                        break;
                     case "offline":
                         Android.Net.NetworkState.Online = false;
                         File.WriteAllText(OfflineMarker, "");
@@ -224,19 +277,31 @@ namespace Android.StandIn
             catch (Exception e)
             {
                 var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-                // An exception that comes out of the app's own code ends the app's process, as on a device: reported
-                // as a crash, then left unhandled (the process's crash handlers see it).
-                if (new System.Diagnostics.StackTrace(error).GetFrames().Any(f => f.GetMethod()?.DeclaringType?.Assembly == AppAssembly))
+                if (FromApp(error))
                 {
-                    output.WriteLine("crash: " + error.GetType().FullName + ": " + error.Message);
-                    output.Flush();
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+                    Crash(error, output);
                 }
                 output.WriteLine("error: " + error.Message);
                 Idle();
             }
             output.Write(Screen());
             return true;
+        }
+
+        private static bool FromApp(Exception error) =>
+            new System.Diagnostics.StackTrace(error).GetFrames().Any(f => f.GetMethod()?.DeclaringType?.Assembly == AppAssembly);
+
+        /// <summary>
+        /// An exception that comes out of the app's own code ends the app's process, as on a device: reported as a crash,
+        /// then left unhandled (the process's crash handlers see it) on a thread of its own, so no code on the way out catches it.
+        /// </summary>
+        private static void Crash(Exception error, TextWriter output)
+        {
+            output.WriteLine("crash: " + error.GetType().FullName + ": " + error.Message);
+            output.Flush();
+            var thread = new System.Threading.Thread(() => System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw());
+            thread.Start();
+            thread.Join();
         }
 
         private static string Arg(string[] words, int index)
@@ -433,7 +498,7 @@ namespace Android.StandIn
             var view = Find(Arg(words, 1));
             if (words.Length > 2)
             {
-                view = Item(view, int.Parse(words[2]));
+                view = AtCentre(Item(view, int.Parse(words[2])));
             }
             // A view of the app's own that takes no clicks but handles touches itself (a page of the viewer) gets the tap
             // as a touch at its centre; when it does not take that touch, the tap goes on as a click.
@@ -472,6 +537,25 @@ namespace Android.StandIn
                 return holder.ItemView;
             }
             throw new InvalidOperationException("not a list: " + Describe(list));
+        }
+
+        /// <summary>
+        /// The deepest clickable view at a list row's centre, where a finger lands: in each group the topmost shown child
+        /// that spans the width (match_parent, or 0 with a weight) and has no fixed height (not a separator or margin).
+        /// </summary>
+        private static View AtCentre(View row)
+        {
+            var target = row;
+            for (View view = row; view is ViewGroup group;)
+            {
+                view = Enumerable.Range(0, group.ChildCount).Select(group.GetChildAt).LastOrDefault(c => Shown(c)
+                    && c.LayoutParameters?.Width is ViewGroup.LayoutParams.MatchParent or 0 && c.LayoutParameters.Height is ViewGroup.LayoutParams.MatchParent or ViewGroup.LayoutParams.WrapContent or 0);
+                if (view != null && (view.Clickable || view is Button || view is ICheckable))
+                {
+                    target = view;
+                }
+            }
+            return target;
         }
 
         /// <summary>A touch reaches the view, or the nearest ancestor that takes it (as touch dispatch would).</summary>
@@ -769,6 +853,10 @@ namespace Android.StandIn
             foreach (var n in ActivityManagerStandIn.Notifications.ToArray())
             {
                 sb.AppendLine("notification #" + n.Id + ": " + Notification(n.Notification));
+            }
+            if (File.Exists(OtherProcessNotifications))
+            {
+                sb.Append(File.ReadAllText(OtherProcessNotifications));
             }
             if (ME.Leolin.Shortcutbadger.ShortcutBadger.BadgeCount != 0)
             {

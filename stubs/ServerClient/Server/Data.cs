@@ -1,5 +1,5 @@
 // Part of the in-process replacement of the document server: the shape of its data file
-// (server-data.json) and the state it changes while the process runs.
+// (server-data.json) and of its state file in the device folder, which also holds what calls changed.
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
@@ -16,6 +16,8 @@ namespace DocumentServer
         public string SsoServerUrl;
         public string IdentityServiceUrl;
         public string Version = "7.4.2";
+        // In the state file: the data file it started from (Convert.ToHexString of its SHA-256).
+        public string StartedFrom;
         public List<OrgData> Organizations = new List<OrgData>();
     }
 
@@ -97,7 +99,7 @@ namespace DocumentServer
         public List<SectionData> Sections = new List<SectionData>();
         public List<SuggestionData> Suggestions = new List<SuggestionData>();
 
-        // runtime state
+        // runtime state (the state file keeps the values in Fields)
         [Newtonsoft.Json.JsonIgnore] public Dictionary<string, object> Values = new Dictionary<string, object>();
         [Newtonsoft.Json.JsonIgnore] public string LockedBy;
         [Newtonsoft.Json.JsonIgnore] public DateTime LockedUntil;
@@ -110,10 +112,10 @@ namespace DocumentServer
         public string Text;
         public List<string> SignatureStatus = new List<string> { "Annotation", "Stamp" };
 
-        // runtime state: the uploaded bytes (null: generated) and the marks placed on each page
-        [Newtonsoft.Json.JsonIgnore] public byte[] Content;
-        [Newtonsoft.Json.JsonIgnore] public string ContentName;
-        [Newtonsoft.Json.JsonIgnore] public Dictionary<int, List<PageMark>> Marks = new Dictionary<int, List<PageMark>>();
+        // changed by calls: the uploaded bytes (null: generated) and the marks placed on each page
+        public byte[] Content;
+        public string ContentName;
+        public Dictionary<int, List<PageMark>> Marks = new Dictionary<int, List<PageMark>>();
     }
 
     internal class PageMark
@@ -239,9 +241,9 @@ namespace DocumentServer
         public Dictionary<string, JToken> Values = new Dictionary<string, JToken>();
         public List<DecisionData> Decisions = new List<DecisionData>();
 
-        // runtime state
-        [Newtonsoft.Json.JsonIgnore] public bool Done;
-        [Newtonsoft.Json.JsonIgnore] public string Confirmed;
+        // changed by calls
+        public bool Done;
+        public string Confirmed;
     }
 
     internal class DecisionData
@@ -277,8 +279,8 @@ namespace DocumentServer
         public bool IsRead;
         public List<RequestDecisionData> Decisions = new List<RequestDecisionData>();
 
-        [Newtonsoft.Json.JsonIgnore] public bool Done;
-        [Newtonsoft.Json.JsonIgnore] public string Confirmed;
+        public bool Done;
+        public string Confirmed;
     }
 
     internal class RequestDecisionData

@@ -1,5 +1,6 @@
-// Part of the in-process replacement of the document server: loading the data file, the switch that
-// takes the server off the network, sign-in and the errors the server answers with.
+// Part of the in-process replacement of the document server: loading the data file (or the state file in the
+// device folder) and saving the state, the switch that takes the server off the network, sign-in and the errors
+// the server answers with.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,7 +16,7 @@ using Newtonsoft.Json.Linq;
 
 namespace DocumentServer
 {
-    /// <summary>The server's whole state: the data file's content plus what calls changed since.</summary>
+    /// <summary>The server's whole state: the data file's content plus what calls changed since (kept in the state file).</summary>
     internal partial class Server
     {
         private static Server current;
@@ -63,10 +64,16 @@ namespace DocumentServer
             return Path.Combine(AppContext.BaseDirectory, "server-data.json");
         }
 
+        /// <summary>The state file in the device folder (null: no device folder, the state lasts as long as the process).</summary>
+        public static string StateFile => ServerReplacement.DeviceFolder == null ? null : Path.Combine(ServerReplacement.DeviceFolder, "server-state.json");
+
         public static Server Load(string path)
         {
-            ServerData data = JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(path));
-            Server server = new Server { Data = data, tokenKey = System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path)) };
+            byte[] tokenKey = System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path));
+            // The state that earlier starts on the device folder left, if they started from the same data file.
+            ServerData saved = StateFile != null && File.Exists(StateFile) ? JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(StateFile)) : null;
+            ServerData data = saved?.StartedFrom == Convert.ToHexString(tokenKey) ? saved : JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(path));
+            Server server = new Server { Data = data, tokenKey = tokenKey };
             foreach (OrgData org in data.Organizations)
             {
                 foreach (CabinetData cabinet in org.FileCabinets)
@@ -89,6 +96,23 @@ namespace DocumentServer
                 }
             }
             return server;
+        }
+
+        /// <summary>Writes the state file (after each call that changed the state; the caller holds the lock).</summary>
+        public void Save()
+        {
+            if (StateFile == null)
+            {
+                return;
+            }
+            foreach (DocData doc in Data.Organizations.SelectMany(o => o.FileCabinets).SelectMany(c => c.Documents))
+            {
+                doc.Fields = doc.Values.ToDictionary(v => v.Key, v => JToken.FromObject(v.Value));
+            }
+            Data.StartedFrom = Convert.ToHexString(tokenKey);
+            // Written beside and moved over, so that another process of the program never reads half a file.
+            File.WriteAllText(StateFile + ".new", JsonConvert.SerializeObject(Data));
+            File.Move(StateFile + ".new", StateFile, true);
         }
 
         private static void AddSystemField(CabinetData cabinet, string name, string type, string label)
@@ -224,6 +248,7 @@ namespace DocumentServer
                 if (task != null)
                 {
                     task.Done = true;
+                    Save();
                 }
                 return task != null;
             }
@@ -295,9 +320,10 @@ namespace DocumentServer
             return Make(HttpStatusCode.NotFound, internalCode, message);
         }
 
-        public static HttpClientRequestException BadRequest(string message)
+        /// <summary>A request whose content fails the server's checks (a mandatory field left empty).</summary>
+        public static HttpClientRequestException Unprocessable(string message)
         {
-            return Make(HttpStatusCode.BadRequest, 0, message);
+            return Make(HttpStatusCode.UnprocessableEntity, 0, message);
         }
     }
 }
@@ -310,7 +336,10 @@ namespace DocuWare.Services.Http.Client
     ///   server does (the host's offline/online commands).
     /// - DataFile: the data file to load; when null, the environment variable named by DataFileVariable
     ///   (SERVER_REPLACEMENT_DATA), else server-data.json next to the assembly.
-    /// - Reset(): sets Online again, drops all changes and reloads the starting state from the data file on the next call;
+    /// - DeviceFolder: the device folder (the host's); the server keeps its state there in server-state.json, written
+    ///   after each call that changes it and read at the server's start instead of the data file, as long as the data
+    ///   file is the one it started from. Null: the state lasts as long as the process.
+    /// - Reset(): sets Online again, drops all changes (the state file too) and reloads the starting state from the data file on the next call;
     ///   sessions opened before answer 401 (and so are renewed by the app).
     /// - IssueToken(user, organization): a token that CreateWithTokenAsync accepts for that user
     ///   (for the identity service stand-in).
@@ -332,9 +361,15 @@ namespace DocuWare.Services.Http.Client
 
         public static string DataFile { get; set; }
 
+        public static string DeviceFolder { get; set; }
+
         public static void Reset()
         {
             online = true;
+            if (DeviceFolder != null)
+            {
+                File.Delete(DocumentServer.Server.StateFile);
+            }
             DocumentServer.Server.Reset();
         }
 

@@ -200,6 +200,7 @@ namespace DocumentServer
                 next = 1;
             }
             cabinet.Sequences[id] = next + 1;
+            Server.Save();
             return new SequenceResult { NextElement = next.ToString(CultureInfo.InvariantCulture) };
         }
 

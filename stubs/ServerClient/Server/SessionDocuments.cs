@@ -279,9 +279,11 @@ namespace DocumentServer
             }
             if (includeSuggestions)
             {
+                // A tray's suggestions are for the fields of the file cabinet it stores into.
+                CabinetData target = Org.FileCabinets.FirstOrDefault(c => c.Id == cabinet.AssignedCabinetId) ?? cabinet;
                 foreach (SuggestionData s in d.Suggestions)
                 {
-                    FieldDef def = Values.FieldType(cabinet, s.DBName);
+                    FieldDef def = Values.FieldType(target, s.DBName);
                     SuggestionField field = new SuggestionField
                     {
                         DBName = s.DBName,
@@ -318,6 +320,7 @@ namespace DocumentServer
                 doc.Title = Values.Display(name);
             }
             doc.Values["DWMODDATETIME"] = DateTime.UtcNow;
+            Server.Save();
             DocumentIndexFields result = new DocumentIndexFields();
             result.Field.AddRange(MakeDocument(cabinet, doc).Fields);
             return result;
@@ -417,6 +420,7 @@ namespace DocumentServer
                 result.Items.Add(MakeDocument(target, copy));
             }
             result.Count.Value = result.Items.Count;
+            Server.Save();
             return result;
         }
 
@@ -449,6 +453,7 @@ namespace DocumentServer
             ApplyFields(cabinet, doc, meta?.Fields);
             Values.InitDocument(cabinet, doc);
             cabinet.Documents.Add(doc);
+            Server.Save();
             return MakeDocument(cabinet, doc);
         }
 
@@ -652,7 +657,7 @@ namespace DocumentServer
                 FormFieldValue value = placement.Field?.FirstOrDefault(v => v.Name == field.Name);
                 if (value == null || (string.IsNullOrEmpty(value.Value) && value.TypedValue?.Item == null))
                 {
-                    throw Errors.BadRequest("The stamp field " + field.Name + " must be filled in.");
+                    throw Errors.Unprocessable("The stamp field " + field.Name + " must be filled in.");
                 }
             }
             CheckLock(doc);
@@ -668,6 +673,7 @@ namespace DocumentServer
                 section.SignatureStatus.Remove("Stamp");
             }
             doc.Values["DWMODDATETIME"] = DateTime.UtcNow;
+            Server.Save();
             return new Annotation();
         }
 
@@ -688,6 +694,7 @@ namespace DocumentServer
                 }
             }
             doc.Values["DWMODDATETIME"] = DateTime.UtcNow;
+            Server.Save();
             return new Annotation();
         }
 

@@ -89,7 +89,8 @@ namespace DocumentServer
         {
             CheckWorkflowLicense();
             Workflows result = new Workflows();
-            result.Workflow.AddRange(Org.Workflows.Select(w => MakeWorkflow(w, false)));
+            // A workflow is listed while it has open tasks.
+            result.Workflow.AddRange(Org.Workflows.Where(w => OpenTasks(w).Count > 0).Select(w => MakeWorkflow(w, false)));
             return result;
         }
 
@@ -288,11 +289,12 @@ namespace DocumentServer
                 ConfirmedField value = data?.ConfirmedFields?.FirstOrDefault(c => c.Id == field.Id);
                 if (value?.Value?.Item == null || (value.Value.Item is string s && s.Length == 0))
                 {
-                    throw Errors.BadRequest("The field " + (field.Label ?? field.Id.ToString(CultureInfo.InvariantCulture)) + " must be filled in.");
+                    throw Errors.Unprocessable("The field " + (field.Label ?? field.Id.ToString(CultureInfo.InvariantCulture)) + " must be filled in.");
                 }
             }
             t.Done = true;
             t.Confirmed = d.Label;
+            Server.Save();
             return "Confirmed";
         }
 
@@ -307,7 +309,7 @@ namespace DocumentServer
                 object value = placement.Field?.OfType<DecisionFormFieldValue>().FirstOrDefault(v => v.Id == field.Id)?.TypedValue?.Item;
                 if (value == null || (value is string s && s.Length == 0))
                 {
-                    throw Errors.BadRequest("The field " + (field.Label ?? field.Id.ToString(CultureInfo.InvariantCulture)) + " must be filled in.");
+                    throw Errors.Unprocessable("The field " + (field.Label ?? field.Id.ToString(CultureInfo.InvariantCulture)) + " must be filled in.");
                 }
             }
             t.Done = true;
@@ -383,6 +385,7 @@ namespace DocumentServer
             RequestDecisionData decision = request.Decisions.FirstOrDefault(d => d.Id == decisionId) ?? throw Errors.NotFound(Codes.DecisionRemoved, "The decision is not available.");
             request.Done = true;
             request.Confirmed = decision.Label;
+            Server.Save();
             return "Confirmed";
         }
 
@@ -398,7 +401,7 @@ namespace DocumentServer
         {
             CheckWorkflowLicense();
             Bpw.Workflows result = new Bpw.Workflows();
-            result.Workflow.AddRange(Org.Workflows.Select(w => new Bpw.Workflow
+            result.Workflow.AddRange(Org.Workflows.Where(w => OpenTasks(w).Count > 0).Select(w => new Bpw.Workflow
             {
                 Conn = Conn,
                 Id = w.Id,
@@ -562,11 +565,12 @@ namespace DocumentServer
                 Bpw.Field value = data?.Fields?.FirstOrDefault(f => f.Id == field.Id.ToString(CultureInfo.InvariantCulture));
                 if (value == null || (value.Value?.Item == null && (value.MultiValue == null || value.MultiValue.Count == 0)))
                 {
-                    throw Errors.BadRequest("The field " + (field.Label ?? field.Id.ToString(CultureInfo.InvariantCulture)) + " must be filled in.");
+                    throw Errors.Unprocessable("The field " + (field.Label ?? field.Id.ToString(CultureInfo.InvariantCulture)) + " must be filled in.");
                 }
             }
             t.Done = true;
             t.Confirmed = d.Label;
+            Server.Save();
             return "Confirmed";
         }
 
