@@ -179,6 +179,13 @@ namespace Mobile4.Tests
             var next = Steps(device, "wait|menu home");
             Assert.DoesNotContain(Strings.upgrading_accounts, next[0]);
             Assert.Equal("username TextView \"anna\"", Header(next[1]));
+
+            // anna edited into tom, who is stored already: the error, and both stay stored.
+            device = AnnaAndTomDevice();
+            Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 1|tap background_card#0|tap connection_security_edit_switch|" +
+                "menu action_single_text|wait|type username_editor tom|type password_editor Tom#2024|menu action_single_text|wait|back|back|back|wait");
+            Assert.Contains("|anna", Accounts(device));
+            Assert.Contains("|tom", Accounts(device));
         }
 
         [Fact]
@@ -229,6 +236,7 @@ namespace Mobile4.Tests
             Assert.Contains("field TextInputEditText \"Beta\"", screens[7]);
             Assert.Contains(Strings.saved_store_dialog_deleted, screens[9]);
             Assert.Equal(3, screens[10].Split(preset).Length - 1);
+            Assert.StartsWith("== DashboardActivity", screens[12]);
 
             var next = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0");
             Assert.Equal(2, next[1].Split(preset).Length - 1);

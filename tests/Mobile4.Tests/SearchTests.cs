@@ -129,6 +129,18 @@ namespace Mobile4.Tests
         }
 
         [Fact]
+        public void AFailedPullToRefreshLeavesSearchesAndListsOpenToTaps()
+        {
+            const string failedRefresh = "|wait|button Close|online|tap connection_status_button|wait";
+            var screens = Phone.Run(LoggedInDevice(), "wait|offline|swipe searchSwipeRefreshLayout" + failedRefresh, OpenContractsSearch,
+                "back|wait|menu home|tap recycler_view 1|wait|offline|swipe refresher" + failedRefresh, "tap recyclerView_lists 0|wait");
+
+            Assert.Contains("-- dialog: Error", screens[4]);
+            Assert.StartsWith("== DialogFieldsActivity: Contracts search", screens[10]);
+            Assert.StartsWith("== ResultListActivity: Open invoices", screens[^1]);
+        }
+
+        [Fact]
         public void RequiredAndMaskedTextFieldsShowTheirErrorsAndKeepSearchOff()
         {
             var screens = Phone.Run(LoggedInDevice(), OpenArchiveSearch, Search, "type field#0 Letter*|type field#1 B-12", Search,

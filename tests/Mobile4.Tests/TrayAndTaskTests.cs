@@ -37,19 +37,24 @@ namespace Mobile4.Tests
         public void MyTasksListsTheWorkflowsOpensTheirTasksInTheViewerAndClosesAWorkflowWhoseTasksAreGone()
         {
             var screens = Phone.Run(Phone.NewDevice(), LogIn("anna", "Anna#2024"),
-                Drawer, "tap recycler_view 0|wait", "tap recyclerView_my_tasks 2|wait", "tap rvResultList 0|wait", "back|wait|back|wait",
+                Drawer, "tap recycler_view 0|wait", "tap recyclerView_my_tasks 2|wait", "tap rvResultList 0|wait", "back|wait",
+                "task-done a1000000-0000-4000-8000-000000000001", "tap rvResultList 2|wait|wait", "button Close|wait",
                 "task-done a2000000-0000-4000-8000-000000000001", "task-done a2000000-0000-4000-8000-000000000002",
                 "tap recyclerView_my_tasks 1|wait", "swipe refresher 0|wait");
 
-            Assert.Contains("\"My tasks\"", screens[^17]);
-            string workflows = screens[^15];
+            Assert.Contains("\"My tasks\"", screens[^21]);
+            string workflows = screens[^19];
             Assert.StartsWith("== DashboardActivity: My tasks", workflows);
             Assert.True(workflows.IndexOf("\"Received requests\"") < workflows.IndexOf("\"Contract review\"")
                 && workflows.IndexOf("\"Contract review\"") < workflows.IndexOf("\"Invoice approval\""));
-            Assert.StartsWith("== ResultListActivity: Invoice approval", screens[^13]);
-            Assert.Equal(3, screens[^13].Split("Card_Layout").Length - 1);
-            Assert.StartsWith("== ViewerActivity: Contract Peters Engineering 2024", screens[^11]);
-            Assert.Contains("Image PageView bitmap", screens[^11]);
+            Assert.StartsWith("== ResultListActivity: Invoice approval", screens[^17]);
+            Assert.Equal(3, screens[^17].Split("Card_Layout").Length - 1);
+            Assert.StartsWith("== ViewerActivity: Contract Peters Engineering 2024", screens[^15]);
+            Assert.Contains("Image PageView bitmap", screens[^15]);
+            // The task of Invoice 2024-117, completed elsewhere, then opened: after the error the app removes it.
+            Assert.Contains("-- dialog: Error", screens[^9]);
+            Assert.StartsWith("== DashboardActivity: My tasks", screens[^7]);
+            Assert.Matches("\"Invoice approval\"\\s+textView_fileCabinet TextView \"Contracts\"\\s+numberWorfkflow TextView \"2\"", screens[^7]);
             // Both tasks of "Contract review" are gone on the server: its list closes silently; refreshed, My Tasks no longer lists it.
             Assert.StartsWith("== DashboardActivity: My tasks", screens[^3]);
             Assert.DoesNotContain("-- dialog", screens[^3]);

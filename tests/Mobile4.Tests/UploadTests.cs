@@ -47,6 +47,18 @@ namespace Mobile4.Tests
         }
 
         [Fact]
+        public void TheUploadsListDropsAFileWhenItsUploadEnds()
+        {
+            string report = SharedFile("report.pdf", 40000);
+            var screens = Phone.Run(Phone.NewDevice(), LogIn, "share " + report + "|tap DocumentTraysFragment_Recycler 0",
+                "button " + StringResources.go_back_button + "|launch|menu home|tap recycler_view 4", "wait");
+
+            Assert.StartsWith("== DashboardActivity: " + StringResources.uploads, screens[^2]);
+            Assert.Contains("report.pdf  ", screens[^2]);
+            Assert.DoesNotContain("report.pdf  ", screens[^1]);
+        }
+
+        [Fact]
         public void AFileCancelledFromItsProgressRowIsNotStoredWhileTheOtherIs()
         {
             // 1 % of the big file takes several blocks of the link: the host's wait ends while it is sent.

@@ -88,7 +88,13 @@ namespace Mobile4.Droid.Accounts
                 // the saved store dialogs across.
                 if (accountKey != CreateAccountKey(accountData))
                 {
-                    // The key of the account has changed, so we remove the account and create a new one
+                    // The key of the account has changed, so we remove the account and create a new one.
+                    // A new key that another stored account holds leaves the old entry as it was.
+                    AndroidAccount existing = GetAccount(CreateAccountKey(accountData));
+                    if (existing != null && !existing.Name.Equals(accountToUpdate.Name))
+                    {
+                        throw new CredentialsStorageException(Mobile3Localization.account_already_exists) { UserPresentable = true };
+                    }
 
                     RemoveAccount(account);
 

@@ -545,6 +545,10 @@ namespace Mobile4.Droid.Accounts
                         dialogItem.Dialog.Remove();
                         trans.Commit();
                     }
+                    if (finish)
+                    {
+                        Finish();
+                    }
                 }
             }
             catch (Exception e)

@@ -59,8 +59,7 @@ namespace Mobile4.Droid.Lists
 
             refresher = view.FindViewById<SwipeRefreshLayout>(Resource.Id.refresher);
             refresher.SetColorSchemeResources(Resource.Color.main_accent);
-            // Unlike the workflow screen, the spinner is stopped only on success, so after a
-            // failure it keeps turning.
+            // As on the workflow screen, the spinner is stopped in finally, also after a failure.
             refresher.Refresh += (sender, args) =>
             {
                 var awaiter = (Activity as DashboardActivity).RefreshAsync().GetAwaiter();
@@ -70,11 +69,14 @@ namespace Mobile4.Droid.Lists
                     {
                         awaiter.GetResult();
                         Load();
-                        refresher.Refreshing = false;
                     }
                     catch (Exception ex)
                     {
                         ExceptionHandler.Handle(ex);
+                    }
+                    finally
+                    {
+                        refresher.Refreshing = false;
                     }
                 });
             };
@@ -101,11 +103,14 @@ namespace Mobile4.Droid.Lists
                     {
                         awaiter.GetResult();
                         Load();
-                        refresher.Refreshing = false;
                     }
                     catch (Exception ex)
                     {
                         ExceptionHandler.Handle(ex);
+                    }
+                    finally
+                    {
+                        refresher.Refreshing = false;
                     }
                 });
             }

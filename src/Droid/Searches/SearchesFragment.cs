@@ -58,8 +58,7 @@ namespace Mobile4.Droid.Searches
 
             refresher = view.FindViewById<SwipeRefreshLayout>(Resource.Id.searchSwipeRefreshLayout);
             refresher.SetColorSchemeResources(Resource.Color.ThemeColor);
-            // The spinner is cleared only when refresh and load succeed; on an exception it keeps
-            // spinning, and taps stay blocked because of the Refreshing check in the item click.
+            // The spinner is stopped in finally, so a failed refresh still lets the user tap and pull again.
             refresher.Refresh += (object sender, EventArgs args) =>
             {
                 TaskAwaiter awaiter = (Activity as DashboardActivity).RefreshAsync().GetAwaiter();
@@ -69,11 +68,14 @@ namespace Mobile4.Droid.Searches
                     {
                         awaiter.GetResult();
                         Load();
-                        refresher.Refreshing = false;
                     }
                     catch (Exception ex)
                     {
                         ExceptionHandler.Handle(ex, null);
+                    }
+                    finally
+                    {
+                        refresher.Refreshing = false;
                     }
                 });
             };

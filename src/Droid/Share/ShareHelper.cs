@@ -83,12 +83,18 @@ namespace Mobile4.Droid.Share
             }
         }
 
+        /// <summary>
+        /// Raised when a file's upload has ended and it is no longer kept.
+        /// </summary>
+        public event EventHandler FileRemoved;
+
         public void Remove(string id)
         {
             lock (files)
             {
                 files.RemoveAll(f => f.Id == id);
             }
+            FileRemoved?.Invoke(this, EventArgs.Empty);
         }
 
         internal Stream OpenRead(string uri)

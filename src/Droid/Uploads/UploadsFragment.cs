@@ -27,7 +27,8 @@ namespace Mobile4.Droid.Uploads
         }
 
         /// <summary>
-        /// Shows each file still being uploaded with its progress, and follows the progress.
+        /// Shows each file still being uploaded with its progress, and follows the progress and the
+        /// files' leaving the list when their upload ends.
         /// </summary>
         public override void SynchronizeUI()
         {
@@ -39,6 +40,8 @@ namespace Mobile4.Droid.Uploads
             container.RemoveAllViews();
             var files = ShareHelper.Instance.Files;
             container.AddView(new TextView(Activity) { Text = string.Join("\n", files.Select(f => f.Name + "  " + f.Progress + " %")) });
+            ShareHelper.Instance.FileRemoved -= OnFileRemoved;
+            ShareHelper.Instance.FileRemoved += OnFileRemoved;
             foreach (var file in files)
             {
                 file.OnProgress -= OnFileProgress;
@@ -47,6 +50,11 @@ namespace Mobile4.Droid.Uploads
         }
 
         private void OnFileProgress(object sender, int progress)
+        {
+            Activity?.RunOnUiThread(SynchronizeUI);
+        }
+
+        private void OnFileRemoved(object sender, System.EventArgs e)
         {
             Activity?.RunOnUiThread(SynchronizeUI);
         }

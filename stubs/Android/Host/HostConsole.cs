@@ -144,7 +144,7 @@ namespace Android.StandIn
         private static bool Compose()
         {
             var textures = new List<TextureView>();
-            foreach (var root in Roots())
+            foreach (var root in Roots(true))
             {
                 CollectTextures(root, textures);
             }
@@ -363,8 +363,9 @@ namespace Android.StandIn
             return id.ToString();
         }
 
-        /// <summary>The roots the user can touch, frontmost first: popups, dialogs, snackbars, the top activity.</summary>
-        private static IEnumerable<View> Roots()
+        /// <summary>The roots the user can touch, frontmost first: popups, then the front dialog alone while one is shown
+        /// (a dialog is modal), else snackbars and the top activity. With all, every shown window, as the display draws them.</summary>
+        private static IEnumerable<View> Roots(bool all = false)
         {
             foreach (var p in ActivityManagerStandIn.Popups.OfType<PopupWindow>().Reverse())
             {
@@ -376,6 +377,10 @@ namespace Android.StandIn
             foreach (var d in ActivityManagerStandIn.Dialogs.ToArray().Reverse())
             {
                 yield return d.Window.DecorView;
+                if (!all)
+                {
+                    yield break;
+                }
             }
             foreach (var s in ActivityManagerStandIn.Snackbars.ToArray().Reverse())
             {
@@ -426,6 +431,10 @@ namespace Android.StandIn
             if (hidden != null)
             {
                 throw new InvalidOperationException(idName + " is not shown");
+            }
+            if (Roots(true).Any(root => FindIn(root, id, true) != null))
+            {
+                throw new InvalidOperationException(idName + " is beneath the open dialog");
             }
             throw new InvalidOperationException("no view " + idName + " on the screen");
         }
@@ -674,6 +683,10 @@ namespace Android.StandIn
 
         private static void Menu(string idName)
         {
+            if (ActivityManagerStandIn.Dialogs.Count > 0)
+            {
+                throw new InvalidOperationException("the menu is beneath the open dialog");
+            }
             if (idName == "home" || idName == "up")
             {
                 ActivityManagerStandIn.SelectHome();

@@ -407,6 +407,7 @@ namespace DocumentServer
         public const int WorkflowHidden = 1011;
         public const int DocumentNotFound = 2001;
         public const int ObjectNotFound = 2002;
-        public const int TaskNotFound = 2003;
+        /// <summary>A gone task is answered as a document not found: the app removes its task locally on 2001.</summary>
+        public const int TaskNotFound = DocumentNotFound;
     }
 }
