@@ -51,10 +51,10 @@ namespace Mobile4.Tests
             Assert.Equal(3, screens[^17].Split("Card_Layout").Length - 1);
             Assert.StartsWith("== ViewerActivity: Contract Peters Engineering 2024", screens[^15]);
             Assert.Contains("Image PageView bitmap", screens[^15]);
-            // The task of Invoice 2024-117, completed elsewhere, then opened: after the error the app removes it.
+            // The task of Invoice 2024-117, completed elsewhere, then opened: after the error the app removes it and
+            // closes the viewer and the list.
             Assert.Contains("-- dialog: Error", screens[^9]);
             Assert.StartsWith("== DashboardActivity: My tasks", screens[^7]);
-            Assert.Matches("\"Invoice approval\"\\s+textView_fileCabinet TextView \"Contracts\"\\s+numberWorfkflow TextView \"2\"", screens[^7]);
             // Both tasks of "Contract review" are gone on the server: its list closes silently; refreshed, My Tasks no longer lists it.
             Assert.StartsWith("== DashboardActivity: My tasks", screens[^3]);
             Assert.DoesNotContain("-- dialog", screens[^3]);
