@@ -63,6 +63,17 @@ namespace Mobile4.PlatformWrappers
                     case FormTypeEnum.Keyword:
                         CreateTypedField(DialogFieldTypeEnum.Keyword);
                         break;
+                    // User, role and substitution-rule fields pick one name from their list and
+                    // keep it in a text field.
+                    case FormTypeEnum.User:
+                        CreateTypedField(DialogFieldTypeEnum.User);
+                        break;
+                    case FormTypeEnum.Role:
+                        CreateTypedField(DialogFieldTypeEnum.Role);
+                        break;
+                    case FormTypeEnum.SubstitutionRule:
+                        CreateTypedField(DialogFieldTypeEnum.SubstitutionRule);
+                        break;
                     default:
                         // Text and memo fields both take free text.
                         CreateTypedField(DialogFieldTypeEnum.Text);

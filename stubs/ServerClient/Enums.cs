@@ -172,7 +172,10 @@ namespace DocuWare.Platform.ServerClient
         Keyword = 5,
         Memo = 6,
         File = 7,
-        Image = 8
+        Image = 8,
+        User = 9,
+        Role = 10,
+        SubstitutionRule = 11
     }
 
     public enum Right

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Android.Content;
 using Mobile4.Droid.Accounts;
 using Xunit;
@@ -272,6 +273,25 @@ namespace Mobile4.Tests
             Assert.Contains("\"Contracts search\"", screens[1]);
             Assert.Contains("\"Username\":\"anna\"", Database(device));
             Assert.Contains("\"Username\":\"tom\"", Database(device));
+        }
+
+        [Fact]
+        public void Job25MigratedPresetsOpenWithTheirSavedValues()
+        {
+            string device = AnnaDevice();
+            File.Delete(Path.Combine(device, "data", "files", "default.realm"));
+            string path = Path.Combine(device, "system", "accounts.json");
+            JsonNode stored = JsonNode.Parse(File.ReadAllText(path));
+            stored[0]["UserData"]["targets_v2"] =
+                "[{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000004\",\"Fields\":{\"COMPANY\":{\"FieldValue\":\"Kranz Maschinenbau\"},\"AMOUNT\":{\"FieldValue\":\"880.5\"}}}}," +
+                "{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000024\",\"Fields\":{\"SUBJECT\":{\"FieldValue\":\"Audit notes 2024\"}}}}]";
+            File.WriteAllText(path, stored.ToJsonString());
+
+            var screens = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0", "tap da_dialog#2|wait|wait", "back|tap da_dialog#3|wait|wait");
+            Assert.StartsWith("== DialogFieldsActivity: Store contract", screens[2]);
+            Assert.Contains("field TextInputEditText \"Kranz Maschinenbau\"", screens[2]);
+            Assert.Contains("field TextInputEditText \"880.50\"", screens[2]);
+            Assert.Contains("field TextInputEditText \"Audit notes 2024\"", screens[3]);
         }
 
         [Fact]

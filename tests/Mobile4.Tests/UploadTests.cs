@@ -47,15 +47,18 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void TheUploadsListDropsAFileWhenItsUploadEnds()
+        public void TheUploadsListKeepsARunningUploadWhenASecondShareIsClosedAndDropsItWhenItEnds()
         {
-            string report = SharedFile("report.pdf", 40000);
+            string report = SharedFile("report.pdf", 40000), memo = SharedFile("memo.pdf", 3000);
             var screens = Phone.Run(Phone.NewDevice(), LogIn, "share " + report + "|tap DocumentTraysFragment_Recycler 0",
-                "button " + StringResources.go_back_button + "|launch|menu home|tap recycler_view 4", "wait");
+                "button " + StringResources.go_back_button + "|share " + memo + "|menu home|launch|menu home|tap recycler_view 4", "wait",
+                "menu home|tap recycler_view 2|wait|tap DocumentTraysFragment_Recycler 0|wait");
 
-            Assert.StartsWith("== DashboardActivity: " + StringResources.uploads, screens[^2]);
-            Assert.Contains("report.pdf  ", screens[^2]);
-            Assert.DoesNotContain("report.pdf  ", screens[^1]);
+            Assert.StartsWith("== DashboardActivity: " + StringResources.uploads, screens[^7]);
+            Assert.Contains("report.pdf  ", screens[^7]);
+            Assert.DoesNotContain("report.pdf  ", screens[^6]);
+            Assert.Contains("Document_Name TextView \"report\"", screens[^1]);
+            Assert.DoesNotContain("\"memo\"", screens[^1]);
         }
 
         [Fact]

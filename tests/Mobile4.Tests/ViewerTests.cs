@@ -147,6 +147,19 @@ namespace Mobile4.Tests
         }
 
         [Fact]
+        public void AUserFieldListsTheUsersOfItsGroupAndThePickedOneIsConfirmed()
+        {
+            var screens = Run(LoggedInDevice(), "menu home|tap recycler_view 0|wait|tap recyclerView_my_tasks 2|wait|tap rvResultList 2|wait|" +
+                Sheet("layout_decisions") + "|tap recyclerView 2|wait", "tap selectListButton|wait", "tap SelectListPopupViewRecycler 1|wait",
+                "menu menu_action|wait", Done);
+            Assert.StartsWith("== DialogFieldsActivity: Forward", screens[1]);
+            Assert.Contains("SelectListItemViewEntry TextView \"anna\"\n    #1 LinearLayout\n      SelectListItemViewEntry TextView \"tom\"", screens[2]);
+            Assert.Contains("field TextInputEditText \"tom\"", screens[3]);
+            Assert.StartsWith("== ResultListActivity: Invoice approval", screens[^1]);
+            Assert.DoesNotContain("\"Invoice 2024-117\"", screens[^1]);
+        }
+
+        [Fact]
         public void IndexDataShowsTheValuesSavesThemRenamesTheDocumentAndStaysReadOnlyWithoutTheRight()
         {
             // Saved untouched, then found again: the keywords "maintenance, annual" stay two.
@@ -184,7 +197,8 @@ namespace Mobile4.Tests
             Assert.Contains("error \"" + StringResources.field_empty_error + "\"", screens[^4]);
             Assert.StartsWith("== ResultListActivity: Inbox", screens[^3]);
             Assert.DoesNotContain("\"photo_receipt\"", screens[^3]);
-            Assert.Contains("Document_Name TextView \"photo_receipt\"", screens[^1]);
+            // Found under the title that the store dialog's name field (Company) gives it.
+            Assert.Contains("Document_Name TextView \"Nordwind Trading\"", screens[^1]);
 
             // The tray's suggestions fill the store dialog, typed by the fields of the cabinet it stores into.
             screens = Run(LoggedInDevice(), "menu home|tap recycler_view 2|wait|tap DocumentTraysFragment_Recycler 0|wait",

@@ -561,6 +561,15 @@ namespace Mobile4.Droid.Connect
                 savedStoreDialogs = SavedStoreDialogParser.ParseSavedStoreDialogsJSON(account.SavedStoreDialogsString);
                 if (savedStoreDialogs != null && savedStoreDialogs.Count > 0)
                 {
+                    // A dialog's fields are loaded only when its form is opened, so the saved
+                    // values would find none; they are loaded here the same way.
+                    foreach (string dialogUUID in savedStoreDialogs.Keys)
+                    {
+                        DialogWrapper storeDialog = realmAccount.Organization.Dialogs.FirstOrDefault((DialogWrapper d) => d.Id == dialogUUID && d.Type == StoreDialogType);
+                        if (storeDialog != null)
+                            await storeDialog.UpdatePlatformPropertiesAsync(CancellationToken.None);
+                    }
+
                     var realmAccountReference = ThreadSafeReference.Create(realmAccount);
                     await DB.Instance.PerformAsync(delegate (Realm realm)
                     {

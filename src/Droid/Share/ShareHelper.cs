@@ -103,13 +103,14 @@ namespace Mobile4.Droid.Share
         }
 
         /// <summary>
-        /// Drops every kept file.
+        /// Drops the kept files that the running upload service has not taken (the pending share);
+        /// once the service has ended, every kept file.
         /// </summary>
         public void Dispose()
         {
             lock (files)
             {
-                files.Clear();
+                files.RemoveAll(f => !(UploadService.IsRunning && f.IsUploading));
             }
         }
     }

@@ -313,17 +313,22 @@ namespace DocumentServer
             }
             CheckLock(doc);
             ApplyFields(cabinet, doc, info?.Field);
-            // The dialog's field used as the document name gives the document its title.
-            DialogFieldData nameField = Org.Dialogs.FirstOrDefault(d => d.Id == info?.DialogId)?.Fields.FirstOrDefault(f => f.UsedAsDocumentName);
-            if (nameField != null && doc.Values.TryGetValue(nameField.DBName, out object name) && name != null)
-            {
-                doc.Title = Values.Display(name);
-            }
+            NameFromDialog(Org.Dialogs.FirstOrDefault(d => d.Id == info?.DialogId), doc);
             doc.Values["DWMODDATETIME"] = DateTime.UtcNow;
             Server.Save();
             DocumentIndexFields result = new DocumentIndexFields();
             result.Field.AddRange(MakeDocument(cabinet, doc).Fields);
             return result;
+        }
+
+        /// <summary>The dialog's field used as the document name gives the document its title, when it holds a value.</summary>
+        private static void NameFromDialog(DialogData dialog, DocData doc)
+        {
+            DialogFieldData nameField = dialog?.Fields.FirstOrDefault(f => f.UsedAsDocumentName);
+            if (nameField != null && doc.Values.TryGetValue(nameField.DBName, out object name) && name != null)
+            {
+                doc.Title = Values.Display(name);
+            }
         }
 
         private static void ApplyFields(CabinetData cabinet, DocData doc, List<DocumentIndexField> fields)
@@ -411,6 +416,7 @@ namespace DocumentServer
                 copy.Values["DWSTOREDATETIME"] = DateTime.UtcNow;
                 copy.Values["DWMODDATETIME"] = DateTime.UtcNow;
                 ApplyFields(target, copy, sent.Fields);
+                NameFromDialog(dialog, copy);
                 Values.InitDocument(target, copy);
                 target.Documents.Add(copy);
                 if (!info.KeepSource)
