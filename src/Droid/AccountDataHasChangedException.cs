@@ -28,9 +28,8 @@ namespace Mobile4.Droid
         {
             if (info != null)
             {
-                // This builds a separate instance and discards it, so oldStackTrace stays null on
-                // this object.
-                new AccountDataHasChangedException(info.GetString("Message"), info.GetString("StackTrace"));
+                // Restores the stack trace string written by GetObjectData.
+                this.oldStackTrace = info.GetString("StackTrace");
             }
         }
 
@@ -39,8 +38,8 @@ namespace Mobile4.Droid
             base.GetObjectData(info, context);
             if (info != null)
             {
-                // Only Message is written here; StackTrace is not added.
-                info.AddValue("Message", Message);
+                // Message is written by the base; the stack trace string is added here.
+                info.AddValue("StackTrace", oldStackTrace);
             }
         }
 
