@@ -112,17 +112,17 @@ namespace Mobile4.Droid.Accounts
                 {
                     // Update an existing account
 
-                    if (!string.IsNullOrEmpty(account.AccessToken))
+                    if (!string.IsNullOrEmpty(accountData.AccessToken))
                     {
                        
                         // Token sign-in clears the stored password and the encryption flag, so a
                         // later read takes the token path and never tries to decrypt an empty
                         // password.
-                        accountManager.SetUserData(accountToUpdate, "OpenID_Token", account.AccessToken);
+                        accountManager.SetUserData(accountToUpdate, "OpenID_Token", accountData.AccessToken);
                         // The expiry is written with the invariant culture so that the Accounts
                         // getter's invariant, round-trip parse can read it back on any device
                         // locale.
-                        accountManager.SetUserData(accountToUpdate, "OpenID_Token_Exp", account.AccessTokenExpiration.ToString(CultureInfo.InvariantCulture));
+                        accountManager.SetUserData(accountToUpdate, "OpenID_Token_Exp", accountData.AccessTokenExpiration.ToString(CultureInfo.InvariantCulture));
                         accountManager.SetPassword(accountToUpdate, String.Empty);
                         accountManager.SetUserData(accountToUpdate, "Encrypt_Update_Key", null);
                     }
@@ -143,6 +143,7 @@ namespace Mobile4.Droid.Accounts
                         // The flag tells readers the stored password is encrypted. Without it, the
                         // getter returns the stored value as-is.
                         accountManager.SetUserData(accountToUpdate, "Encrypt_Update_Key", True);
+                        accountManager.SetUserData(accountToUpdate, "OpenID_Token", null);
                     }
                 }
             }
