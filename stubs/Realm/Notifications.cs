@@ -12,7 +12,14 @@ using System.Threading;
 
 namespace Realms
 {
-    public delegate void NotificationCallbackDelegate<T>(IQueryable<T> sender, ChangeSet changes, Exception error);
+    public delegate void NotificationCallbackDelegate<T>(IRealmCollection<T> sender, ChangeSet changes, Exception error);
+
+    /// <summary>
+    /// The live results a notification hands to its callback, read by position.
+    /// </summary>
+    public interface IRealmCollection<out T> : IReadOnlyList<T>
+    {
+    }
 
     public class ChangeSet
     {
@@ -35,7 +42,7 @@ namespace Realms
             {
                 throw new ArgumentException("Only queries of a Realm can be subscribed to.", nameof(results));
             }
-            var subscription = new Subscription(query.Realm, () => results.ToList<RealmObject>(), changes => callback(results, changes, null));
+            var subscription = new Subscription(query.Realm, () => results.ToList<RealmObject>(), changes => callback(query, changes, null));
             return query.Realm.Store.Subscribe(subscription);
         }
     }

@@ -18,7 +18,7 @@ namespace Realms
         Expression Bind();
     }
 
-    internal sealed class RealmQuery<T> : IOrderedQueryable<T>, IRealmQuery
+    internal sealed class RealmQuery<T> : IOrderedQueryable<T>, IRealmQuery, IRealmCollection<T>
     {
         private readonly Func<IEnumerable<T>> source;
         private readonly RealmQueryProvider provider;
@@ -54,6 +54,10 @@ namespace Realms
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        int IReadOnlyCollection<T>.Count => this.AsEnumerable().Count();
+
+        T IReadOnlyList<T>.this[int index] => this.AsEnumerable().ElementAt(index);
 
         Expression IRealmQuery.Bind()
         {

@@ -241,6 +241,11 @@ namespace Mobile4.Tests
 
             var next = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0");
             Assert.Equal(2, next[1].Split(preset).Length - 1);
+
+            // A second swipe before the first deletion is committed deletes both.
+            Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0", add + "|" + pick + "|type field#0 Gamma|menu menu_action|wait",
+                "swipe accounts_recycler 9|swipe accounts_recycler 9|back|wait");
+            Assert.Equal(1, Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0")[1].Split(preset).Length - 1);
         }
 
         [Fact]

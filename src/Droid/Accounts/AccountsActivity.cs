@@ -49,6 +49,8 @@ namespace Mobile4.Droid.Accounts
         private bool awaitOrganizationNotification;
         private int changedPosition;
         private LoadRequest loadRequest;
+        private IDisposable accountsNotificationToken;
+        private IDisposable organizationsNotificationToken;
 
         #region Lifecycle overrides
         /// <summary>
@@ -108,7 +110,7 @@ namespace Mobile4.Droid.Accounts
             // Update. It reacts only while awaitAccountNotification is set, which happens just
             // before the scanner or edit screen is started. A changedPosition of -1 makes Load
             // expand the current account.
-            RealmHelper.Instance.Realm.All<RealmAccount>().SubscribeForNotifications((sender, changes, error) =>
+            accountsNotificationToken = RealmHelper.Instance.Realm.All<RealmAccount>().SubscribeForNotifications((sender, changes, error) =>
             {
                 if (changes != null && awaitAccountNotification)
                 {
@@ -122,13 +124,14 @@ namespace Mobile4.Droid.Accounts
 
             // Modifications count here only after OnAddClick. Load reads changedPosition as an
             // index into the account query results to pick the account to expand.
-            RealmHelper.Instance.Realm.All<OrganizationWrapper>().SubscribeForNotifications((sender, changes, error) =>
+            organizationsNotificationToken = RealmHelper.Instance.Realm.All<OrganizationWrapper>().SubscribeForNotifications((sender, changes, error) =>
             {
                 if (changes != null)
                 {
                     if (awaitOrganizationNotification && changes.ModifiedIndices != null && changes.ModifiedIndices.Count() > 0)
                     {
-                        changedPosition = changes.ModifiedIndices[0];
+                        var organization = sender[changes.ModifiedIndices[0]];
+                        changedPosition = RealmHelper.Instance.Realm.All<RealmAccount>().ToList().FindIndex(a => organization.Equals(a.Organization));
                         loadRequest = LoadRequest.Update;
                     }
                 }
@@ -231,6 +234,13 @@ namespace Mobile4.Droid.Accounts
             // After the activity returns to the foreground, Load runs as Sync unless a change
             // notification switches it to Update first.
             loadRequest = LoadRequest.Sync;
+        }
+
+        protected override void OnDestroy()
+        {
+            accountsNotificationToken?.Dispose();
+            organizationsNotificationToken?.Dispose();
+            base.OnDestroy();
         }
 
         public override bool OnOptionsItemSelected(IMenuItem item)
@@ -425,6 +435,7 @@ namespace Mobile4.Droid.Accounts
             var item = adapter.GetListItem(position);
             if (item is ParentWrapper || item is DialogListItem)
             {
+                CheckDismissedItem();
                 dismissedItemPosition = position;
                 dismissedItem = item;
                 adapter.RemovedItemAt(position);
