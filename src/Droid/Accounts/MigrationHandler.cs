@@ -114,6 +114,9 @@ namespace Mobile4.Droid.Accounts
                         await ShowFailedStoreDialogsImportDialog();
                     }
                 }
+                catch (Exception) {
+                    ShowHideLoadingDialog(show: false);
+                }
                 finally {
                     Finish();
                 }
@@ -389,6 +392,7 @@ namespace Mobile4.Droid.Accounts
                     var negativeBtn = certificateDialog.GetButton((int)DialogButtonType.Negative);
                     negativeBtn.SetTextColor(new Color(AndroidX.Core.Content.ContextCompat.GetColor(BaseActivity.CurrentActivity, Resource.Color.colorAccent)));
                 };
+                certificateDialog.SetCancelable(false);
                 certificateDialog.Show();
             });
 
