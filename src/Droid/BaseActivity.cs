@@ -679,7 +679,7 @@ namespace Mobile4.Droid
             {
                 toast = Toast.MakeText(this, message, ToastLength.Short);
                 
-                TextView toastTextView = (TextView)toast.View.FindViewById(Android.Resource.Id.Message);
+                TextView toastTextView = (TextView)toast.View?.FindViewById(Android.Resource.Id.Message);
                 if (toastTextView != null)
                 {
                     ((toastTextView.LayoutParameters as LinearLayout.LayoutParams) as ViewGroup.MarginLayoutParams).SetMargins(20, 0, 20, 0);
