@@ -289,7 +289,8 @@ namespace Mobile4.Tests
             JsonNode stored = JsonNode.Parse(File.ReadAllText(path));
             stored[0]["UserData"]["targets_v2"] =
                 "[{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000004\",\"Fields\":{\"COMPANY\":{\"FieldValue\":\"Kranz Maschinenbau\"},\"AMOUNT\":{\"FieldValue\":\"880.5\"}}}}," +
-                "{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000024\",\"Fields\":{\"SUBJECT\":{\"FieldValue\":\"Audit notes 2024\"}}}}]";
+                "{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000024\",\"Fields\":{\"SUBJECT\":{\"FieldValue\":\"Audit notes 2024\"}}}}," +
+                "{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000024\"}}]";
             File.WriteAllText(path, stored.ToJsonString());
 
             var screens = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0", "tap da_dialog#2|wait|wait", "back|tap da_dialog#3|wait|wait");

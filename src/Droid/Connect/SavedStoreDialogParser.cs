@@ -42,7 +42,7 @@ namespace Mobile4.Droid.Connect
                         setValues = new List<Dictionary<string, List<string>>>();
                     
                     //empty token - no values for any store dialog fields have been set
-                    var fieldsToken = storeDialogToken[fields_key].Value<JObject>();
+                    var fieldsToken = storeDialogToken.Value<JObject>(fields_key);
                     // An entry with no field values still records its UUID, holding whatever list
                     // it already has.
                     if (fieldsToken != null && fieldsToken.HasValues)
