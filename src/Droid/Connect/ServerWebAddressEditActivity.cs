@@ -277,6 +277,8 @@ namespace Mobile4.Droid.Connect
 						isTrustedSelfSignedCertificateUsed = true;
 						ObtainIdentityServiceUrl();
 					}
+					else
+						IsIndicatingProgress = false;
 				});
 			}
 			catch (InvalidCertificateException)
