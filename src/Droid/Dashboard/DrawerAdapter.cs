@@ -258,14 +258,14 @@ namespace Mobile4.Droid.Dashboard
         {
             if (currentView == DrawerView.Functions)
             {
-                if (position < functionsItems.Count)
+                if (position >= 0 && position < functionsItems.Count)
                 {
                     return functionsItems[position];
                 }
             }
             else
             {
-                if (position < accountsItems.Count)
+                if (position >= 0 && position < accountsItems.Count)
                 {
                     return accountsItems[position];
                 }
