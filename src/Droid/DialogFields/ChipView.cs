@@ -192,7 +192,7 @@ namespace Mobile4.Droid.DialogFields
 
                 // On a wrap the line's height is recorded, and the new line starts with this child
                 // already placed.
-                if (paddingLeft + childWidth + this.PaddingLeft > width)
+                if (paddingLeft + childWidth + this.PaddingRight > width)
                 {//unable to fit on this line
                     lineHeightList.Add(lineHeight);
                     paddingLeft = this.PaddingLeft + childWidth;
@@ -420,10 +420,11 @@ namespace Mobile4.Droid.DialogFields
 
         private void RemoveChip(Chip chip)
         {
+            bool wasEditor = chip == adapter.GetLastChip();
             Remove(chip);
             // The adapter always keeps at least the editor entry. Focus returns only if the editor
             // had it.
-            if (adapter.Count() == 0)
+            if (adapter.Count() == 0 || wasEditor)
                 Add(new Chip(null));
             Refresh(fieldEdit.HasFocus);
         }
