@@ -39,7 +39,7 @@ namespace Mobile4.Droid.DialogFields
 
         public List<string> Keywords => this.chipContainer.Chips;
 
-        public override string StringValue => this.chipContainer.Chips.ToString();
+        public override string StringValue => string.Join(", ", this.chipContainer.Chips);
 
         internal override void Init(IDialogField iDialogField, ExtendedDialogTypes dialogType)
         {
