@@ -78,6 +78,8 @@ namespace Mobile4.Droid.DialogFields
         public void Clear()
         {
             items.Clear();
+            filteredItems = null;
+            NotifyDataSetChanged();
         }
 
         public List<string> SelectedItems
@@ -91,6 +93,7 @@ namespace Mobile4.Droid.DialogFields
         public void AddEntries(List<string> entries, List<string> suggestions, List<string> selectedEntries)
         {
             int oldSize = items.Count;
+            bool wasFiltered = filteredItems != null;
 
             filteredItems = null;
 
@@ -130,7 +133,11 @@ namespace Mobile4.Droid.DialogFields
                 }
             }
 
-            if (newSize > 0)
+            if (wasFiltered)
+            {
+                NotifyDataSetChanged();
+            }
+            else if (newSize > 0)
             {
                 NotifyItemRangeInserted(oldSize, newSize);
             }
