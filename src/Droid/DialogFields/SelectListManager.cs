@@ -41,6 +41,7 @@ namespace Mobile4.Droid.DialogFields
         private EditText multiSelectFilterText;
 
         private PopupWindow popupWindow; 
+        private bool suppressDismissCallbacks;
         private RecyclerView selectList;
         private SelectListAdapter selectListAdapter;
 
@@ -213,11 +214,8 @@ namespace Mobile4.Droid.DialogFields
 
                 popupWindow.Focusable = true;
 
-                popupWindow.DismissEvent += (sender, e) =>
-                {
-                    (field as MultiSelectFieldView).OnMultiEntrySelected(selectListAdapter.SelectedItems);
-                    field.OnMultiSelectListDismissed();
-                };
+                popupWindow.DismissEvent -= OnMultiSelectDismiss;
+                popupWindow.DismissEvent += OnMultiSelectDismiss;
             }
             else if (remainingTop > remainingBottom)
             {
@@ -356,7 +354,9 @@ namespace Mobile4.Droid.DialogFields
                 return;
             }
 
+            suppressDismissCallbacks = true;
             popupWindow.Dismiss();
+            suppressDismissCallbacks = false;
             selectListAdapter.Clear();
             selectListAdapter.AddEntries(entries, suggestions, selectedEntries);
 
@@ -419,6 +419,17 @@ namespace Mobile4.Droid.DialogFields
         private void OnItemClick(object sender, string entry)
         {
             EntrySelected?.Invoke(this, entry);
+        }
+
+        private void OnMultiSelectDismiss(object sender, EventArgs e)
+        {
+            if (suppressDismissCallbacks)
+            {
+                return;
+            }
+
+            (field as MultiSelectFieldView).OnMultiEntrySelected(selectListAdapter.SelectedItems);
+            field.OnMultiSelectListDismissed();
         }
 
         private void OnSwitchFilteringCheck(object sender, EventArgs e)
