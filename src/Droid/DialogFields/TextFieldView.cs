@@ -190,7 +190,7 @@ namespace Mobile4.Droid.DialogFields
 				else if (!string.IsNullOrEmpty(mask))
 				{
 					// The mask is anchored, so the whole text must match, not just part of it.
-					var regex = new Regex("^" + mask + "$");
+					var regex = new Regex("^(?:" + mask + ")$");
 					if (!regex.IsMatch(field.Text))
 					{
 						ShowError(maskErrorText);
