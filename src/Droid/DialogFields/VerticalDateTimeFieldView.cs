@@ -33,7 +33,7 @@ namespace Mobile4.Droid.DialogFields
                 // The value is rebuilt from the calendar date and the local time of day, and it is
                 // tagged Local. Because the time setter keeps seconds, a prefilled time of
                 // 14:05:30 comes back as 14:05:30.
-                return new DateTime(Date.Value.Year, Date.Value.Month, Date.Value.Day, Time.Value.Hours, Time.Value.Minutes, Time.Value.Seconds, DateTimeKind.Local);
+                return new DateTime(Date.Value.LocalDateTime.Year, Date.Value.LocalDateTime.Month, Date.Value.LocalDateTime.Day, Time.Value.Hours, Time.Value.Minutes, Time.Value.Seconds, DateTimeKind.Local);
             }
         }
 
