@@ -100,7 +100,7 @@ namespace Mobile4.Droid.DocumentTrays
             {
                 requireRefresh = false;
                 refresher.Refreshing = true;
-                // Unlike the swipe handler, a failed refresh leaves the spinner running.
+                // As with the swipe handler, the spinner is always reset, even when the refresh fails.
                 var awaiter = (Activity as DashboardActivity).RefreshAsync().GetAwaiter();
                 awaiter.OnCompleted(() =>
                 {
@@ -108,11 +108,14 @@ namespace Mobile4.Droid.DocumentTrays
                     {
                         awaiter.GetResult();
                         Load();
-                        refresher.Refreshing = false;
                     }
                     catch (Exception exc)
                     {
                         ExceptionHandler.Handle(exc);
+                    }
+                    finally
+                    {
+                        refresher.Refreshing = false;
                     }
                 });
 
