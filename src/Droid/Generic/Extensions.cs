@@ -105,11 +105,11 @@ namespace Mobile4.Droid.Generic
                 {
                     // Example: ".pdf" on a document with appended documents becomes "PDF_CLIPPED".
                     // Every dot is removed, not just a leading one.
-                    extensionUpper = rawType.Replace(".", "").ToUpper() + "_CLIPPED";
+                    extensionUpper = rawType.Replace(".", "").ToUpperInvariant() + "_CLIPPED";
                 }
                 else
                 {
-                    extensionUpper = rawType.Replace(".", "").ToUpper();
+                    extensionUpper = rawType.Replace(".", "").ToUpperInvariant();
                 }
 
                 // "JPEG" has no member, so it falls to OTHER, while "TIF" and "TIFF" are separate
