@@ -105,11 +105,14 @@ namespace Mobile4.Droid.MyTasks
                     {
                         awaiter.GetResult();
                         Load();
-                        refresher.Refreshing = false;
                     }
                     catch (Exception ex)
                     {
                         ExceptionHandler.Handle(ex);
+                    }
+                    finally
+                    {
+                        refresher.Refreshing = false;
                     }
                 });
             }
