@@ -474,10 +474,10 @@ namespace Mobile4.Droid.ResultList
                 IsIndicatingProgress = true;
             }
             loadResultsCts = new CancellationTokenSource();
-            // A blocking wait on the calling thread. It is released in the finally block below, so
-            // upload progress handling never changes the uploads while a query runs.
-            uploadSemaphore.Wait();
-            TaskAwaiter awaiter = LoadRightsAndQueryAsync(loadResultsCts.Token).GetAwaiter();
+            // An asynchronous wait that does not block the calling thread. It is released in the
+            // finally block below, so upload progress handling never changes the uploads while a
+            // query runs.
+            TaskAwaiter awaiter = WaitAndLoadRightsAndQueryAsync(loadResultsCts.Token).GetAwaiter();
             awaiter.OnCompleted(delegate
             {
                 try
@@ -626,6 +626,12 @@ namespace Mobile4.Droid.ResultList
             {
                 DisplayDocument(workflowTasks[position].Document, position);
             }
+        }
+
+        private async Task WaitAndLoadRightsAndQueryAsync(CancellationToken token)
+        {
+            await uploadSemaphore.WaitAsync();
+            await LoadRightsAndQueryAsync(token);
         }
 
         /// <summary>
@@ -1034,7 +1040,7 @@ namespace Mobile4.Droid.ResultList
             sortResultsCts = new CancellationTokenSource();
             // The current first sort entry is recorded so Load can restore it if the query fails.
             prevSortOrder = new List<Tuple<string, int>>();
-            if (sortOrder.Count > 0)
+            if (sortOrder != null && sortOrder.Count > 0)
             {
                 prevSortOrder.Add(new Tuple<string, int>(sortOrder[0].Field, sortOrder[0].SortDirection));
             }
