@@ -420,7 +420,7 @@ namespace Mobile4.Droid.ResultList
                         {
                             if (vh.Card_Layout.MeasuredHeightAndState > expandedHeight)
                             {
-                                vh.CollapseView(vh.Card_Layout.MeasuredHeightAndState - expandedHeight, 0);
+                                vh.CollapseView(expandedHeight, 0);
                             }
                             else if (expandedHeight > vh.Card_Layout.MeasuredHeightAndState)
                             {
@@ -563,7 +563,7 @@ namespace Mobile4.Droid.ResultList
 
                                 if (idx >= 0)
                                 {
-                                    NotifyItemChanged(idx);
+                                    NotifyItemChanged(PresentationType == DialogPresentationTypeEnum.Fields ? idx : idx / itemsForRow);
                                 }
                             }
                             catch (Exception e)
