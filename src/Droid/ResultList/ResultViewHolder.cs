@@ -100,7 +100,7 @@ namespace Mobile4.Droid.ResultList
         {
             IsExpanded = false;
             // MeasuredHeightAndState can carry state bits along with the height.
-            var anim = ValueAnimator.OfInt(Card_Layout.MeasuredHeightAndState, height);
+            var anim = ValueAnimator.OfInt(Card_Layout.MeasuredHeight, height);
             anim.SetDuration(duration);
             anim.Update += (sender, e) =>
             {
@@ -117,7 +117,7 @@ namespace Mobile4.Droid.ResultList
         public void ExpandView(int height, int duration = 0)
         {
             IsExpanded = true;
-            var anim = ValueAnimator.OfInt(Card_Layout.MeasuredHeightAndState, height);
+            var anim = ValueAnimator.OfInt(Card_Layout.MeasuredHeight, height);
             anim.SetDuration(duration);
             anim.Update += (sender, e) =>
             {
