@@ -35,8 +35,6 @@ namespace Mobile4.Droid.Scan
         private TextView cameraPermissionDeniedDisplay;
         private ImageView qrAreaMarker;
 
-        private Camera2LuminanceSource luminanceSource = new Camera2LuminanceSource(0, 0);
-
         private bool IsExecutorShutdownRequested
         {
             get
@@ -256,6 +254,7 @@ namespace Mobile4.Droid.Scan
                     }
 
                     Image current = null;
+                    Camera2LuminanceSource frameSource = new Camera2LuminanceSource(0, 0);
                     try
                     {
                         current = imageReader.MaxImages > 0 ? ir.AcquireLatestImage() : null;
@@ -271,18 +270,18 @@ namespace Mobile4.Droid.Scan
                             // This crops a centred square whose side is the shorter image edge.
                             // For example, 1920x1080 gives left 420, top 0, side 1080.
                             var (l, t, w, h) = ((imageWidth - imageHeight) / 2, 0, imageHeight, imageHeight);
-                            luminanceSource = luminanceSource.crop(l, t, w, h) as Camera2LuminanceSource;
+                            frameSource = frameSource.crop(l, t, w, h) as Camera2LuminanceSource;
                         }
                         else
                         {
                             var (l, t, w, h) = (0, (imageHeight - imageWidth) / 2, imageWidth, imageWidth);
-                            luminanceSource = luminanceSource.crop(l, t, w, h) as Camera2LuminanceSource;
+                            frameSource = frameSource.crop(l, t, w, h) as Camera2LuminanceSource;
                         }
 
                         // The luminance data is copied out before the image is closed. Because of
                         // this, the Image can go back to the reader before the slower decode runs
                         // on another task.
-                        luminanceSource.setLuminanceData(current, current.Width, current.Height);
+                        frameSource.setLuminanceData(current, current.Width, current.Height);
 
                         current?.Close();
                     }
@@ -292,7 +291,7 @@ namespace Mobile4.Droid.Scan
                         return;
                     }
 
-                    var bitmap = new ZXing.BinaryBitmap(new ZXing.Common.GlobalHistogramBinarizer(luminanceSource));
+                    var bitmap = new ZXing.BinaryBitmap(new ZXing.Common.GlobalHistogramBinarizer(frameSource));
 
                     executor.Execute(() =>
                     {
