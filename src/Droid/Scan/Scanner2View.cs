@@ -281,6 +281,11 @@ namespace Mobile4.Droid.Scan
 
         public override void OnOpened(CameraDevice cameraDevice)
         {
+            if (owner.imageReader == null)
+            {
+                cameraDevice.Close();
+                return;
+            }
             // Storing the device first matters, because CreateCameraPreviewSession and
             // OnConfigured both read it.
             owner.cameraDevice = cameraDevice;
@@ -398,11 +403,17 @@ namespace Mobile4.Droid.Scan
                 {
                     // Plane 0 of YUV_420_888 is luminance, which is all the decoder reads.
                     ByteBuffer buffer = image.GetPlanes()[0].Buffer;
-                    byte[] imageBytes = new byte[buffer.Remaining()];
-                    buffer.Get(imageBytes);
+                    int rowStride = image.GetPlanes()[0].RowStride;
 
                     int w = image.Width;
                     int h = image.Height;
+
+                    byte[] imageBytes = new byte[w * h];
+                    for (int y = 0; y < h; y++)
+                    {
+                        buffer.Position(y * rowStride);
+                        buffer.Get(imageBytes, y * w, w);
+                    }
 
                     var source = new PlanarYUVLuminanceSource2(imageBytes, w, h);
                     var binarizer = new HybridBinarizer(source);
