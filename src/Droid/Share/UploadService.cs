@@ -292,9 +292,9 @@ namespace Mobile4.Droid.Share
 
                                     if (createNotification == true)
                                     {
-                                        // Request code 0 with OneShot means a later completion
-                                        // notification may reuse the same PendingIntent slot.
-                                        var intentPending = PendingIntent.GetActivity(ApplicationContext, 0,
+                                        // The notification id is used as the request code, so each
+                                        // completion notification gets its own PendingIntent.
+                                        var intentPending = PendingIntent.GetActivity(ApplicationContext, notificationId,
                                             repeatIntent, PendingIntentFlags.OneShot);
 
                                         var completedNotificationBuilder = new NotificationCompat.Builder(this, Channel_Completed_Id)
@@ -337,6 +337,25 @@ namespace Mobile4.Droid.Share
                             }
                         }
                     });
+                }
+                else if (fileUploadInfo != null
+                    && !Mobile4.Connect.Connector.Instance.IsLoggedIn)
+                {
+                    ShareHelper.Instance.Remove(fileUploadId);
+                    notificationMap.Remove(fileUploadId);
+                    notificationManager.Cancel(id);
+
+                    if (ShareHelper.Instance.Files.FirstOrDefault(x => x.SessionId == fileUploadSessionId) == null)
+                    {
+                        sessionFileCabinetMap.Remove(fileUploadSessionId);
+                    }
+
+                    if (ShareHelper.Instance.Files.Count == 0)
+                    {
+                        notificationManager.Cancel(Summary_Id);
+                        StopForeground(true);
+                        StopSelf();
+                    }
                 }
             }
 
