@@ -259,7 +259,8 @@ namespace Mobile4.Droid.Viewer
 		}
 
 		private void OnClick(int position) {
-			ItemClick?.Invoke(this, items[position]);
+			if (position != RecyclerView.NoPosition)
+				ItemClick?.Invoke(this, items[position]);
 		}
 
 		public void Update(List<StampWrapper> stamps, bool allowStamps, bool allowSignatureStamps) {
