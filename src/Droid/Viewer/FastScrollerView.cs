@@ -44,6 +44,7 @@ namespace Mobile4.Droid.Viewer
 		/// offset. It is used as the divisor when mapping between thumb position and list position.
 		/// </summary>
 		private int adapterMaxOffset;
+		private int viewportHeightSubtracted;
 		private int scrollerMaxOffset;
 		private int scrollerHeight;
 		private int separatorHeight;
@@ -129,6 +130,7 @@ namespace Mobile4.Droid.Viewer
 			if (!section.IsValid)
 				return;
 			adapterMaxOffset = 0;
+			viewportHeightSubtracted = 0;
 			sectionId = section.Id;
 			// Offsets are cached for each section, so only the total is recomputed here. It is the
 			// last page's top offset plus that page's height, minus the viewport height.
@@ -140,7 +142,8 @@ namespace Mobile4.Droid.Viewer
 				// the separator. Example: a 1080 px screen and a ratio of 1.414 give 1527 px, plus
 				// the separator.
 				var lastPageHeight = (int)(screenWidth * hScaleFactor) + separatorHeight;
-				adapterMaxOffset = ((int)sizeList[sizeList.Count - 1]) + lastPageHeight - recyclerView.Height;
+				viewportHeightSubtracted = recyclerView.Height;
+				adapterMaxOffset = ((int)sizeList[sizeList.Count - 1]) + lastPageHeight - viewportHeightSubtracted;
 			} else {
 				sectionOffsets.Add(sectionId, new List<float>());
 				// Each page's ratio is height over width. CalculateAdapterMaxOffset multiplies the
@@ -173,13 +176,14 @@ namespace Mobile4.Droid.Viewer
 		/// <summary>
 		/// Adds offsets for the new pages after any existing ones. Because this runs again for
 		/// every block, adapterMaxOffset grows with each added height, and the viewport height is
-		/// subtracted on every call.
+		/// subtracted only once from the total.
 		/// </summary>
 		private void CalculateAdapterMaxOffset(List<float> aspectRatios) {
 			float sizeSoFar = 0;
 			List<float> sizeList = sectionOffsets [sectionId];
+			adapterMaxOffset += viewportHeightSubtracted;
 			if (sizeList.Count > 0)
-				sizeSoFar = sizeList [sizeList.Count - 1];
+				sizeSoFar = adapterMaxOffset;
 
 			foreach (var hScaleFactor in aspectRatios) {
 				var height = (int)(screenWidth * hScaleFactor);
@@ -190,7 +194,8 @@ namespace Mobile4.Droid.Viewer
 				adapterMaxOffset += height;
 			}
 
-			adapterMaxOffset -= recyclerView.Height;
+			viewportHeightSubtracted = recyclerView.Height;
+			adapterMaxOffset -= viewportHeightSubtracted;
 		}
 
 		public void UpdateFromScroll() {
@@ -245,6 +250,7 @@ namespace Mobile4.Droid.Viewer
 				OnFastScrollEvent?.Invoke(this, position);
 				break;
 			case MotionEventActions.Up:
+			case MotionEventActions.Cancel:
 				(recyclerView.GetAdapter () as ViewerAdapter).ViewerState = ViewerState.Idle;
 				// A position of -1 tells subscribers that fast scrolling has ended.
 				OnFastScrollEvent?.Invoke(this, -1);
