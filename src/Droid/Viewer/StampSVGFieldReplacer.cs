@@ -83,14 +83,14 @@ namespace Mobile4.Droid.Viewer
                     text = parsedText;
                     var addChildren = new List<string>();
                     text = BuildTextAndChildren(text, addChildren, isBold, fontSize);
-                    int count = 1;
-                    // Children are inserted walking the list backwards, each directly after the
-                    // original element, with count rising from 1; that offsets each new line by a
-                    // further fontSize * 1.34 in y.
-                    for (int i = addChildren.Count - 1; i >= 0; --i)
+                    int count = addChildren.Count;
+                    // Children are inserted walking the list forwards, each directly after the
+                    // original element, with count falling to 1; the lines end up in reading order
+                    // and each new line is offset by a further fontSize * 1.34 in y.
+                    for (int i = 0; i < addChildren.Count; ++i)
                     {
                         svgStr = AddTSpanToParent(item, fontSize, isBold, addChildren[i], svgStr, count);
-                        count++;
+                        count--;
                     }
                     // Each extra line grows the image height; with fontSize 220 that is 220 *
                     // 0.068 = 14.96 per added line.
