@@ -1520,7 +1520,22 @@ namespace Mobile4.Droid.Viewer
                 pager.SetCurrentItem(0, false);
                 pager.Post(() =>
                 {
-                    Load();
+                    try
+                    {
+                        Load();
+                    }
+                    catch (System.ArgumentOutOfRangeException)
+                    {
+                        if (Connector.Instance.IsLoggedIn)
+                        {
+                            int requestBlockIndex = currentDocument / 50;
+                            if (requestBlockIndex != requestedBlockIndex)
+                            {
+                                requestedBlockIndex = requestBlockIndex;
+                                FetchNextDocumentChunk();
+                            }
+                        }
+                    }
                     locked = false;
                 });
             }
@@ -1603,7 +1618,7 @@ namespace Mobile4.Droid.Viewer
                                 if (dialog.CachedDocuments.Count == 0)
                                     currentDocument--;
 
-                                Load();
+                                LoadAfterChunkFetch();
 
                                 nextDocumentChunkCts = null;
                             }
@@ -1638,7 +1653,7 @@ namespace Mobile4.Droid.Viewer
                                 if (workflow.Tasks.Count == 0)
                                     currentDocument--;
 
-                                Load();
+                                LoadAfterChunkFetch();
 
                                 nextDocumentChunkCts = null;
                             }
@@ -1673,13 +1688,29 @@ namespace Mobile4.Droid.Viewer
                                 if (fileCabinet.CachedDocuments.Count == 0)
                                     currentDocument--;
 
-                                Load();
+                                LoadAfterChunkFetch();
 
                                 nextDocumentChunkCts = null;
                             }
                         } 
                     });
                 }
+            }
+        }
+
+        void LoadAfterChunkFetch()
+        {
+            try
+            {
+                Load();
+            }
+            catch (System.ArgumentOutOfRangeException)
+            {
+                // The requested document is still not cached, so the viewer stays on the previous
+                // one and the chunk may be requested again.
+                currentDocument--;
+                requestedBlockIndex = -1;
+                Load();
             }
         }
 
@@ -2016,9 +2047,9 @@ namespace Mobile4.Droid.Viewer
                 }
                 else
                 {
-                    // A decision shows a stamp only when it is taken by stamp or auto-stamped on a
-                    // non-record document. Only then are position and bitmap saved.
-                    stampVisible = (decision.TakenByStamp || decision.AutoStamp) && !document.IsDBRecord;
+                    // A decision shows a stamp only when it is taken by stamp on a non-record
+                    // document with the stamp right. Only then are position and bitmap saved.
+                    stampVisible = decision.TakenByStamp && !document.IsDBRecord && fileCabinet.Rights.Contains((int)Right.StampsInFileCabinet);
                     outState.PutString("decisionIdToDisplay", decisionIdToDisplay);
                 }
 
