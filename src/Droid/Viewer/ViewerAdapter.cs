@@ -336,7 +336,8 @@ namespace Mobile4.Droid.Viewer
                 return;
             // Cancel Request
             CancellationTokenSource newChunkCTS = new CancellationTokenSource();
-            newChunkRequests.Add(newChunkThreshold, newChunkCTS);
+            int requestThreshold = newChunkThreshold;
+            newChunkRequests.Add(requestThreshold, newChunkCTS);
             // Wait        
             TaskAwaiter newChunkAwaiter = section.FetchDocumentPageChunkAsync(newChunkCTS.Token).GetAwaiter();
             // The continuation recomputes the threshold before removing the entry, so the key
@@ -366,6 +367,7 @@ namespace Mobile4.Droid.Viewer
                 }
                 catch (Exception exception)
                 {
+                    newChunkRequests.Remove(requestThreshold);
                     // Errors are reported only while logged in; if handling the error logs the
                     // user out, all rows are rebound so they show the offline state.
                     if (Connector.Instance.IsLoggedIn)
@@ -405,6 +407,7 @@ namespace Mobile4.Droid.Viewer
                 }
                 catch (Exception exception)
                 {
+                    restorePagesRequests.Remove(blockIndex);
                     if (Connector.Instance.IsLoggedIn)
                     {
                         ExceptionHandler.Handle(exception);
