@@ -24,10 +24,10 @@ namespace Mobile4.ErrorHandling
         // and can do the corresponding action to remove it
         Missing_Decision = -1,
         /// <summary>
-        /// All three -1 members are equal, so a value of -1 cannot show whether a decision,
+        /// The negative members have distinct values, so a value shows whether a decision,
         /// workflow or task was missing.
         /// </summary>
-        Missing_Workflow = -1,
-        Missing_Workflow_Task = -1
+        Missing_Workflow = -2,
+        Missing_Workflow_Task = -3
     }
 }
