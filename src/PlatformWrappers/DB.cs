@@ -67,7 +67,7 @@ namespace Mobile4.PlatformWrappers
 
 		public Task PerformAsyncInternal(Action<Realm> action)
 		{
-			var tcs = new TaskCompletionSource<bool>();
+			var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 			tasks.Add(realm =>
 			{
@@ -89,6 +89,7 @@ namespace Mobile4.PlatformWrappers
 		public async Task PerformAsync(Action<Realm> action)
 		{
 			var _realm = RealmHelper.Instance.Realm;
+			var callerThreadId = Thread.CurrentThread.ManagedThreadId;
 			
 			try
 			{
@@ -96,9 +97,10 @@ namespace Mobile4.PlatformWrappers
 			}
 			finally
 			{
-				// Refreshes this thread's Realm so it sees writes made on the database thread,
-				// even when the action failed.
-				_realm.Refresh();
+				// Refreshes the caller's Realm so it sees writes made on the database thread,
+				// even when the action failed, provided execution resumed on the caller's thread.
+				if(Thread.CurrentThread.ManagedThreadId == callerThreadId)
+					_realm.Refresh();
 			}
 		}
 	}
