@@ -1053,8 +1053,11 @@ namespace Mobile4.PlatformWrappers
                         return await platformField.GetSelectListResultFromSimpleSelectListRelationAsync(t);
                     }, token, true);
             }
-            // Content is read without checking selectListResponse.Exception, except for the 404
-            // case handled above.
+            // Any remaining failure is passed on to the caller before Content is read.
+            if (selectListResponse.Exception != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(selectListResponse.Exception).Throw();
+            }
             SelectListResult platformList = selectListResponse.Content;
             List<T> result = new List<T>();
             // When the server returns typed values, the loop runs over them; otherwise it runs
