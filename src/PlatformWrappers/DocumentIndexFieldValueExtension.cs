@@ -22,10 +22,11 @@ namespace Mobile4.PlatformWrappers
 						return ((decimal)value.Item).ToString("F" + precision, CultureInfo.CurrentCulture);
 					case ItemChoiceType.Date:
 						DateTime date = (DateTime)value.Item;
-						// The value is converted to local time before formatting. An Unspecified
-						// kind is treated as UTC by ToLocalTime, which can shift a date-only value
-						// to the neighbouring day.
-						date = date.ToLocalTime();
+						// The value is converted to local time before formatting unless its kind is
+						// Unspecified, as ToLocalTime would treat it as UTC and could shift a
+						// date-only value to the neighbouring day.
+						if (date.Kind != DateTimeKind.Unspecified)
+							date = date.ToLocalTime();
 						return date.ToString("d", CultureInfo.CurrentCulture);
 					case ItemChoiceType.DateTime:
 						DateTime datetime = (DateTime)value.Item;
