@@ -108,6 +108,7 @@ namespace Mobile4.PlatformWrappers
 						case ItemChoiceType.Keywords:
 							var keywords = (DocumentIndexFieldKeywords)documentIndexField.Item;
 
+							if (keywords.Keyword != null)
 							foreach (var keyword in keywords.Keyword)
 							{
 								var keywordWrapper = new KeywordWrapper()
