@@ -435,7 +435,7 @@ namespace Mobile4.PlatformWrappers
 
             if (platformPage.Links.Any(l => l.rel.Equals("stampBestPosition")))
             {
-                response = await platformPage.PostToStampBestPositionRelationForDWPointAsync(token, values);
+                response = (await platformPage.PostToStampBestPositionRelationForDWPointAsync(token, values)).Content;
             }
             else
             {

@@ -24,12 +24,6 @@ namespace DocuWare.Services.Http
         public Exception Exception { get; }
 
         public HttpStatusCode StatusCode { get; }
-
-        // Lets `DWPoint p = await page.PostToStampBestPositionRelationForDWPointAsync(...)` read the payload.
-        public static implicit operator T(DeserializedHttpResponse<T> response)
-        {
-            return response == null ? default : response.Content;
-        }
     }
 
     /// <summary>Marks the workflow objects that own relations (workflows, requests, simple tasks).</summary>
