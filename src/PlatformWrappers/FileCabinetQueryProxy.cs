@@ -352,6 +352,17 @@ namespace Mobile4.PlatformWrappers
                 // Task lists query through their own dialog. Result lists go through the search
                 // dialog, or through the cabinet's custom search relation when no search dialog
                 // was given.
+                if (ResultList == null && FileCabinet.IsBasket)
+                {
+                    ResultList = FileCabinet.IntellixDialog;
+                }
+
+                if (ResultList == null)
+                {
+                    throw new MissingDialogException(
+                        "Called FileCabinetQueryProxy.QueryForDocumentsAsync and no result list dialog could be found for the file cabinet.");
+                }
+
                 if (ResultList.DialogType == ExtendedDialogTypes.TaskList)
                 {
                     var dialogId = ResultList.Id;
