@@ -178,13 +178,13 @@ namespace Mobile4.PlatformWrappers
 				});
 			}
 
-			private void Reconnect(DeserializedHttpResponse<T> response)
+			private async void Reconnect(DeserializedHttpResponse<T> response)
 			{
 				// The semaphore lets only one task run the reconnect check, so concurrent 401s
 				// cause a single ReconnectAsync and the rest reuse the connected result. It is
-				// released only in the continuation, so other tasks block on Wait until the
+				// released only in the continuation, so other tasks wait asynchronously until the
 				// reconnect finishes.
-				semaphore.Wait();
+				await semaphore.WaitAsync();
 
 				if(!connectionChecked)
 				{
@@ -216,7 +216,7 @@ namespace Mobile4.PlatformWrappers
 							OnCompleted?.Invoke(this, EventArgs.Empty);
 						}
 						else if(connected)
-							RunTask(function(token));
+							Run();
 						else
 						{
 							OnCompleted?.Invoke(this, EventArgs.Empty);
@@ -234,7 +234,7 @@ namespace Mobile4.PlatformWrappers
 						OnCompleted?.Invoke(this, EventArgs.Empty);
 					}
 					else if(connected)
-						RunTask(function(token));
+						Run();
 					else
 					{
 						OnCompleted?.Invoke(this, EventArgs.Empty);
