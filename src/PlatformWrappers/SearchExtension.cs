@@ -77,7 +77,11 @@ namespace Mobile4.PlatformWrappers
                         sb.Append(logicalOperator);
                     }
 
-                    if (t.Contains(Operator_NOT))
+                    if (t.Contains(Operator_AND))
+                    {
+                        sb.Append(EncodeWithOperator(t, Operator_AND));
+                    }
+                    else if (t.Contains(Operator_NOT))
                     {
                         sb.Append(EncodeWithOperator(t, Operator_NOT));
                     }

@@ -59,6 +59,10 @@ namespace Mobile4.Tests
 
             Assert.StartsWith("== ResultListActivity: Contracts search", screens[^1]);
             Assert.Equal(new[] { "Contract Peters Engineering 2024" }, Documents(screens[^1]));
+
+            // A part joined by OR may itself join terms by AND.
+            screens = Phone.Run(LoggedInDevice(), OpenContractsSearch, "type field#1 Nordwind* OR Schmidt* AND *Partner", Search);
+            Assert.Equal(new[] { "Customer record Nordwind", "Invoice 2024-130" }, Documents(screens[^1]));
         }
 
         [Fact]
