@@ -543,6 +543,8 @@ namespace Mobile4.PlatformWrappers
             // same relation, so the expression is dropped and every entry is returned.
             if (response.Exception != null && response.Exception is HttpClientRequestException && (int)(response.Exception as HttpClientRequestException).StatusCode == 404)
                 response = await PlatformTaskQueue.Instance.QueueTaskAsync(t => platformField.GetSelectListResultFromSimpleSelectListRelationAsync(t), token);
+            if (response.Exception != null)
+                throw response.Exception;
             var list = response.Content;
             List<T> result = new List<T>();
             // When the server returns typed values their count drives the loop; otherwise the
