@@ -875,7 +875,7 @@ namespace Mobile4.PlatformWrappers
         foreach (var st in stamps.Stamp)
         {
             conn.CacheObject(st, st.Id);
-            st.FormField.ForEach(field => Connector.Instance.CacheObject(field, st.Id + "_" + field.Name));
+            st.FormField?.ForEach(field => Connector.Instance.CacheObject(field, st.Id + "_" + field.Name));
         }
       }
     }
