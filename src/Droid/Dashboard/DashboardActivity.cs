@@ -18,6 +18,7 @@ using Android.Widget;
 using DebugInfoBackend;
 using Mobile4.AccountsList;
 using Mobile4.Connect;
+using Mobile4.ErrorHandling;
 using Mobile4.Droid.Connect;
 using Mobile4.Droid.Dashboard;
 using Mobile4.Droid.ResultList;
@@ -438,13 +439,13 @@ namespace Mobile4.Droid.Dashboard
             if (resultCode == Result.Ok && data != null)
             {
                 // A child screen can ask the dashboard to close through Close_Dashboard_Key;
-                // otherwise an error code of 1002 makes the current area refresh.
+                // otherwise a file cabinet that is gone makes the current area refresh.
                 if (data.GetBooleanExtra(Close_Dashboard_Key, false))
 					Finish();
                 else
                 {
                     var error404 = data.GetIntExtra("Error_404", 0);
-                    if (error404 == 1002)
+                    if (error404 == (int)ObjectGoneExceptionCode.Missing_FileCabinet)
                         fragmentNavigator.CurrentFragment.RequireRefresh();
                 }
             } 

@@ -2372,7 +2372,7 @@ namespace Mobile4.Droid.Viewer
         public override void OnPlatformObjectRemoved(int objectCode)
         {
             base.OnPlatformObjectRemoved(objectCode);
-            if (objectCode == 2001)
+            if (objectCode == (int)ObjectGoneExceptionCode.Missing_Document)
             {
                 if (workflowId != null)
                 {
@@ -2433,14 +2433,14 @@ namespace Mobile4.Droid.Viewer
                     Finish();
                 }
             }
-            else if (objectCode == 1002)
+            else if (objectCode == (int)ObjectGoneExceptionCode.Missing_FileCabinet)
             {
                 var intent = new Intent();
                 intent.PutExtra("Error_404", objectCode);
                 SetResult((Result)Result.Ok, intent);
                 Finish();
             }
-            else if (objectCode == 1005 || objectCode == 1006 || objectCode == 1007 || objectCode == 1008 || objectCode == 1009 || objectCode == 1011) //Delete Dialog object
+            else if (objectCode == (int)ObjectGoneExceptionCode.Missing_Dialog || objectCode == 1006 || objectCode == 1007 || objectCode == 1008 || objectCode == 1009 || objectCode == 1011) //Delete Dialog object
             {
                 var realmAccounts = RealmHelper.Instance.Realm.All<RealmAccount>().ToList();
                 RealmAccount realmAccount = realmAccounts.FirstOrDefault(r => r.IsValid && r.IsEqualToAccount(Connector.Instance.CurrentAccount));
@@ -2485,7 +2485,7 @@ namespace Mobile4.Droid.Viewer
                     }
                 }
             }
-            else if (objectCode == 1013) // Delete Stamp object
+            else if (objectCode == (int)ObjectGoneExceptionCode.Missing_Stamp) // Delete Stamp object
             {
                 if (fileCabinet != null && stampIdToRemove != null)
                 {
