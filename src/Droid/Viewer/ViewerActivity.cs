@@ -2129,7 +2129,7 @@ namespace Mobile4.Droid.Viewer
                     {
                         var intent = new Intent();
                         intent.PutExtra("Error_404", data.GetIntExtra("Error_404", 0));
-                        SetResult((Result)Result.Ok, intent);
+                        SetResult(Result.Ok, intent);
                         Finish();
                     }
                     
@@ -2415,7 +2415,7 @@ namespace Mobile4.Droid.Viewer
 
                                 var intent = new Intent();
                                 intent.PutExtra("Error_404", objectCode);
-                                SetResult((Result)Result.Ok, intent);
+                                SetResult(Result.Ok, intent);
                                 Finish();
                             }
                             catch (Exception e)
@@ -2429,7 +2429,7 @@ namespace Mobile4.Droid.Viewer
                 {
                     var intent = new Intent();
                     intent.PutExtra("Error_404", objectCode);
-                    SetResult((Result)Result.Ok, intent);
+                    SetResult(Result.Ok, intent);
                     Finish();
                 }
             }
@@ -2437,7 +2437,7 @@ namespace Mobile4.Droid.Viewer
             {
                 var intent = new Intent();
                 intent.PutExtra("Error_404", objectCode);
-                SetResult((Result)Result.Ok, intent);
+                SetResult(Result.Ok, intent);
                 Finish();
             }
             else if (objectCode == (int)ObjectGoneExceptionCode.Missing_Dialog || objectCode == 1006 || objectCode == 1007 || objectCode == 1008 || objectCode == 1009 || objectCode == 1011) //Delete Dialog object
@@ -2474,7 +2474,7 @@ namespace Mobile4.Droid.Viewer
 
                                     var intent = new Intent();
                                     intent.PutExtra("Error_404", objectCode);
-                                    SetResult((Result)Result.Ok, intent);
+                                    SetResult(Result.Ok, intent);
                                     Finish();
                                 }
                                 catch (Exception e)
