@@ -28,37 +28,11 @@ namespace Mobile4.PlatformWrappers
                 // null and Width falls back to 0. A DpiX of 0 is divided as a double, so it gives
                 // infinity or NaN rather than null, and the fallback does not apply.
                 Page platformPage = platformObj as Page;
-                double? width;
-                double? height;
+                double? width = (double?)platformPage.Data?.Width / platformPage.Data?.DpiX * 1440;
 
-                int? pageWidth;
-                pageWidth = platformPage.Data?.Width;
-                double? dataWidth = pageWidth;
-                int? dpiX = platformPage.Data?.DpiX;
-                double? data = dpiX;
-                double? pageWidthInInches = dataWidth / data;
-                double numberNo = (double)1440;
-                if(pageWidthInInches == null) {
-                    data = null;
-                } else {
-                    data = pageWidthInInches * numberNo;
-                }
-                width = data;
-
-                // The same steps are repeated for the height. DpiY is used here, so pages with
-                // different horizontal and vertical resolution still get the right size.
-                dpiX = platformPage.Data?.Height;
-                dataWidth = dpiX;
-                dpiX = platformPage.Data?.DpiY;
-                data = dpiX;
-                pageWidthInInches = dataWidth / data;
-                numberNo = (double)1440;
-                if(pageWidthInInches == null) {
-                    data = null;
-                } else {
-                    data = pageWidthInInches * numberNo;
-                }
-                height = data;
+                // The height is divided by DpiY, so pages with different horizontal and vertical
+                // resolution still get the right size.
+                double? height = (double?)platformPage.Data?.Height / platformPage.Data?.DpiY * 1440;
 
                 // Id is only the page number as text. The cache key that makes it unique is built
                 // from the file cabinet ID, the section ID and this Id, so it stays unique only
@@ -67,42 +41,14 @@ namespace Mobile4.PlatformWrappers
                 PageNum = platformPage.PageNum;
                 Width = width ?? 0;
                 Height = height ?? 0;
-                PageData PlatformPageData = platformPage.Data;
                 // The content area is stored as fractions of the page size. Left and Top default
                 // to 0, and Width and Height default to 1. So if Data, ContentArea or the page
                 // size is missing, the whole page counts as content. For example, a Left of 1440
                 // on an 11904-wide page gives about 0.121.
-                double? RelativeX;
-                if(PlatformPageData == null) {
-                    RelativeX = null;
-                } else {
-                    RelativeX = PlatformPageData.ContentArea?.Left / width;
-                }
-                ContentAreaRelativeX = RelativeX ?? 0;
-                PageData PlatformPageData1 = platformPage.Data;
-                double? RelativeY;
-                if(PlatformPageData1 == null) {
-                    RelativeY = null;
-                } else {
-                    RelativeY = PlatformPageData1.ContentArea?.Top / height;
-                }
-                ContentAreaRelativeY = RelativeY ?? 0;
-                PageData PlatformPageData2 = platformPage.Data;
-                double? RelativeWidth;
-                if(PlatformPageData2 == null) {
-                    RelativeWidth = null;
-                } else {
-                    RelativeWidth = PlatformPageData2.ContentArea?.Width / width;
-                }
-                ContentAreaRelativeWidth = RelativeWidth ?? 1;
-                PageData PlatformPageData3 = platformPage.Data;
-                double? RelativeHeight;
-                if(PlatformPageData3 == null) {
-                    RelativeHeight = null;
-                } else {
-                    RelativeHeight = PlatformPageData3.ContentArea?.Height / height;
-                }
-                ContentAreaRelativeHeight = RelativeHeight ?? 1;
+                ContentAreaRelativeX = platformPage.Data?.ContentArea?.Left / width ?? 0;
+                ContentAreaRelativeY = platformPage.Data?.ContentArea?.Top / height ?? 0;
+                ContentAreaRelativeWidth = platformPage.Data?.ContentArea?.Width / width ?? 1;
+                ContentAreaRelativeHeight = platformPage.Data?.ContentArea?.Height / height ?? 1;
             }
             else
             {
@@ -122,72 +68,18 @@ namespace Mobile4.PlatformWrappers
             if (platformObj is Page)
             {
                 Page platformPage = platformObj as Page;
-                double? width;
-                double? height;
+                double? width = (double?)platformPage.Data?.Width / platformPage.Data?.DpiX * 1440;
 
-                int? pageWidth;
-                pageWidth = platformPage.Data?.Width;
-                double? dataWidth = pageWidth;
-                int? dpiX = platformPage.Data?.DpiX;
-                double? data = dpiX;
-                double? pageWidthInInches = dataWidth / data;
-                double numberNo = (double)1440;
-                if(pageWidthInInches == null) {
-                    data = null;
-                } else {
-                    data = pageWidthInInches * numberNo;
-                }
-                width = data;
-
-                dpiX = platformPage.Data?.Height;
-                dataWidth = dpiX;
-                dpiX = platformPage.Data?.DpiY;
-                data = dpiX;
-                pageWidthInInches = dataWidth / data;
-                numberNo = (double)1440;
-                if(pageWidthInInches == null) {
-                    data = null;
-                } else {
-                    data = pageWidthInInches * numberNo;
-                }
-                height = data;
+                double? height = (double?)platformPage.Data?.Height / platformPage.Data?.DpiY * 1440;
 
                 Id = platformPage.PageNum.ToString();
                 PageNum = platformPage.PageNum;
                 Width = width ?? 0;
                 Height = height ?? 0;
-                PageData PlatformPageData = platformPage.Data;
-                double? RelativeX;
-                if(PlatformPageData == null) {
-                    RelativeX = null;
-                } else {
-                    RelativeX = PlatformPageData.ContentArea?.Left / width;
-                }
-                ContentAreaRelativeX = RelativeX ?? 0;
-                PageData PlatformPageData1 = platformPage.Data;
-                double? RelativeY;
-                if(PlatformPageData1 == null) {
-                    RelativeY = null;
-                } else {
-                    RelativeY = PlatformPageData1.ContentArea?.Top / height;
-                }
-                ContentAreaRelativeY = RelativeY ?? 0;
-                PageData PlatformPageData2 = platformPage.Data;
-                double? RelativeWidth;
-                if(PlatformPageData2 == null) {
-                    RelativeWidth = null;
-                } else {
-                    RelativeWidth = PlatformPageData2.ContentArea?.Width / width;
-                }
-                ContentAreaRelativeWidth = RelativeWidth ?? 1;
-                PageData PlatformPageData3 = platformPage.Data;
-                double? RelativeHeight;
-                if(PlatformPageData3 == null) {
-                    RelativeHeight = null;
-                } else {
-                    RelativeHeight = PlatformPageData3.ContentArea?.Height / height;
-                }
-                ContentAreaRelativeHeight = RelativeHeight ?? 1;
+                ContentAreaRelativeX = platformPage.Data?.ContentArea?.Left / width ?? 0;
+                ContentAreaRelativeY = platformPage.Data?.ContentArea?.Top / height ?? 0;
+                ContentAreaRelativeWidth = platformPage.Data?.ContentArea?.Width / width ?? 1;
+                ContentAreaRelativeHeight = platformPage.Data?.ContentArea?.Height / height ?? 1;
             }
             else
             {
