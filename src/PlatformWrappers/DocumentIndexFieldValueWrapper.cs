@@ -57,10 +57,9 @@ namespace Mobile4.PlatformWrappers
             {
                 if (wrapper.Numeric != null)
                 {
-                    double d = Math.Max(Math.Abs(Numeric.Value), Math.Abs(wrapper.Numeric.Value));
-                    double num = d > 0.0 ? d : 0.0;
-                    double num2 = Math.Pow(10.0, Math.Floor(Math.Log10(num)) + 14.0);
-                    return num2 * Math.Abs(Numeric.Value - wrapper.Numeric.Value) < 1.0;
+                    double magnitude = Math.Max(Math.Abs(Numeric.Value), Math.Abs(wrapper.Numeric.Value));
+                    double scale = Math.Pow(10.0, Math.Floor(Math.Log10(magnitude)) + 14.0);
+                    return scale * Math.Abs(Numeric.Value - wrapper.Numeric.Value) < 1.0;
                 }
 
                 return false;
