@@ -10,7 +10,7 @@ using Strings = Mobile4.Droid.Localization.StringResources;
 namespace Mobile4.Tests
 {
     /// <summary>
-    /// Start, accounts and password login (jobs 1, 3, 4, 6, 7, 8, 9, 10, 25, 27), through the screens.
+    /// Start, accounts and password login, through the screens.
     /// </summary>
     public class AccountTests
     {
@@ -100,7 +100,7 @@ namespace Mobile4.Tests
         private static string Database(string device) => File.ReadAllText(Path.Combine(device, "data", "files", "default.realm"));
 
         [Fact]
-        public void Job1StartConnectsAndShowsTheDrawerOfTheCurrentAccountAndItsLastSection()
+        public void StartConnectsAndShowsTheDrawerOfTheCurrentAccountAndItsLastSection()
         {
             string device = AnnaAndTomDevice();
             var screens = Steps(device, "menu home", "tap recycler_view 1|wait", "home");
@@ -121,7 +121,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job3ServerAddressNeedsAValidUrlAndShowsAConnectionError()
+        public void ServerAddressNeedsAValidUrlAndShowsAConnectionError()
         {
             var screens = Steps(Phone.NewDevice(),
                 "tap addButton|menu action_single_text|tap manualConnectionTrigger|type error_text_view bad url",
@@ -135,7 +135,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job4PasswordLoginFlagsAWrongPasswordStoresTheAccountAndRefusesItTwice()
+        public void PasswordLoginFlagsAWrongPasswordStoresTheAccountAndRefusesItTwice()
         {
             string device = Phone.NewDevice();
             var screens = Steps(device, ToAddress,
@@ -159,7 +159,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job6EditingAnAccountGoesThroughPrefilledScreensAndReconnects()
+        public void EditingAnAccountGoesThroughPrefilledScreensAndReconnects()
         {
             var screens = Steps(AnnaAndTomDevice(), "wait|" + OpenAccounts + "|tap recycler_view 1",
                 "tap background_card#0", "menu action_single_text|wait", "type password_editor wrong",
@@ -190,7 +190,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job7SwipingAnAccountAwayOffersUndoThenDeletesItAndSwitchesToTheOther()
+        public void SwipingAnAccountAwayOffersUndoThenDeletesItAndSwitchesToTheOther()
         {
             string device = AnnaAndTomDevice();
             var screens = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 1", "swipe accounts_recycler 1",
@@ -204,7 +204,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job8HiddenTraysAndDialogsLeaveTheirSections()
+        public void HiddenTraysAndDialogsLeaveTheirSections()
         {
             string device = AnnaDevice();
             var screens = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0",
@@ -218,7 +218,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job9StoreDialogPresetsAreAddedOpenedAndSwipedAway()
+        public void StoreDialogPresetsAreAddedOpenedAndSwipedAway()
         {
             const string add = "tap fileCabinetDialogLabelMessage#3|wait|wait";
             const string pick = "tap recyclerView 0|wait";
@@ -249,7 +249,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job10SwitchingAccountsFromTheDrawerAndReconnectingFromTheBar()
+        public void SwitchingAccountsFromTheDrawerAndReconnectingFromTheBar()
         {
             var screens = Steps(AnnaAndTomDevice(), "wait|" + OpenAccounts, "tap recycler_view 0|wait|menu home",
                 "offline|tap recycler_view 0|wait", "button Close|online", "tap connection_status_button", "wait|menu home",
@@ -264,7 +264,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job25MigrationBringsTheStoredAccountsIntoTheDatabase()
+        public void MigrationBringsTheStoredAccountsIntoTheDatabase()
         {
             string device = AnnaAndTomDevice();
             File.Delete(Path.Combine(device, "data", "files", "default.realm"));
@@ -281,7 +281,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job25MigratedPresetsOpenWithTheirSavedValues()
+        public void MigratedPresetsOpenWithTheirSavedValues()
         {
             string device = AnnaDevice();
             File.Delete(Path.Combine(device, "data", "files", "default.realm"));
@@ -301,7 +301,7 @@ namespace Mobile4.Tests
         }
 
         [Fact]
-        public void Job27AccountsSurviveARestartEncryptedAndTheAuthenticatorAnswersItsAction()
+        public void AccountsSurviveARestartEncryptedAndTheAuthenticatorAnswersItsAction()
         {
             string device = AnnaAndTomDevice();
             var screens = Steps(device, "restart|wait", OpenAccounts);

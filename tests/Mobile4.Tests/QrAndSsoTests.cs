@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Mobile4.Tests
 {
-    /// <summary>Jobs 2 (add an account by QR code) and 5 (single sign-on through the identity service).</summary>
+    /// <summary>Adding an account by QR code, and single sign-on through the identity service.</summary>
     public class QrAndSsoTests
     {
         private const string OpenScanner = "tap addButton|menu action_single_text";

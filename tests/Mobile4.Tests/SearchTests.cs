@@ -10,8 +10,8 @@ using Xunit;
 namespace Mobile4.Tests
 {
     /// <summary>
-    /// Jobs 11 (search with a search dialog), 12 (Lists), 15 (the result list) and 30 (the offline cache), then the
-    /// field checks a search rests on. Searches on the dashboard: 0 Contracts search, 1 Quick search, 2 Personnel
+    /// Search with a search dialog, Lists, the result list and the offline cache, then the field checks a search
+    /// rests on. Searches on the dashboard: 0 Contracts search, 1 Quick search, 2 Personnel
     /// search, 3 Archive search (55 documents; Subject required, Reference masked A-0000).
     /// </summary>
     public class SearchTests

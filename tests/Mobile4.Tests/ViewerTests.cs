@@ -10,7 +10,7 @@ using Xunit;
 namespace Mobile4.Tests
 {
     /// <summary>
-    /// Jobs 16 to 21: the viewer, stamps, decisions, index data, storing a tray document, sharing. Contracts search
+    /// The viewer, stamps, decisions, index data, storing a tray document, sharing. Contracts search
     /// results (newest first): 0 Customer record Nordwind (data record), 1 Order 88, 2 Invoice 2024-130, 3 Delivery note
     /// 5532 (two sections), 4 Invoice 2024-117, 5 Contract Peters Engineering 2024.
     /// </summary>
