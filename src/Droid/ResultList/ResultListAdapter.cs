@@ -418,11 +418,7 @@ namespace Mobile4.Droid.ResultList
                         // animating.
                         if (vh.IsExpanded)
                         {
-                            if (vh.Card_Layout.MeasuredHeightAndState > expandedHeight)
-                            {
-                                vh.CollapseView(expandedHeight, 0);
-                            }
-                            else if (expandedHeight > vh.Card_Layout.MeasuredHeightAndState)
+                            if (vh.Card_Layout.MeasuredHeightAndState != expandedHeight)
                             {
                                 vh.CollapseView(expandedHeight, 0);
                             }
