@@ -1520,50 +1520,42 @@ namespace Mobile4.Droid.Viewer
                 pager.SetCurrentItem(0, false);
                 pager.Post(() =>
                 {
-                    try
-                    {
-                        Load();
-                    }
-                    catch (System.ArgumentOutOfRangeException)
-                    {
-                        if (Connector.Instance.IsLoggedIn)
-                        {
-                            int requestBlockIndex = currentDocument / 50;
-                            if (requestBlockIndex != requestedBlockIndex)
-                            {
-                                requestedBlockIndex = requestBlockIndex;
-                                FetchNextDocumentChunk();
-                            }
-                        }
-                    }
+                    LoadOrFetchNextChunk();
                     locked = false;
                 });
             }
             else
             {
-                // Load throws ArgumentOutOfRangeException when currentDocument is past the cached
-                // items. That is the signal that the next chunk has to be fetched before this
-                // document can be shown.
-                try
+                LoadOrFetchNextChunk();
+                locked = false;
+            }
+        }
+
+        /// <summary>
+        /// Load throws ArgumentOutOfRangeException when currentDocument is past the cached items.
+        /// That is the signal that the next chunk has to be fetched before this document can be
+        /// shown.
+        /// </summary>
+        void LoadOrFetchNextChunk()
+        {
+            try
+            {
+                Load();
+            }
+            catch (System.ArgumentOutOfRangeException)
+            {
+                if (Connector.Instance.IsLoggedIn)
                 {
-                    Load();
-                }
-                catch (System.ArgumentOutOfRangeException)
-                {
-                    if (Connector.Instance.IsLoggedIn)
+                    // Documents are fetched in blocks of 50. The block index stops the same
+                    // chunk from being requested twice while the user keeps pressing next, for
+                    // example for documents 100 to 149, which all give block 2.
+                    int requestBlockIndex = currentDocument / 50;
+                    if (requestBlockIndex != requestedBlockIndex)
                     {
-                        // Documents are fetched in blocks of 50. The block index stops the same
-                        // chunk from being requested twice while the user keeps pressing next, for
-                        // example for documents 100 to 149, which all give block 2.
-                        int requestBlockIndex = currentDocument / 50;
-                        if (requestBlockIndex != requestedBlockIndex)
-                        {
-                            requestedBlockIndex = requestBlockIndex;
-                            FetchNextDocumentChunk();
-                        }
+                        requestedBlockIndex = requestBlockIndex;
+                        FetchNextDocumentChunk();
                     }
                 }
-                locked = false;
             }
         }
 
