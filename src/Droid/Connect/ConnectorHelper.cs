@@ -107,6 +107,14 @@ namespace Mobile4.Droid.Connect
                 {
                     await Connector.Instance.DisconnectAsync(source.Token);
                 }
+                catch
+                {
+                    // A failed logout ends this operation, so its token source is cleared before
+                    // the error is passed on.
+                    if (source == tokenSource)
+                        tokenSource = null;
+                    throw;
+                }
                 finally
                 {
                     // These run even if disconnecting throws, so listeners still hear about the
@@ -205,6 +213,12 @@ namespace Mobile4.Droid.Connect
 
                     ConnectedChanged?.Invoke(ConnectionState);
                 }
+            }
+            else if (source == tokenSource)
+            {
+                // Without an account nothing connects, so the operation ends here.
+                tokenSource = null;
+                ConnectedChanged?.Invoke(ConnectionState);
             }
         }
 
@@ -460,6 +474,12 @@ namespace Mobile4.Droid.Connect
                 try
                 {
                      await Connector.Instance.DisconnectAsync(source.Token);
+                }
+                catch
+                {
+                    if (source == tokenSource)
+                        tokenSource = null;
+                    throw;
                 }
                 finally
                 {
