@@ -101,11 +101,12 @@ namespace Mobile4.Droid.Viewer
             pager = contentView.FindViewById<ViewerPager>(Resource.Id.BottomSheetPager);
             // Pages change only through the code, never by swiping.
             pager.CanSwipe = false;
-            if (type == BottomSheetType.Data)
-                pager.CurrentItem = 1;
             // Pager Adapter
             pagerAdapter = new ViewerBottomSheetAdapter(this, data);
             pager.Adapter = pagerAdapter;
+            // A pager without an adapter ignores the current item, so the data page is chosen after.
+            if (type == BottomSheetType.Data)
+                pager.CurrentItem = 1;
             dialog.SetContentView(contentView);
             // Height
             CoordinatorLayout.LayoutParams layoutParams = (CoordinatorLayout.LayoutParams)((View)contentView.Parent).LayoutParameters;
