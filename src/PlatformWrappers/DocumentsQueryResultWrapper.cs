@@ -75,8 +75,7 @@ namespace Mobile4.PlatformWrappers
 			DialogWrapper dialog = null;
 			DocumentsQueryResult nextDocumentsQueryResult = null;
 			// A cached platform result carries a "next" relation. Without one, the owning cabinet
-			// or dialog has to run the search again. The result then covers the first page for a
-			// cabinet, or a page starting at Items.Count for a dialog.
+			// or dialog has to run the search again, for the page starting at Items.Count.
 			var documentsQueryResult = (DocumentsQueryResult)conn.GetCachedObject( documentsQueryResultId, DocumentsQueryResultWrapper.Platform_ClassName );
 			if( documentsQueryResult is null )
 			{
@@ -101,7 +100,10 @@ namespace Mobile4.PlatformWrappers
 						if( platformFileCabinet is null )
 							throw new ObjectGoneException( ObjectGoneExceptionCode.Missing_FileCabinet, "Called DocumentsQueryResultWrapper.FetchNextChunkAsync corresponding to a file cabinet that has been deleted on the server." );
 					}
-					var ret = await PlatformTaskQueue.Instance.QueueTaskAsync( t => platformFileCabinet.GetDocumentsQueryResultFromDocumentsRelationAsync( t ), token );
+					// The documents relation starts at the first page, so the page after the items
+					// already stored is asked for. With 50 items held this is page 1, items 50 to 99.
+					int page = this.Items.Count / Result_Chunk_Size;
+					var ret = await PlatformTaskQueue.Instance.QueueTaskAsync( t => conn.ServiceConnection.GetFromDocumentsForDocumentsQueryResultAsync( platformFileCabinet.Id, null, page, Result_Chunk_Size, false ), token );
 					nextDocumentsQueryResult = ret.Content;
 				}
 				else if( !( dialog is null ) )
