@@ -22,7 +22,7 @@ namespace DebugInfoBackend.UILogging
             {
                 input = input.Substring((input.IndexOf("{", StringComparison.CurrentCulture)),
                     (input.Length - input.IndexOf("{", StringComparison.CurrentCulture)));
-                input.Trim(charsToTrim);
+                input = input.Trim(charsToTrim);
             }
 
             string[] array;
@@ -63,7 +63,7 @@ namespace DebugInfoBackend.UILogging
                     }
                     else
                     {
-                        input.Trim(charsToTrim);
+                        input = input.Trim(charsToTrim);
                         array = input.Split(new[] { newLineString }, StringSplitOptions.None);
                         bool hasAnEmptyLastValue = false;
                         if (array.Length % 2 == 1)
@@ -160,7 +160,7 @@ namespace DebugInfoBackend.UILogging
                 }
                 return "Developer Message created by ExceptionHelper:\n\n" + developerMessage + "\n\n\nEventLogs:\n\n" + eventLogs;
             }
-            catch (IndexOutOfRangeException)
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is OverflowException)
             {
                 return "Unfortunately the parsing of the ERROR PROPERTIES did fail at some point. Please ensure that you copied the Data from either:\nError Properties section \n or \n RAW section, \nor loaded it from the binary file downloaded from AppCenter";
             }
