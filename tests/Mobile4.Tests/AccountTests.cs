@@ -291,6 +291,9 @@ namespace Mobile4.Tests
                 "[{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000004\",\"Fields\":{\"COMPANY\":{\"FieldValue\":\"Kranz Maschinenbau\"},\"AMOUNT\":{\"FieldValue\":\"880.5\"}}}}," +
                 "{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000024\",\"Fields\":{\"SUBJECT\":{\"FieldValue\":\"Audit notes 2024\"}}}}," +
                 "{\"StoreDialog\":{\"UUID\":\"d1a00000-0000-4000-8000-000000000024\"}}]";
+            // An older version stored the password as typed, without the encryption flag.
+            stored[0]["Password"] = "Anna#2024";
+            stored[0]["UserData"].AsObject().Remove("Encrypt_Update_Key");
             File.WriteAllText(path, stored.ToJsonString());
 
             var screens = Steps(device, "wait|" + OpenAccounts + "|tap recycler_view 0", "tap da_dialog#2|wait|wait", "back|tap da_dialog#3|wait|wait");
@@ -298,6 +301,8 @@ namespace Mobile4.Tests
             Assert.Contains("field TextInputEditText \"Kranz Maschinenbau\"", screens[2]);
             Assert.Contains("field TextInputEditText \"880.50\"", screens[2]);
             Assert.Contains("field TextInputEditText \"Audit notes 2024\"", screens[3]);
+            Assert.DoesNotContain("Anna#2024", Accounts(device));
+            Assert.Contains("\"Encrypt_Update_Key\": \"true\"", Accounts(device));
         }
 
         [Fact]

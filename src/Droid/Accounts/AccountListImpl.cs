@@ -363,8 +363,9 @@ namespace Mobile4.Droid.Accounts
         }
 
         /// <summary>
-        /// Rewrites the password of every flagged account by encrypting the value the Accounts
-        /// getter produced. Token accounts have the flag cleared, so they are skipped.
+        /// Encrypts the password of every password account stored without the flag, from the value
+        /// the Accounts getter produced, and sets the flag. Flagged accounts stay unchanged; token
+        /// accounts have no password, so they are skipped.
         /// </summary>
         public void EncryptAccounts()
         {
@@ -372,7 +373,7 @@ namespace Mobile4.Droid.Accounts
             {
                 string accountKey = CreateAccountKey(account);
                 AndroidAccount accountToUpdate = GetAccount(accountKey);
-                bool needEncrypt = accountManager.GetUserData(accountToUpdate, "Encrypt_Update_Key") == True;
+                bool needEncrypt = accountManager.GetUserData(accountToUpdate, "Encrypt_Update_Key") != True && string.IsNullOrEmpty(account.AccessToken);
                 if (needEncrypt)
                 {
                     var encryptedPassword = AccountExtensions.Encrypt(account.Password);
