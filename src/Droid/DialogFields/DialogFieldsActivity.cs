@@ -58,6 +58,8 @@ namespace Mobile4.Droid.DialogFields
         CancellationTokenSource loadFieldsCts;
         CancellationTokenSource queryCts;
 
+        bool hasUpdateRight;
+
         int fieldsCount = 0;
 
         protected override void OnCreate(Bundle savedInstanceState)
@@ -280,6 +282,13 @@ namespace Mobile4.Droid.DialogFields
             base.OnResume();
             UILogger.Instance.LogUIEvent(System.DateTime.Now, UILogger.Instance.GetMappingTable().getByUIEvent("DialogFieldsActivity.OnResume"));
 
+            // A load that OnStop cancelled before it finished left its progress on; it runs again.
+            if (loadFieldsCts != null && loadFieldsCts.IsCancellationRequested && IsIndicatingProgress)
+            {
+                IsIndicatingProgress = false;
+                Load();
+            }
+
             // The offline bar is shown while connecting, when logged out, or when the session
             // belongs to a different account than the one on this screen.
             if (isConnecting || !Connector.Instance.IsLoggedIn || !account.IsEqual(Connector.Instance.CurrentAccount))
@@ -330,6 +339,8 @@ namespace Mobile4.Droid.DialogFields
                             try
                             {
                                 fieldsAwaiter.GetResult();
+                                // The load has finished, so OnStop has nothing left to cancel.
+                                loadFieldsCts = null;
                                 // If a branch of Load needed a refresh before it could find a
                                 // dialog (no file cabinet rights or no stamps), Load runs again
                                 // once the platform properties have been updated.
@@ -344,28 +355,35 @@ namespace Mobile4.Droid.DialogFields
                                     {
                                         // The lambda passed to ForEach is async void, so
                                         // ShowFields runs before these saved store dialog updates
-                                        // finish. An exception thrown by the lambda, including the
-                                        // cancellation check, is not caught by the surrounding
-                                        // try.
+                                        // finish. The surrounding try does not see the lambda's
+                                        // exceptions, including the cancellation check, so the
+                                        // lambda handles them itself.
                                         storeDialogs.ForEach(async savedStoreDialog =>
                                         {
-                                            var storeDialogReference = ThreadSafeReference.Create<DialogWrapper>(savedStoreDialog);
-                                            var dialog = Connector.Instance.GetCachedObject(wrapper.Id, DialogWrapper.Dialog_Platform_ClassName) as DocuWare.Platform.ServerClient.Dialog;
-                                            // Only visible server fields are merged into the saved
-                                            // store dialog, matched by DBFieldName.
-                                            var visibleDialogFields = dialog.Fields.Where(f => f.Visible == true).ToList();
-
-                                            await DB.Instance.PerformAsync(realm =>
+                                            try
                                             {
-                                                DialogWrapper storeDialog = realm.ResolveReference<DialogWrapper>(storeDialogReference);
-                                                using (Transaction transaction = realm.BeginWrite())
-                                                {
-                                                    storeDialog.DialogFields.UpdateList(visibleDialogFields, remoteItem => remoteItem.DBFieldName, realm, WrappableFactory.Create<DialogFieldWrapper>);
-                                                    transaction.Commit();
-                                                }
-                                            });
+                                                var storeDialogReference = ThreadSafeReference.Create<DialogWrapper>(savedStoreDialog);
+                                                var dialog = Connector.Instance.GetCachedObject(wrapper.Id, DialogWrapper.Dialog_Platform_ClassName) as DocuWare.Platform.ServerClient.Dialog;
+                                                // Only visible server fields are merged into the saved
+                                                // store dialog, matched by DBFieldName.
+                                                var visibleDialogFields = dialog.Fields.Where(f => f.Visible == true).ToList();
 
-                                            token.ThrowIfCancellationRequested();
+                                                await DB.Instance.PerformAsync(realm =>
+                                                {
+                                                    DialogWrapper storeDialog = realm.ResolveReference<DialogWrapper>(storeDialogReference);
+                                                    using (Transaction transaction = realm.BeginWrite())
+                                                    {
+                                                        storeDialog.DialogFields.UpdateList(visibleDialogFields, remoteItem => remoteItem.DBFieldName, realm, WrappableFactory.Create<DialogFieldWrapper>);
+                                                        transaction.Commit();
+                                                    }
+                                                });
+
+                                                token.ThrowIfCancellationRequested();
+                                            }
+                                            catch (System.Exception exception)
+                                            {
+                                                ExceptionHandler.Handle(exception);
+                                            }
                                         });
                                     }
 
@@ -381,8 +399,9 @@ namespace Mobile4.Droid.DialogFields
                                 UpdateMenuItemSave(false);
                                 ExceptionHandler.Handle(exception);
                                 // After a failure, the offline bar is shown only if the session
-                                // has been lost. Other errors leave the progress indicator
-                                // running.
+                                // has been lost. An error dialog stops the progress indicator; a
+                                // load cancelled by OnStop leaves it running until OnResume loads
+                                // again.
                                 if (!Connector.Instance.IsLoggedIn)
                                 {
                                     IsIndicatingProgress = false;
@@ -428,7 +447,7 @@ namespace Mobile4.Droid.DialogFields
 
                 // Saving needs a live session, except for store dialogs, which can be saved
                 // offline. An info dialog also needs at least one editable field.
-                bool hasUpdateRight = (iDialog.DialogType == ExtendedDialogTypes.Store || (!isConnecting && Connector.Instance.IsLoggedIn))
+                hasUpdateRight = (iDialog.DialogType == ExtendedDialogTypes.Store || (!isConnecting && Connector.Instance.IsLoggedIn))
                                       &&
                                       (  iDialog.DialogType != ExtendedDialogTypes.InfoDialog 
                                                     || 
@@ -480,9 +499,10 @@ namespace Mobile4.Droid.DialogFields
                     break;
             }
 
-            // The save item starts enabled only when at least one field view exists. The menu may
-            // be built after ShowFields, which cannot enable an item that does not exist yet.
-            UpdateMenuItemSave(fieldContainer.ChildCount > 0);
+            // The save item starts enabled only when at least one field view exists and ShowFields
+            // found the right to save. The menu may be built after ShowFields, which cannot enable
+            // an item that does not exist yet.
+            UpdateMenuItemSave(fieldContainer.ChildCount > 0 && hasUpdateRight);
             return true;
         }
 
@@ -525,9 +545,9 @@ namespace Mobile4.Droid.DialogFields
                         fieldsWithError.Remove(view.DBFieldName);
                 }
 
-                // The save item is enabled exactly when no field reports an error. fieldsWithError
-                // holds each DBFieldName at most once.
-                UpdateMenuItemSave(fieldsWithError.Count == 0);
+                // The save item is enabled exactly when no field reports an error and ShowFields
+                // found the right to save. fieldsWithError holds each DBFieldName at most once.
+                UpdateMenuItemSave(fieldsWithError.Count == 0 && hasUpdateRight);
             }
         }
 
@@ -1008,21 +1028,18 @@ namespace Mobile4.Droid.DialogFields
                 {
                     try
                     {
-                        // A result that arrives after OnStop has cancelled the token is dropped.
-                        // The activity then stays open and keeps its progress state.
-                        if (!queryCts.IsCancellationRequested)
-                        {
-                            queryCts = null;
+                        // A result that arrives after OnStop has cancelled the token is taken as
+                        // well; an upload that the cancellation stopped throws here instead.
+                        queryCts = null;
 
-                            IsIndicatingProgress = false;
+                        IsIndicatingProgress = false;
 
-                            awaiter.GetResult();
+                        awaiter.GetResult();
 
-                            Intent intent = new Intent();
-                            intent.PutExtra("Document_Title", documentDialogProxy.DocumentTitle);
-                            SetResult(Result.Ok, intent);
-                            Finish();
-                        }
+                        Intent intent = new Intent();
+                        intent.PutExtra("Document_Title", documentDialogProxy.DocumentTitle);
+                        SetResult(Result.Ok, intent);
+                        Finish();
                     }
                     catch (System.Exception exception)
                     {
@@ -1044,17 +1061,14 @@ namespace Mobile4.Droid.DialogFields
                 {
                     try
                     {
-                        if (!queryCts.IsCancellationRequested)
-                        {
-                            queryCts = null;
+                        queryCts = null;
 
-                            IsIndicatingProgress = false;
+                        IsIndicatingProgress = false;
 
-                            awaiter.GetResult();
+                        awaiter.GetResult();
 
-                            SetResult(Result.Ok);
-                            Finish();
-                        }
+                        SetResult(Result.Ok);
+                        Finish();
                     }
                     catch (System.Exception exception)
                     {
