@@ -182,6 +182,15 @@ namespace Mobile4.Tests
                 Sheet("layout_index_data"));
             Assert.StartsWith("== DialogFieldsActivity", screens[^1]);
             Assert.Contains("menu: menu_action \"Save\" (disabled)", screens[^1]);
+
+            // Offline, a task document's index data opens from the cache with Save off.
+            string device = LoggedInDevice();
+            const string TaskDocument = "menu home|tap recycler_view 0|wait|tap recyclerView_my_tasks 2|wait|tap rvResultList 0|wait";
+            Run(device, TaskDocument, Sheet("layout_index_data"), "back|wait|back|wait|back|wait|back|wait|offline");
+            screens = Run(device, "button Close|" + TaskDocument, Sheet("layout_index_data"));
+            Assert.StartsWith("== DialogFieldsActivity", screens[^1]);
+            Assert.Contains("snackbar_text TextView \"Offline\"", screens[^1]);
+            Assert.Contains("menu: menu_action \"Save\" (disabled)", screens[^1]);
         }
 
         [Fact]
