@@ -56,11 +56,6 @@ namespace DocuWare.Platform.ServerClient
             return Rel.Run(Conn, s => s.GetCustomSearchDialog(Id));
         }
 
-        public Task<DeserializedHttpResponse<DocumentsQueryResult>> GetDocumentsQueryResultFromDocumentsRelationAsync(CancellationToken cancellationToken = default)
-        {
-            return Rel.Run(Conn, s => s.ListDocuments(Id, null, 0, 50, false));
-        }
-
         public Task<DeserializedHttpResponse<SequenceResult>> PostToNextSequenceElementRelationForSequenceResultAsync(CancellationToken cancellationToken, SequenceRequest request)
         {
             return Rel.Run(Conn, s => s.NextSequenceElement(Id, request));
