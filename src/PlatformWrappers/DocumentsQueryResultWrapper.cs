@@ -100,8 +100,8 @@ namespace Mobile4.PlatformWrappers
 						if( platformFileCabinet is null )
 							throw new ObjectGoneException( ObjectGoneExceptionCode.Missing_FileCabinet, "Called DocumentsQueryResultWrapper.FetchNextChunkAsync corresponding to a file cabinet that has been deleted on the server." );
 					}
-					// The documents relation starts at the first page, so the page after the items
-					// already stored is asked for. With 50 items held this is page 1, items 50 to 99.
+					// The cabinet's documents are listed by page, so the page after the items already
+					// stored is asked for. With 50 items held this is page 1, items 50 to 99.
 					int page = this.Items.Count / Result_Chunk_Size;
 					var ret = await PlatformTaskQueue.Instance.QueueTaskAsync( t => conn.ServiceConnection.GetFromDocumentsForDocumentsQueryResultAsync( platformFileCabinet.Id, null, page, Result_Chunk_Size, false ), token );
 					nextDocumentsQueryResult = ret.Content;
